@@ -8,8 +8,8 @@ using System.Diagnostics;
 using FontAwesome.WPF;
 using System.Windows.Threading;
 
-using IA.Interfaces;
-using IA.Helper.Windows;
+using ZALNERO.Interfaces;
+using ZALNERO.Helper.Windows;
 using ZALNERO.RapidIdentityAPI;
 
 using System.IO.MemoryMappedFiles;

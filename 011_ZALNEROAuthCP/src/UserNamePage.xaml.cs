@@ -18,7 +18,7 @@ namespace ZALNERO.Auth.CP
         /// </summary>
         public UserNamePage()
         {
-            ILog log = ((IFactory)new Factory(null)).NewLogInstance();
+            ILog log = ((IFactory)new Factory()).NewLogInstance();
             log.Debug("UserNamePage: Initializing component");
             InitializeComponent();
 
@@ -49,7 +49,7 @@ namespace ZALNERO.Auth.CP
         /// </summary>
         public new WVCDialogResult ShowDialog()
         {
-            ZALNERO.RapidIdentityAPI.Factory baseFactory = new Factory(null);
+            ZALNERO.RapidIdentityAPI.Factory baseFactory = new Factory();
             ILog log = ((IFactory)baseFactory).NewLogInstance();
             log.Debug("get new empty settings");
             ISettings state = ((IFactory)baseFactory).NewConfiguration((System.IO.Stream)null);

@@ -16,7 +16,7 @@ namespace ZALNERO.Auth.Portal.CP
 
         public MainWindow()
         {
-            IFactory factory = new Factory(null);
+            IFactory factory = new Factory();
             log = factory.NewLogInstance();
             log.Debug("Portal Challenge: Initializing component");
             InitializeComponent();

@@ -1,4 +1,4 @@
-using IA.Interfaces;
+using ZALNERO.Interfaces;
 
 namespace ZALNERO.Classes
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using IA.Interfaces;
+using ZALNERO.Interfaces;
 
 namespace ZALNERO.Classes
 {

@@ -1,5 +1,5 @@
 using CredentialProvider.Interop;
-using IA.Interfaces;
+using ZALNERO.Interfaces;
 using ZALNERO.RapidIdentityAPI;
 using System;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ namespace ZALNERO.CredentialProvider
     [ComVisible(true)]
     [ClassInterface(ClassInterfaceType.None)]
     [Guid("418CC8E4-B000-4410-8266-927C91CB3626")]
-    public sealed class CPCredentialConfig : IWindowsCPCredential, ICredentialProviderCredential, IA.Interfaces.ICallback
+    public sealed class CPCredentialConfig : IWindowsCPCredential, ICredentialProviderCredential, ZALNERO.Interfaces.ICallback
     {
         #region Variables passed in from the CredentialProvider
 
@@ -347,17 +347,17 @@ namespace ZALNERO.CredentialProvider
             return Constants.E_NOTIMPL;
         }
 
-        IA.Interfaces.IUser PromptForLogon(IA.Interfaces.IFactory f)
+        ZALNERO.Interfaces.IUser PromptForLogon(ZALNERO.Interfaces.IFactory f)
         {
             Log.LogMethodCall();
 
-            IA.Interfaces.ISettings settings = f.CurrentConfiguration();
+            ZALNERO.Interfaces.ISettings settings = f.CurrentConfiguration();
 
             Log.Debug("creating new user object instance");
-            IA.Interfaces.IUser user = f.NewUser();
+            ZALNERO.Interfaces.IUser user = f.NewUser();
 
             Log.Debug("creating client API instance");
-            IA.Interfaces.IAuthentication authn = f.NewClientInstance("") as IA.Interfaces.IAuthentication;
+            ZALNERO.Interfaces.IAuthentication authn = f.NewClientInstance("") as ZALNERO.Interfaces.IAuthentication;
             (authn as IRapidIdentityClient).SetConfiguration(settings);
             (authn as IRapidIdentityClient).SetCallback(this);
 
@@ -455,7 +455,7 @@ namespace ZALNERO.CredentialProvider
         /// <param name="userName"></param>
         /// <param name="password"></param>
         /// <param name="credCrypt"></param>
-        void CacheLocalPassword(string userName, string password, IA.Interfaces.ICrypto credCrypt)
+        void CacheLocalPassword(string userName, string password, ZALNERO.Interfaces.ICrypto credCrypt)
         {
             string filePath = GetPasswordFilePath(userName);
             byte[] password2;
@@ -606,8 +606,8 @@ namespace ZALNERO.CredentialProvider
                 pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
                 pcpcs = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION();
 
-                IA.Interfaces.IFactory objFactory = new ZALNERO.RapidIdentityAPI.Factory("Server.configuration");
-                IA.Interfaces.ISettings mv_ClientConfig = objFactory.CurrentConfiguration();
+                ZALNERO.Interfaces.IFactory objFactory = new ZALNERO.RapidIdentityAPI.Factory("Server.configuration");
+                ZALNERO.Interfaces.ISettings mv_ClientConfig = objFactory.CurrentConfiguration();
                 objFactory.NewLogInstance();
                 ISDomainConnected(mv_ClientConfig);
                 Utilities.ISConnection = CheckConnection();

@@ -2,8 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using IA.Interfaces;
-using ILog = IA.Interfaces.ILog;
+using ZALNERO.Interfaces;
+using ILog = ZALNERO.Interfaces.ILog;
 
 namespace ZALNERO.CredentialProvider
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using IA.Interfaces;
+using ZALNERO.Interfaces;
 using ZALNERO.RapidIdentityAPI;
 
 namespace ZALNERO.CredentialProvider

@@ -1,4 +1,3 @@
-using ZALNERO.RapidIdentityAPI.Questions;
 using System.Collections.Generic;
 
 

@@ -1,9 +1,5 @@
 using ZALNERO.Interfaces;
 using ZALNERO.RapidIdentityAPI;
-using ZALNERO.RapidIdentityAPI.Claims;
-using ZALNERO.RapidIdentityAPI.Common;
-using ZALNERO.RapidIdentityAPI.Interfaces;
-using ZALNERO.RapidIdentityAPI.Questions;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -35,7 +31,20 @@ namespace ZALNERO.Forgot
         resetpassword,
         useragreement,
         password,
-        email
+        email,
+
+        // Recovery step types of the method clients and the screens' method names
+        accesscode, agreementPolicy, AgreementValidation, alert, attribute, auth, authySoftIdPush,
+        authzCode, AzureCIBA, captcha, challanges, challangeStart, Challenge, challenge,
+        ChallengeAnswers, ChallengeQuestion, challengeResponse, discovery, Duo, Email, emailotp,
+        emailtoken, Enrollment, error, externalOIDC, failed, forgotPolicyAgreement,
+        forgotpolicyagreement, google, IAFail, IAReset, Identifier, image, knowledgebase, ldap,
+        mask, messageotp, MFA, mfa_policy, MobileApp, none, oath, openquestion, OTP, otp, Password,
+        passwordreset, Pictograph, pingFederateFedEx, PINGme, PingMe, pingMe, pingMeWritable,
+        policy_agreement, policyagreement, Portal, PortalChallenge, question, quiz, recovery,
+        recovery_token, recoverytoken, recoveryTokenAuthn, Reset, response, RI_PASSWORDPOLICY,
+        saml, SMS, Sms, smsotp, Status, termsofuse, testauthn, token, TOTP, Totp, truefaotp,
+        truefasms, u, Unknown, unknown, voiceotp, Whatsapp
     }
 
     /// <summary>

@@ -79,7 +79,7 @@ namespace ZALNERO.ForgotUsername.CP
                 // once, for once, but not for once and for all
                 if (tickNumber <= 1)
                 {
-                    var log = new Factory(null).NewLogInstance();
+                    var log = new Factory().NewLogInstance();
 
                     // Zero means no parent sign-in window handle was found, so nothing is
                     // reordered.

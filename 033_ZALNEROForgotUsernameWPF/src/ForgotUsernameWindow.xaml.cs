@@ -1,4 +1,4 @@
-using IA.Interfaces;
+using ZALNERO.Interfaces;
 using System.Windows;
 using System.Windows.Controls;
 

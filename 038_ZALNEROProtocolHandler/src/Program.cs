@@ -1,5 +1,5 @@
 using CredentialManagement;
-using IA.Interfaces;
+using ZALNERO.Interfaces;
 using ZALNERO.RapidIdentityAPI;
 using Microsoft.Win32;
 using Newtonsoft.Json;

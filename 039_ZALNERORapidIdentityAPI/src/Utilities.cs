@@ -99,7 +99,7 @@ namespace ZALNERO.RapidIdentityAPI
             _assemblyRootPath = Path.GetDirectoryName(assemblyPath);
         }
 
-        public static string InstallFolder(ILog log)
+        public static string InstallFolder(ILog log = null)
         {
             if(_assemblyRootPath.Length == 0)
             {

@@ -150,7 +150,7 @@ namespace ZALNERO.Auth.CredUI.CP.BasePlugin
         /// </summary>
         public void PerformPluginAuthentication()
         {
-            ILog log = ((IFactory)new Factory(null)).NewLogInstance();
+            ILog log = ((IFactory)new Factory()).NewLogInstance();
             try
             {
                 log.Debug("Starting CredUI Plugin Authentication: " + authMethodComboBox.Text);

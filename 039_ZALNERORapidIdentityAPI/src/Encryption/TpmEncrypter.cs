@@ -14,7 +14,7 @@ namespace ZALNERO.RapidIdentityAPI.Encryption
 {
     class TpmEncrypter
     {
-        private static readonly IFactory factory = new Factory(null);
+        private static readonly IFactory factory = new Factory();
         private static readonly ILog log = factory.NewLogInstance();
         // TPM constants
         private const string TPM_PRESENT_CMD_BLOB = "-TPM Present: True";
