@@ -111,14 +111,14 @@ namespace ZALNERO.Auth.Configuration.CP
                             iLog.Debug($"Setting {base.UIWindowHandle} to topmost and activating");
                             IntPtr wnd = (IntPtr)base.UIWindowHandle;
                             IntPtr insertAfter = (IntPtr)(-2);
-                            WinAPI.SetWindowPos(wnd, insertAfter, 0, 0, 0, 0, WinAPI.SetWindowPosFlags.NoMove | WinAPI.SetWindowPosFlags.NoSize);
+                            WinAPI.SetWindowPos(wnd, insertAfter, 0, 0, 0, 0, WinAPI.SetWindowPosFlags.SWP_NOMOVE | WinAPI.SetWindowPosFlags.SWP_NOSIZE);
                         }
                         iLog.Debug($"Setting {base.LogonUIWindowHandle} to bottom and NOT activating");
                         IntPtr wnd2 = (IntPtr)base.LogonUIWindowHandle;
                         // Insert-after value 1 is HWND_BOTTOM, which sends the sign-in window to
                         // the bottom of the z-order.
                         IntPtr insertAfter2 = (IntPtr)1;
-                        WinAPI.SetWindowPos(wnd2, insertAfter2, 0, 0, 0, 0, WinAPI.SetWindowPosFlags.NoMove | WinAPI.SetWindowPosFlags.NoSize | WinAPI.SetWindowPosFlags.NoActivate);
+                        WinAPI.SetWindowPos(wnd2, insertAfter2, 0, 0, 0, 0, WinAPI.SetWindowPosFlags.SWP_NOMOVE | WinAPI.SetWindowPosFlags.SWP_NOSIZE | WinAPI.SetWindowPosFlags.SWP_NOACTIVATE);
                     }
                 }
                 // Stops after the first tick whatever the count, so this handler runs at most once
