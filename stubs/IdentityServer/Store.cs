@@ -25,7 +25,7 @@ public class User
     public DuoInfo duo;
 }
 
-public class Seed
+public class SeedData
 {
     public string apiKey;
     public JsonObject passwordPolicy;
@@ -50,9 +50,9 @@ public class Tx { public string UserId, Kind, Status, Claim; public int Polls; }
 public static class Store
 {
     public static readonly object Gate = new();
-    public static Seed Seed;
+    public static SeedData Seed;
     public static string OutboxPath;
-    public static readonly JsonSerializerOptions Out = new() { PropertyNamingPolicy = null, IncludeFields = true };
+    public static readonly JsonSerializerOptions Out = new() { PropertyNamingPolicy = null, IncludeFields = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     // claim -> (user id, method type, minted at)
     public static readonly Dictionary<string, (string User, string Method, DateTime At)> Claims = new();
@@ -70,7 +70,7 @@ public static class Store
     public static void Load(string path)
     {
         var opts = new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip };
-        Seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(path), opts);
+        Seed = JsonSerializer.Deserialize<SeedData>(File.ReadAllText(path), opts);
     }
 
     public static string NewId(int bytes = 24) =>
@@ -212,7 +212,7 @@ public static class Store
         foreach (var a in new[] { u.username, u.lastName })
             if (!string.IsNullOrEmpty(a) && a.Length > 2 && pw.Contains(a, StringComparison.OrdinalIgnoreCase)) f.Add("must not contain your name");
         if (pw == u.password) f.Add("must differ from the current password");
-        return f;
+        return f.Distinct().ToList();
     }
 
     // ---- pictograph challenge: each round holds one of the user's images among eight others ----
