@@ -40,7 +40,7 @@ namespace ZALNERO.Auth.Agreement
 
 
         protected IAgreementAPI _AgreementAPI;
-        public AgreementAuthn UserAgreement;
+        public ZALNERO.Forgot.UserAgreementAuthn UserAgreement;
         private string _userMessage;
         public bool _challengespin;
 

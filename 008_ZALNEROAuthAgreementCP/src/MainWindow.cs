@@ -63,7 +63,7 @@ namespace ZALNERO.Auth.Agreement.CP
                 {
                     if ((AuthenticationType) Enum.Parse(typeof(AuthenticationType), forgotagreementtype) == AuthenticationType.AgreementValidation)
                     {
-                        AgreementViewModel.UserAgreement= JsonConvert.DeserializeObject<AgreementAuthn>(user.SessionAccount.GetSettingAsString("useridentity", "useragreementauthn"));
+                        AgreementViewModel.UserAgreement= JsonConvert.DeserializeObject<UserAgreementAuthn>(user.SessionAccount.GetSettingAsString("useridentity", "useragreementauthn"));
                         if (AgreementViewModel.UserAgreement!=null)
                         {
                             ShowBaseDialog();

@@ -81,9 +81,9 @@ namespace ZALNERO.ForgotUsername.CP
             {
                 switch (InputType)
                 {
-                    case ResponseType.EMAIL:
+                    case ResponseType.Email:
                         { _uvm.UserMessage = "An email has been sent if any username is associated with the supplied Email Address. Please click Go button to return to the login screen."; break; }
-                    case ResponseType.SMS:
+                    case ResponseType.Sms:
                         {  _uvm.UserMessage = "An SMS has been sent if any username is associated with the supplied Phone Number. Please click Go button to return to the login screen."; break; }
                 }
                 // Hide the entry controls and enable Go to return to login.

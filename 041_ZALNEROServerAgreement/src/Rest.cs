@@ -39,12 +39,12 @@ namespace ZALNERO.Server.Agreement
         /// <param name="settings"></param>
         /// <param name="userAgreementID"></param>
         /// <returns></returns>
-        public AgreementAuthn GetUserAgreement(
+        public ZALNERO.Forgot.UserAgreementAuthn GetUserAgreement(
             IUser user,
             ISettings settings,
             string userAgreementID)
         {
-            AgreementAuthn agreementAuthn = null;
+            ZALNERO.Forgot.UserAgreementAuthn agreementAuthn = null;
 
             string endPoint = $"/api/rest/authn/v1/userAgreement/{userAgreementID}/{user.UserID}";
             using (HttpClient client = APISecurity.GetServerFromURI(settings, endPoint, out Uri uri))
@@ -72,7 +72,7 @@ namespace ZALNERO.Server.Agreement
                 {
                     // A null or empty body makes the method return null, the same as a failed
                     // request.
-                    agreementAuthn = JsonConvert.DeserializeObject<AgreementAuthn>(response.Content.ReadAsStringAsync().Result);
+                    agreementAuthn = JsonConvert.DeserializeObject<ZALNERO.Forgot.UserAgreementAuthn>(response.Content.ReadAsStringAsync().Result);
                 }
                 else
                 {

@@ -93,7 +93,7 @@ namespace ZALNERO.Server.ForgotUsername
             // no matter what, log it in raw format.
             log.Trace(exceptionMessage);
 
-            IServer srv = ((IFactory)f).NewServerInstance();
+            IRapidIdentityAPI srv = ((IFactory)f).NewServerInstance();
             string serverError = srv.getErrorReasonForServerFailure(exceptionMessage);
 
             // An empty reason means the failure is not recognised, and the method returns without
