@@ -1,6 +1,7 @@
 // Stand-in for the TPM 2.0 library and its device: not the real chip. A primary key is an RSA key
 // kept per template and sensitive data in a folder (TPM_STANDIN_DIR, else ~/.tpm-standin), so the
-// same template gives the same key again, as a TPM's owner hierarchy does. Only what the code calls.
+// same template gives the same key again, as a TPM's owner hierarchy does. Keys are wrapped with RSA-OAEP
+// (SHA-1, which every runtime here offers, whatever hash the scheme names). Only what the code calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -162,12 +163,12 @@ namespace Tpm2Lib
 
         public byte[] RsaEncrypt(TpmHandle keyHandle, byte[] message, IAsymSchemeUnion inScheme, byte[] label)
         {
-            return Key(keyHandle).Encrypt(message, RSAEncryptionPadding.OaepSHA256);
+            return Key(keyHandle).Encrypt(message, true);
         }
 
         public byte[] RsaDecrypt(TpmHandle keyHandle, byte[] cipherText, IAsymSchemeUnion inScheme, byte[] label)
         {
-            return Key(keyHandle).Decrypt(cipherText, RSAEncryptionPadding.OaepSHA256);
+            return Key(keyHandle).Decrypt(cipherText, true);
         }
 
         public void FlushContext(TpmHandle flushHandle)
