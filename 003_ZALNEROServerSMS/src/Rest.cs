@@ -155,11 +155,9 @@ namespace ZALNERO.Server.SMS
                     // the method then returns false.
                     AuthenticationType type = AuthenticationType.question;
                     stepTwoResponse = JsonConvert.DeserializeObject<ForgotAuthnStepTwoResponse>(stringResult, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None, NullValueHandling = NullValueHandling.Ignore });
-                    // The reply type is lower-cased before parsing because Enum.Parse is
-                    // case-sensitive here, so a member spelled with capitals such as
-                    // recoveryTokenAuthn or forgotPolicyAgreement can only match when the service
-                    // sends it in lower case already.
-                    var responsetype = stepTwoResponse.type.ToLower();
+                    // Enum.Parse is case-sensitive, so the reply type is parsed as sent: members
+                    // spelled with capitals such as recoveryTokenAuthn must match it exactly.
+                    var responsetype = stepTwoResponse.type;
 
                     try
                     {

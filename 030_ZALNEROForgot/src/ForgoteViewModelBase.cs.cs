@@ -44,7 +44,7 @@ namespace ZALNERO.Forgot
         policy_agreement, policyagreement, Portal, PortalChallenge, question, quiz, recovery,
         recovery_token, recoverytoken, recoveryTokenAuthn, Reset, response, RI_PASSWORDPOLICY,
         saml, SMS, Sms, smsotp, Status, termsofuse, testauthn, token, TOTP, Totp, truefaotp,
-        truefasms, u, Unknown, unknown, voiceotp, Whatsapp
+        truefasms, u2f, Unknown, unknown, voiceotp, Whatsapp
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using ZALNERO.Auth.Agreement;
+using ZALNERO.Forgot;
 using ZALNERO.Interfaces;
 using ZALNERO.RapidIdentityAPI;
 using Newtonsoft.Json;
@@ -276,25 +277,6 @@ namespace ZALNERO.Server.Agreement
         }
 
         #region Internal Classes & Enums
-        /// <summary>
-        /// Member names must match the lowercased step type strings sent by the server, because
-        /// they are parsed by name.
-        /// </summary>
-        public enum AuthenticationType
-        {
-            portalchallenge = 0,
-            sms = 1,
-            duo = 2,
-            pictograph = 3,
-            pingme = 4,
-            totp = 5,
-            policychoice = 6,
-            rapidportalchallenge = 7,
-            fail = 8,
-            resetpassword = 9,
-            useragreement = 10
-        }
-
         public class UserAgreementVerification
         {
             public bool accepted { get; set; }
@@ -302,18 +284,6 @@ namespace ZALNERO.Server.Agreement
             public string type { get; set; }
         }
 
-        public class ForgotAuthnStepTwoResponse
-        {
-            /// <summary>
-            /// Defaults to true and is never read here.
-            /// </summary>
-            public bool Success { get; set; } = true;
-
-            public string type { get; set; }
-            public string passwordResetUrl { get; set; }
-            public string userId { get; set; }
-            public string recoveryToken { get; set; }
-        }
         #endregion
     }
 

@@ -10,12 +10,6 @@ using Newtonsoft.Json;
 
 namespace ZALNERO.Server.Pictograph {
 
-    class PictoArrayJSONData
-    {
-        public string id { get; set; }
-        public string url { get; set; }
-        public string altText { get; set; }
-    }
     class PictoJSONData
     {
         public string cookie { get; set; }
@@ -270,13 +264,12 @@ namespace ZALNERO.Server.Pictograph {
 
             // When the request failed or gave no body, selectionType is null and the parse below
             // throws, which returns false.
-            string selectionType = forgotAuthnStepOneResponse?.type?.ToLower();
+            string selectionType = forgotAuthnStepOneResponse?.type;
             AuthenticationType authenticationType = AuthenticationType.none;
 
             try {
-                // The parse is case-sensitive, so the lowercased server type must match the enum
-                // member names exactly; "authzCode" and "authySoftIdPush" contain capitals and
-                // cannot match a lowercased value.
+                // The parse is case-sensitive, so the server type must match the enum member
+                // names exactly, e.g. "authzCode" and "authySoftIdPush".
                 authenticationType = (AuthenticationType) Enum.Parse( typeof( AuthenticationType ), selectionType );
             }
             catch( Exception ) {
@@ -350,7 +343,7 @@ namespace ZALNERO.Server.Pictograph {
                     user.SessionAccount.SetSettingAsBool( "useridentity", "isforgotpolicyagreement", true );
                     UserAgreementAuthn userAgreementAuthn = new UserAgreementAuthn { id = forgotAuthnStepTwoResponse.id, title = forgotAuthnStepTwoResponse.title, agreementMessage = forgotAuthnStepTwoResponse.agreementMessage, agreementRequired = forgotAuthnStepTwoResponse.agreementRequired, body = forgotAuthnStepTwoResponse.body, read = false };
                     user.SessionAccount.SetSettingAsString( "useridentity", "useragreementauthn", JsonConvert.SerializeObject( userAgreementAuthn ) );
-                    user.SessionAccount.SetSettingAsString( "useridentity", "mfaauthtype", ForgotViewModelBase.policyAgreement );
+                    user.SessionAccount.SetSettingAsString( "useridentity", "mfaauthtype", "" );
                     return true;
                 // Any step type without a case here stops the flow with false.
                 default:

@@ -277,10 +277,9 @@ namespace ZALNERO.Server.PingMe
 				}
 			}
 
-			// The top-level type of the last reply chooses the branch. It is lower-cased, so
-			// Enum.Parse matches only members whose names are already lower case, such as failed;
-			// camel-case names fall to the catch.
-			type = responseStep1.type.ToLower();
+			// The top-level type of the last reply chooses the branch; Enum.Parse is
+			// case-sensitive, so camel-case names such as pingMe must match exactly.
+			type = responseStep1.type;
 
 			AuthenticationType resttype = AuthenticationType.none;
 			try
