@@ -46,4 +46,32 @@ namespace ZALNERO.Interfaces
     {
         int AuthenticationResult { get; set; }
     }
+
+    /// <summary>
+    /// The device a method (Duo) authenticates with.
+    /// </summary>
+    public interface IVMAuthenticationDevice
+    {
+        string SelectedDevice { get; set; }
+        string Number { get; set; }
+        int? SmsNextCode { get; set; }
+    }
+
+    /// <summary>
+    /// What a method's view model sets as its AuthenticationResult and its plugin returns.
+    /// </summary>
+    public enum AuthenticationResult
+    {
+        Unassigned = -1,
+        Succeeded = 0,
+        Failed = 1,
+        Cancelled = 2,
+        Error = 3,
+        HardFailure = 4,
+        Failback = 5,
+        FailedRetry = 6,
+        ServerConnectionError = 7,
+        MissingMethodError = 8,
+        TimedOut = 9
+    }
 }
