@@ -1,4 +1,3 @@
-using ZALNERO.Auth.Portal.CP.Challenge;
 using ZALNERO.Forgot;
 using System;
 using System.Collections.Generic;

@@ -16,14 +16,14 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Linq;
 
-namespace ZALNERO.Auth.QRCode.WPF {
+namespace ZALNERO.Auth.QRCode.CP {
   public class MainWindow : IAuthPlugin {
     ZALNERO.Interfaces.ISettings _settings;
     ZALNERO.Interfaces.ICallback _callback;
     System.Windows.Threading.DispatcherTimer forceActivityTimer;
     QRCodeVideoDecoder.QRCodeVideoDecoder camera;
     public static string ProgressIndicatorMsg = string.Empty;
-    public static string INVALID_QRCODE = ZALNERO.Auth.QRCode.WPF.Properties.Resources.AuthenticationFailedMessage;
+    public static string INVALID_QRCODE = ZALNERO.Auth.QRCode.CP.Properties.Resources.AuthenticationFailedMessage;
 
     public object ExitFrame(object f) { ((DispatcherFrame)f).Continue = false; return null; }
 

@@ -27,7 +27,7 @@ namespace ZALNERO.ForgotUsername.CP
         {
             // Result and timer are settled before OnOKButtonClick, so the helper closes reporting
             // USER_CANCELLED with the inactivity timer stopped.
-            _uvm.AuthenticationResult = (int)AuthenticationResultTypes.USER_CANCELLED;
+            _uvm.AuthenticationResult = (int)AuthenticationResult.Cancelled;
             _uvm.StopInactivityTimer();
             _uvm.OnOKButtonClick();
         }

@@ -28,7 +28,7 @@ namespace ZALNERO.ForgotUsername.CP
 
         public MainWindow()
         {
-            var factory = new ZALNERO.RapidIdentityAPI.Factory(null);
+            var factory = new ZALNERO.RapidIdentityAPI.Factory((System.Collections.Generic.Dictionary<string, string>)null);
             var log = factory.NewLogInstance();
 
             log.Debug($"Forgot Username: Initializing component");
@@ -64,7 +64,7 @@ namespace ZALNERO.ForgotUsername.CP
         /// <returns></returns>
         public int AuthenticateUser(IUser user)
         {
-            var factory = new ZALNERO.RapidIdentityAPI.Factory(null);
+            var factory = new ZALNERO.RapidIdentityAPI.Factory((System.Collections.Generic.Dictionary<string, string>)null);
             var log = factory.NewLogInstance();
 
             log.Debug("Forgot Username: get new empty settings");

@@ -43,6 +43,13 @@ namespace ZALNERO.ForgotUsername.CP
 
         public async void Execute(object parameter)
         {
+            // Once the user name has been sent, the same button (Go) returns to the login screen.
+            if (_uvm.IsGoUIEnabled)
+            {
+                _uvm.AuthenticationResult = (int)AuthenticationResult.Succeeded;
+                _uvm.OnOKButtonClick();
+                return;
+            }
             { _uvm.waitingForServer = true; }
 
             bool Result = false;
@@ -70,7 +77,7 @@ namespace ZALNERO.ForgotUsername.CP
                     ILog log = new Factory(_uvm.PluginSettings).NewLogInstance();
                     log.Trace(ex.ToString());
                     // Result stays false here, so no confirmation is shown.
-                    _uvm.AuthenticationResult = (int)AuthenticationResultTypes.SERVER_ERROR;
+                    _uvm.AuthenticationResult = (int)AuthenticationResult.ServerConnectionError;
                     _uvm.waitingForServer = false;
                 }
             });
