@@ -44,6 +44,9 @@ namespace ZALNERO.Server.Forgot
                 uri = tmpuri;
                 _log.Debug(string.Format("API: {0}", uri));
                 m_BaseURL = APISecurity.GetBaseURL(settings);
+                // Only a new client takes a timeout: the shared one has sent requests already.
+                m_Client.Timeout = TimeSpan.FromSeconds(59);
+                _log.Debug(string.Format("Set timeout to {0} seconds", m_Client.Timeout.TotalSeconds));
             }
             else
             { 
@@ -51,16 +54,11 @@ namespace ZALNERO.Server.Forgot
                 // instead of from the settings.
                 m_Client = ForgotViewModelBase.client;
                 m_BaseURL = ForgotViewModelBase.baseurl;
+                uri = new Uri(m_BaseURL + "/api/rest/authn");
             }
 
             try
             {
-                // This timeout is set on whichever client was chosen, including the client shared
-                // through ForgotViewModelBase, so it applies to every later call made with that
-                // client.
-                m_Client.Timeout = TimeSpan.FromSeconds(59);
-                _log.Debug(string.Format("Set timeout to {0} seconds", m_Client.Timeout.TotalSeconds));
-
                 _log.Debug("Get settings from server...attempt");
                 // Blocking on Result wraps any failure in an AggregateException, which is why the
                 // handler above inspects InnerException rather than the exception itself.

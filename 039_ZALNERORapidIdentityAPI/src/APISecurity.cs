@@ -42,6 +42,8 @@ namespace ZALNERO.RapidIdentityAPI
 
         public static void LogInvalidResponse(IUser user, ISettings settings, HttpResponseMessage response)
         {
+            // The clients pass a null response when the request itself failed (already traced).
+            if (response == null) return;
             string body = response.Content == null ? string.Empty : response.Content.ReadAsStringAsync().Result;
             new Factory(settings).NewLogInstance().Error(string.Format("{0} {1} for user {2}: {3}",
                 (int)response.StatusCode, response.RequestMessage == null ? string.Empty : response.RequestMessage.RequestUri.ToString(),

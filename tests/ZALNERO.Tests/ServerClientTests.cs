@@ -117,6 +117,15 @@ namespace ZALNERO.Tests
         }
 
         [Fact]
+        public void UnreachableServerGivesNoCode()
+        {
+            IUser alice = LookUp("alice");
+            ISettings down = _factory.NewConfiguration();
+            down.SetSettingAsString("Communications", "RestURL", "http://127.0.0.1:1");
+            Assert.False(((ISMSAPI)_server.GetSMSAPI()).SendSMS(alice, down));
+        }
+
+        [Fact]
         public void EmailCodeFromOutbox()
         {
             IUser alice = LookUp("alice");
@@ -189,24 +198,52 @@ namespace ZALNERO.Tests
             Assert.True(api.VerifyUserAgreement(alice, _settings, "ua-1", true));
         }
 
+        // Recovery as the forgot-password screen starts it: init, user name, then the reset policy.
+        ForgotInitResponse StartRecovery(IUser user, string username, string resetPolicy, string firstStep)
+        {
+            var forgot = (IForgotAPI)_server.GetForgotAPI();
+            ForgotInitResponse init = forgot.InitForgot(_settings, false);
+            ForgotViewModelBase.baseurl = init.base_url;
+            ForgotViewModelBase.client = init.client;
+            ForgotAuthnStepOneResponse one = forgot.ForgotAuthnStepOne(user, _settings, new ForgotAuthnStepOneRequest { type = init.type, id = init.id, isPasswordRecovery = true, username = username });
+            Assert.Equal("mfa_policy", one.type);
+            ForgotPasswordChoiceResponse choice = forgot.ForgotAuthnStepOneRevise(user, _settings, new ForgotPasswordChoiceRequest { type = "policyChoice", id = one.id, policyId = resetPolicy });
+            Assert.Equal(firstStep, choice.type);
+            return init;
+        }
+
         [Fact]
         public void ForgotPasswordFromStartToReset()
         {
             IUser bob = LookUp("bob");
-            var forgot = (IForgotAPI)_server.GetForgotAPI();
-            ForgotInitResponse init = forgot.InitForgot(_settings, false);
-            ForgotAuthnStepOneResponse one = forgot.ForgotAuthnStepOne(bob, _settings, new ForgotAuthnStepOneRequest { type = init.type, id = init.id, isPasswordRecovery = true, username = "bob" });
-            Assert.Equal("mfa_policy", one.type);
-            ForgotPasswordChoiceResponse choice = forgot.ForgotAuthnStepOneRevise(bob, _settings, new ForgotPasswordChoiceRequest { type = "policyChoice", id = one.id, policyId = "rp-totp" });
-            Assert.Equal("totp", choice.type);
-            var totp = new ForgotAuthnStepTwoRequestTotp { type = "totp", id = one.id, otpCode = Totp("MJXWELLUN52HALLTMVSWILJQGAYDAMBS") };
+            ForgotInitResponse init = StartRecovery(bob, "bob", "rp-totp", "totp");
+            var totp = new ForgotAuthnStepTwoRequestTotp { type = "totp", id = init.id, otpCode = Totp("MJXWELLUN52HALLTMVSWILJQGAYDAMBS") };
             Assert.True(((IOTPAPI)_server.GetOTPAPI()).VerifyRecoveryPasswordUser(bob, _settings, totp, init.base_url, init.client));
             string recoveryToken = bob.SessionAccount.GetSettingAsString("useridentity", "recoverytoken");
 
+            // The prompt restarts a recovery on the shared client; the reset goes on with it.
+            var forgot = (IForgotAPI)_server.GetForgotAPI();
+            Assert.Equal("username", forgot.InitForgot(_settings, true).type);
             ForgotPasswordResetInitResponse reset = forgot.ForgotResetInit(_settings, new ForgotPasswordResetInitRequest { userId = bob.UserID, recoveryToken = recoveryToken });
             Assert.False(forgot.ForgotPasswordTest(_settings, new ForgotPasswordUpdateRequest { token = reset.token, newPassword = "password" }).result);
             Assert.True(forgot.ForgotPasswordUpdate(_settings, new ForgotPasswordUpdateRequest { token = reset.token, newPassword = "River!Reset2025" }).result);
             Assert.True(((IPasswordAPI)_server.GetPasswordAPI()).VerifyUser(bob, "River!Reset2025", _settings));
+        }
+
+        [Fact]
+        public void RecoveryBySmsAndPingMeEndsWithTheirTokenStep()
+        {
+            IUser alice = LookUp("alice");
+            ForgotInitResponse init = StartRecovery(alice, "alice", "rp-sms", "sms");
+            var sms = new ForgotAuthnStepTwoRequestSMS { type = "sms", id = init.id, otpCode = _ids.LastCode("sms", "alice") };
+            Assert.True(((ISMSAPI)_server.GetSMSAPI()).VerifyRecoveryPasswordUser(alice, _settings, sms, init.base_url, init.client));
+            Assert.Equal("recoveryTokenAuthn", alice.SessionAccount.GetSettingAsString("useridentity", "mfaauthtype"));
+
+            alice = LookUp("alice");
+            StartRecovery(alice, "alice", "rp-pingme", "pingMe");
+            Assert.True(((IPingMeAPI)_server.GetPingMeAPI()).VerifyUser(alice, _settings));
+            Assert.Equal("recoveryTokenAuthn", alice.SessionAccount.GetSettingAsString("useridentity", "mfaauthtype"));
+            Assert.NotEmpty(alice.SessionAccount.GetSettingAsString("useridentity", "recoverytoken"));
         }
 
         [Fact]
