@@ -423,7 +423,7 @@ namespace ZALNERO.Auth
             bool isforgotwithmfa = User.SessionAccount.GetSettingAsBool("useridentity", "ismfaforgotinqueue");
             // The agreement is asked for only after a success that completes every policy (see
             // CheckUserAgreement).
-            if (pluginResult == (int)Interfaces.IAuth_PluginResults.Success && CheckUserAgreement(policyMethod) == true)
+            if (pluginResult == (int)Interfaces.AuthenticationResult.Succeeded && CheckUserAgreement(policyMethod) == true)
             {
                 // From here pluginResult is the agreement's result, not the method's, so a
                 // declined agreement is handled below as a failure of that kind.
@@ -432,7 +432,7 @@ namespace ZALNERO.Auth
                     if (ismainscreen)
                     {
                         _user.AuthenticatedWith.Clear();
-                        pluginResult = (int)Interfaces.IAuth_PluginResults.Failure;
+                        pluginResult = (int)Interfaces.AuthenticationResult.Failed;
                     }
                     else
                     {
@@ -447,7 +447,7 @@ namespace ZALNERO.Auth
             IsSpinnerVisible = false;
             switch (pluginResult)
             {
-                case (int)ZALNERO.Interfaces.IAuth_PluginResults.Success:
+                case (int)ZALNERO.Interfaces.AuthenticationResult.Succeeded:
                     {
                         _user.AuthenticatedWith.Append(policyMethod);
                         // Rebuilds the lists so the passed method drops out and the page count
@@ -455,7 +455,7 @@ namespace ZALNERO.Auth
                         ApplyPolicies(_workstationPolicies, _userPolicies);
                         break;
                     }
-                case (int)Interfaces.IAuth_PluginResults.HardFailure:
+                case (int)Interfaces.AuthenticationResult.HardFailure:
                     {
                             bool IsFRPComplete = User.SessionAccount.GetSettingAsBool("useridentity", "isforgotcomplete");
                             if (IsPasswordRecovery == true && IsFRPComplete == true)
@@ -464,7 +464,7 @@ namespace ZALNERO.Auth
                             }
                             break;
                     }
-                case (int)Interfaces.IAuth_PluginResults.Failure:
+                case (int)Interfaces.AuthenticationResult.Failed:
                     {
                             if (ismainscreen)
                             {
@@ -501,7 +501,7 @@ namespace ZALNERO.Auth
 
                         break;
                     }
-                case (int)Interfaces.IAuth_PluginResults.Failback:
+                case (int)Interfaces.AuthenticationResult.Failback:
                     {
                         if (_user.AuthPolicies.Count > 1)
                         {
@@ -595,7 +595,7 @@ namespace ZALNERO.Auth
             IAuthAgreement authAgreement = _userPolicies.GetAgreement();
             selectedItem.ID = authAgreement.UserAgreementId;
             IAuthPlugin selectedPlugin = (IAuthPlugin)authAgreement.CreateInstance(DisplayPlatform, authFactory);
-            pluginResult = (int)Interfaces.IAuth_PluginResults.Unassigned;
+            pluginResult = (int)Interfaces.AuthenticationResult.Unassigned;
             selectedPlugin.Initialize(_pluginSettings, _callback);
             try
             {
@@ -612,7 +612,7 @@ namespace ZALNERO.Auth
                 _user.SessionAccount.SetSettingAsString("useridentity", "useragreementid", "");
                 _user.SessionAccount.SetSettingAsString("useridentity", "useragreementeverytime", "");
             }
-            if (pluginResult == (int)ZALNERO.Interfaces.IAuth_PluginResults.Success)
+            if (pluginResult == (int)ZALNERO.Interfaces.AuthenticationResult.Succeeded)
             {
                 _user.AuthenticatedWith.Append(authAgreement);
                 return true;

@@ -13,7 +13,7 @@ namespace ZALNERO.Auth.Configuration
 			// AuthCancelled.
 			CancelCommand = new Command(() =>
 			{
-				AuthenticationResult = (int)AuthN_StatusCode.AuthCancelled;
+				AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
 				OnOKButtonClick();
 			});
 
@@ -21,7 +21,7 @@ namespace ZALNERO.Auth.Configuration
 			// Cancelling the administrator step reports the same result as the main cancel.
 			AdminCancelCommand = new Command(() =>
 			{
-				AuthenticationResult = (int)AuthN_StatusCode.AuthCancelled;
+				AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
 				OnOKButtonClick();
 			});
 		}
@@ -29,8 +29,8 @@ namespace ZALNERO.Auth.Configuration
 
 		protected override void OnButtonStateChange()
 		{
-            (AdminOKCommand as Command).ChangeCanExecute();
-            (OKCommand as Command).ChangeCanExecute();
+            (AdminOKCommand as Command)?.ChangeCanExecute();
+            (OKCommand as Command)?.ChangeCanExecute();
         }
 
         protected override void ShowErrorToUser(string error, bool AuthFailedError = false)

@@ -134,7 +134,7 @@ namespace ZALNERO.Auth.Duo
 					{
 						errorFromServer = ex.Message;
 						if (ex.Message.IndexOf("timeout") > 0)
-							_authenticationResult= (int)AuthenticationResultType.TimedOut;
+							_authenticationResult= (int)Interfaces.AuthenticationResult.TimedOut;
 						// The flag is cleared on failure too, so the pump loop below ends whether
 						// or not the call throws.
 						waitingForServer = false;
@@ -155,7 +155,7 @@ namespace ZALNERO.Auth.Duo
 
 				if (result)
 				{
-					AuthenticationResult = (int)AuthenticationResultType.Success;
+					AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
 					// The QR images are removed before EntryComplete is raised, so the next screen
 					// sees them gone.
 					CleanUserQRData();
@@ -163,7 +163,7 @@ namespace ZALNERO.Auth.Duo
 				}
 				else
 				{
-					AuthenticationResult = (int)AuthenticationResultType.BadCredentials;
+					AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
 					ShowErrorToUser("Enrollment failed", true);
 					OnOKButtonClick();
 				}

@@ -171,7 +171,7 @@ namespace ZALNERO.Auth.Duo
 						errorFromServer = ex.Message;
 
 						if (ex.Message.IndexOf("timeout") > 0)
-							AuthenticationResult= (int)AuthenticationResultType.TimedOut;
+							AuthenticationResult= (int)Interfaces.AuthenticationResult.TimedOut;
 						waitingForServer = false;
 					}
 				}
@@ -188,12 +188,12 @@ namespace ZALNERO.Auth.Duo
 
 				if (result)
 				{
-					AuthenticationResult = (int)AuthenticationResultType.Success;
+					AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
 					OnOKButtonClick();
 				}
 				else
 				{
-					AuthenticationResult = (int)AuthenticationResultType.BadCredentials;
+					AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
 					// The animation is stopped before the failure message appears.
 					PerformAnimation = false;
 					ShowErrorToUser("Authentication failed", true);

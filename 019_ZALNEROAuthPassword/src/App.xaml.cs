@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ZALNERO.Auth.Password
 {
-    [XamlFilePath("App.xaml")]
     public partial class App : Application
     {
         public App()

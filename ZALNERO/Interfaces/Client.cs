@@ -57,6 +57,7 @@ namespace ZALNERO.Interfaces
         void ExchangeClaimForToken(IUser user);
         void ProtectLocalPassword(IUser user);
         IUser GetUserCurrentState(IUser user, ISettings settings);
+        bool GetUserLockState(IUser user);
         void ForgotPasswordStepOneRequest(IUser user, ISettings settings, string id);
         String getErrorReasonForServerFailure(Exception e);
         String getErrorReasonForServerFailure(String errorMessage);
