@@ -6,6 +6,7 @@ using System.Text;
 using OtpNet;
 using Xunit;
 using ZALNERO.Auth.Agreement;
+using ZALNERO.Auth.Duo;
 using ZALNERO.Auth.Email;
 using ZALNERO.Auth.Fido;
 using ZALNERO.Auth.OTP;
@@ -132,6 +133,19 @@ namespace ZALNERO.Tests
             var api = (IEmailAPI)_server.GetEmailAPI();
             Assert.True(api.SendEmail(alice, _settings));
             Assert.True(api.VerifyUser(alice, _ids.LastCode("email", "alice"), _settings));
+        }
+
+        [Fact]
+        public void DuoPushAllowedOrDenied()
+        {
+            var api = (IDuoAPI)_server.GetDuoAPI();
+            IUser alice = LookUp("alice"), bob = LookUp("bob");
+            DuoInitResponse devices = api.DuoInitialization(alice.UserID, _settings);
+            Assert.Equal("auth", devices.Result);
+            Assert.Contains("push", devices.Devices[0].Capabilities);
+            Assert.True(api.DuoAuth(new DuoAuthRequest { target = alice.UserID, factor = "push", device = devices.Devices[0].Device }, alice, _settings));
+            Assert.Equal(2, Claims(alice));
+            Assert.False(api.DuoAuth(new DuoAuthRequest { target = bob.UserID, factor = "push", device = "DPBOB01" }, bob, _settings));
         }
 
         [Fact]
