@@ -138,7 +138,6 @@ namespace ZALNERO.Auth.CredUI.CP
 
                     if (Utilities.ISConnection)
                     {
-                        Thread.Sleep(15000);
                         passwordValidated = _API.VerifyUser(_user, GetDecryptedInput(), _clientConfig);
                     }
                     else
@@ -221,7 +220,7 @@ namespace ZALNERO.Auth.CredUI.CP
         }
         
         // get methods
-        private static IFactory factory = new RapidIdentityAPI.Factory(null);
+        private static IFactory factory = new RapidIdentityAPI.Factory();
         private static ICrypto credCrypt = factory.NewDefaultCrypto();
 
         public byte[] GetEncryptedInput()

@@ -73,7 +73,7 @@ namespace ZALNERO.Auth.CredUI.CP
                 case AuthenticationType.PingMe:
                     return VerifyPingMe();
 
-                case AuthenticationType.Portal:
+                case AuthenticationType.PortalChallenge:
                     return VerifyPortal();
 
                 case AuthenticationType.SMS:

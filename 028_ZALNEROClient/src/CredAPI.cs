@@ -139,7 +139,7 @@ namespace ZALNERO.Client
           else
           {
             log.Debug(ex.Message);
-            System.Windows.MessageBox.Show(ex.Message);
+            BasicMessageBox.Show(ex.Message);
           }
         }
       }

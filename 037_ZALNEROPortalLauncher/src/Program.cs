@@ -14,7 +14,7 @@ namespace ZALNERO.Portal.Launcher
 {
     class Program
     {
-        static void Main(string[] args)
+        internal static void Main(string[] args)
         {
             IFactory factory = new ZALNERO.RapidIdentityAPI.Factory("Server.configuration");
             ILog log = factory.NewLogInstance();
@@ -229,7 +229,7 @@ namespace ZALNERO.Portal.Launcher
             }
         }
 
-        private static string GetBaseFilePath()
+        internal static string GetBaseFilePath()
         {
             return Path.Combine(
                 // get C:\ProgramData\

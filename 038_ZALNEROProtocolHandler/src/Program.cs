@@ -140,7 +140,7 @@ namespace ZALNERO.Protocol.Handler
             }
         }
 
-        static void HandleProtocolUrl(string url, ILog log)
+        internal static void HandleProtocolUrl(string url, ILog log)
         {
             IFactory fact = new Factory("Server.configuration");
             log.Information("IA.Protocol.Handler: In HandleProtocolUrl Method");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using ZALNERO.Forgot;
 using ZALNERO.Interfaces;
@@ -252,12 +253,13 @@ namespace ZALNERO.Auth.CredUI.CP.BasePlugin
         /// <returns>Auth method display name</returns>
         private string GetAuthMethodDisplayName(string type)
         {
-            // Parsing is case-sensitive against the lowercased text, so only names whose enum
-            // spelling matches the lowercase form parse; anything else stays Unknown.
+            // The type is matched ignoring case against the members this switch and PluginManager
+            // use, so "pingMe" yields PingMe; anything else stays Unknown.
             AuthenticationType authType = AuthenticationType.Unknown;
             try
             {
-                authType = (AuthenticationType)Enum.Parse(typeof(AuthenticationType), type.ToLower());
+                authType = new[] { AuthenticationType.Duo, AuthenticationType.Password, AuthenticationType.PingMe, AuthenticationType.PortalChallenge, AuthenticationType.TOTP, AuthenticationType.SMS, AuthenticationType.Email }
+                    .First(t => string.Equals(t.ToString(), type, StringComparison.OrdinalIgnoreCase));
             }
             catch (Exception) { }
 
@@ -270,13 +272,13 @@ namespace ZALNERO.Auth.CredUI.CP.BasePlugin
                     return "Duo";
                 case AuthenticationType.Password:
                     return "Password";
-                case AuthenticationType.MobileApp:
+                case AuthenticationType.PingMe:
                     return "MobileApp";
                 case AuthenticationType.PortalChallenge:
                     return "Portal Challenge";
-                case AuthenticationType.Totp:
+                case AuthenticationType.TOTP:
                     return "TOTP";
-                case AuthenticationType.Sms:
+                case AuthenticationType.SMS:
                     return "SMS";
                 case AuthenticationType.Email:
                     return "Email";
