@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Input;
 using System.Threading.Tasks;
+using ZALNERO.Interfaces;
 
 
 namespace ZALNERO.Auth.Agreement.CP {

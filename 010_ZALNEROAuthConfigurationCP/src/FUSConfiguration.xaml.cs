@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using ZALNERO.CredentialProvider;
+using ZALNERO.Helper.Windows;
 using ZALNERO.Interfaces;
 using ZALNERO.RapidIdentityAPI;
 using System;

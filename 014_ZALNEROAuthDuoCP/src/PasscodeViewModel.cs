@@ -28,7 +28,7 @@ namespace ZALNERO.Auth.Duo.CP
 
 		public void DisableForcedActivityTimer()
 		{
-			if (IsPasswordRecovery)
+			if (DuoViewModelBase.IsPasswordRecovery)
 				_user.SessionAccount.SetSettingAsBool("useridentity", "isforgotcomplete", true);
 			if (forceActivityTimer.IsEnabled)
 				forceActivityTimer.Stop();

@@ -55,7 +55,7 @@ namespace ZALNERO.Auth.Duo.CP
 
 				// During password recovery, cancel still succeeds with result 1 and marks the
 				// forgot flow complete, so the password change can go ahead.
-				if (IsPasswordRecovery)
+				if (DuoViewModelBase.IsPasswordRecovery)
 				{
 					AuthenticationResult = 1;
 

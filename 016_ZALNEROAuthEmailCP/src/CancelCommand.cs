@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Input;
+using ZALNERO.Interfaces;
 
 namespace ZALNERO.Auth.Email.CP
 {
@@ -27,11 +28,11 @@ namespace ZALNERO.Auth.Email.CP
             // Recovery reports Fail, while ordinary sign-in reports Cancel.
             if (!string.IsNullOrWhiteSpace(_uvm.PasswordRecoverId))
             {
-                _uvm.AuthenticationResult = (uint)AuthenticationResult.Fail;
+                _uvm.AuthenticationResult = (int)AuthenticationResult.Failed;
             }
             else
             {
-                _uvm.AuthenticationResult = (uint)AuthenticationResult.Cancel;
+                _uvm.AuthenticationResult = (int)AuthenticationResult.Cancelled;
             }
             // AuthenticationResult is set first because closing goes through the same
             // OnOKButtonClick path as a successful OK.

@@ -84,7 +84,7 @@ namespace ZALNERO.Auth.Email.CP
         {
             _settings = settings;
             _callback = callback;
-            return (int)AuthenticationResult.Success;
+            return (int)AuthenticationResult.Succeeded;
         }
 
         public void UnInitialize()

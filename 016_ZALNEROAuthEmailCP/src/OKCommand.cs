@@ -89,14 +89,14 @@ namespace ZALNERO.Auth.Email.CP
             await WaitForServerAsync();
             if (VerificationResult)
             {
-                _uvm.AuthenticationResult = (uint)AuthenticationResult.Success;
+                _uvm.AuthenticationResult = (int)AuthenticationResult.Succeeded;
                 _uvm.OnOKButtonClick();
             }
             else
             {
                 // Emptying the code makes CanExecute return false until new digits are typed.
                 _uvm.EmailCode = string.Empty;
-                _uvm.AuthenticationResult = (uint)AuthenticationResult.Fail;
+                _uvm.AuthenticationResult = (int)AuthenticationResult.Failed;
                 _uvm.EmailAuthResponse = true;
 
                 // 451049 - Relax Countdown Timer and Screen Behavior for Authentication Providers

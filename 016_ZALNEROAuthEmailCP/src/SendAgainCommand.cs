@@ -80,7 +80,7 @@ namespace ZALNERO.Auth.Email.CP
             {
                 // On failure the on-screen message is shown without a Narrator check, and the
                 // entered code is left as it is.
-                _uvm.AuthenticationResult = (uint)AuthenticationResult.Fail;
+                _uvm.AuthenticationResult = (int)AuthenticationResult.Failed;
                 _uvm.EmailAuthResponse = true;
                 _uvm.UserMessage = EmailViewModelBase.INVALID_EMAIL;
             }

@@ -25,12 +25,12 @@ namespace ZALNERO.Auth.OTP.CP
 			// During password recovery, cancelling reports FailedRetry rather than Cancel.
 			if (!string.IsNullOrWhiteSpace(_uvm.PasswordRecoverid))
 			{
-				_uvm.AuthenticationResult = Forgot.AuthenticationResult.FailedRetry;
+				_uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.FailedRetry;
 			}
 			else
 			{
 				// Cancelled by User
-				_uvm.AuthenticationResult = Forgot.AuthenticationResult.Cancel;
+				_uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
 			}
 			// The timer is stopped before closing through the same handler as confirmation.
 			_uvm.DisableForcedActivityTimer();

@@ -164,7 +164,7 @@ namespace ZALNERO.Auth.OTP.CP
 
 			if (VerificationResult == true)
 			{
-				_uvm.AuthenticationResult = AuthenticationResult.Success;
+				_uvm.AuthenticationResult = (int)AuthenticationResult.Succeeded;
 				_uvm.OnOKButtonClick();
 			}
 			else
@@ -178,7 +178,7 @@ namespace ZALNERO.Auth.OTP.CP
 				{
 					_uvm.UserMessage = INVALID_OTP;
 				}
-				_uvm.AuthenticationResult = AuthenticationResult.Failed;
+				_uvm.AuthenticationResult = (int)AuthenticationResult.Failed;
 			}
 		}
 

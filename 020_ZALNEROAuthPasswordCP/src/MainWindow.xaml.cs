@@ -307,10 +307,10 @@ namespace ZALNERO.Auth.Password.CP
             }
             catch
             {
-                return (int)AuthenticationResults.AuthFailure;
+                return (int)AuthenticationResult.Failed;
             }
 
-            return (int)AuthenticationResults.AuthSuccess;
+            return (int)AuthenticationResult.Succeeded;
         }
 
         public void UnInitialize()

@@ -47,7 +47,7 @@ namespace ZALNERO.Auth.Password.CP
                 {
                     OnOKButtonClick();
                     // Set after OnOKButtonClick so the error result is the value left in place.
-                    AuthenticationResult = (int)AuthenticationResults.AuthError;
+                    AuthenticationResult = (int)Interfaces.AuthenticationResult.Error;
                     forceActivityTimer.Stop();
                 }
             };

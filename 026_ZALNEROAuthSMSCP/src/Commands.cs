@@ -88,7 +88,7 @@ namespace ZALNERO.Auth.SMS.CP
                 
                 catch (Exception)
                 {
-                    _uvm.AuthenticationResult = PluginResult.AUTHENTICATION_ERROR;
+                    _uvm.AuthenticationResult = (int)AuthenticationResult.Error;
                     _uvm.waitingForServer = false;
                 }
                
@@ -98,14 +98,14 @@ namespace ZALNERO.Auth.SMS.CP
             await WaitForServerAsync();
             if (VerificationResult)
             {
-                _uvm.AuthenticationResult = PluginResult.AUTHENTICATION_SUCCESS;
+                _uvm.AuthenticationResult = (int)AuthenticationResult.Succeeded;
                 _uvm.OnOKButtonClick();
             }
             else
             {
                 // Clearing the code makes CanExecute false until the user types a new one.
                 _uvm.SMS = string.Empty;
-                _uvm.AuthenticationResult = PluginResult.AUTHENTICATION_RETRY;
+                _uvm.AuthenticationResult = (int)AuthenticationResult.FailedRetry;
                 _uvm.SMSAuthResponse = true;
                 // When Narrator is running, a modal box is shown so the screen reader announces
                 // the error. Otherwise the message appears inline.
@@ -148,11 +148,11 @@ namespace ZALNERO.Auth.SMS.CP
             // Cancelling during recovery reports retry. Cancelling a normal logon reports failure.
             if (!string.IsNullOrWhiteSpace(_uvm.PasswordRecoverid))
             {
-                _uvm.AuthenticationResult = PluginResult.AUTHENTICATION_RETRY;
+                _uvm.AuthenticationResult = (int)AuthenticationResult.FailedRetry;
             }
             else
             {
-                _uvm.AuthenticationResult = PluginResult.AUTHENTICATION_FAILS;
+                _uvm.AuthenticationResult = (int)AuthenticationResult.Failed;
             }
           
             // The timer is stopped before the result is handed back through OnOKButtonClick.
@@ -225,7 +225,7 @@ namespace ZALNERO.Auth.SMS.CP
 
                 catch (Exception)
                 {
-                    _uvm.AuthenticationResult = PluginResult.AUTHENTICATION_ERROR;
+                    _uvm.AuthenticationResult = (int)AuthenticationResult.Error;
                     _uvm.waitingForServer = false;
                 }
 
@@ -237,7 +237,7 @@ namespace ZALNERO.Auth.SMS.CP
             // message as they are.
             if (!VerificationResult)
             {
-                _uvm.AuthenticationResult = PluginResult.AUTHENTICATION_RETRY;
+                _uvm.AuthenticationResult = (int)AuthenticationResult.FailedRetry;
                 _uvm.SMSAuthResponse = true;
                 _uvm.UserMessage = SMSViewModelBase.INVALID_SMS;
             }

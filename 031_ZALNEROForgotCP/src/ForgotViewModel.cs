@@ -1227,14 +1227,14 @@ namespace ZALNERO.Forgot.CP
                             log.Debug(string.Format("Setting {0} to topmost and activating", UIWindowHandle));
                             SetWindowPos(
                                 (IntPtr)UIWindowHandle,
-                                (IntPtr)SetWindowPosZOrder.HWND_TOPMOST,
+                                (IntPtr)HWND_TOPMOST,
                                 0, 0, 0, 0,
                                 SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE);
                         }
                         log.Debug(string.Format("Setting {0} to bottom and NOT activating", LogonUIWindowHandle));
                         SetWindowPos(
                             (IntPtr)LogonUIWindowHandle,
-                            (IntPtr)SetWindowPosZOrder.HWND_BOTTOM,
+                            (IntPtr)HWND_BOTTOM,
                             0, 0, 0, 0,
                             SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE | SetWindowPosFlags.SWP_NOACTIVATE);
 
