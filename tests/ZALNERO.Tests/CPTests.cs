@@ -1,0 +1,75 @@
+using System.Collections.Generic;
+using Xunit;
+using ZALNERO.Interfaces;
+using ZALNERO.RapidIdentityAPI;
+
+namespace ZALNERO.Tests
+{
+    /// <summary>
+    /// The logic under the logon screen's WPF windows (ZALNERO.CP); the windows themselves need WPF.
+    /// </summary>
+    [Collection("IdentityServer")]
+    public class CPTests
+    {
+        readonly IFactory _factory = new Factory();
+
+        IAuthPolicies PolicySet(string id, PolicyType kind)
+        {
+            IAuthPolicy policy = _factory.NewAuthPolicy();
+            policy.PolicyID = id;
+            policy.PolicyDisplayName = id;
+            policy.PolicyKind = kind;
+            policy.Enabled = true;
+            policy.UIIconURL = "http://127.0.0.1/" + id + ".png";
+            IAuthPolicies set = _factory.NewAuthPolicies();
+            set.Append(policy);
+            return set;
+        }
+
+        [Fact]
+        public void PromptNextCommandOffersTheNextPolicySet()
+        {
+            IAuthPolicies workstation = _factory.NewAuthPolicies();
+            PolicyHelper.PoliciesFromSettings(_factory, workstation, _factory.CurrentConfiguration(), "Workstation", "KeyCount", "Workstation/method{0:X2}");
+            IUser user = _factory.NewUser();
+            user.AuthPolicies = new List<IAuthPolicies> { PolicySet("password", PolicyType.Know), PolicySet("totp", PolicyType.Have) };
+            var vm = new ZALNERO.Auth.CP.UserAuthPromptViewModel { User = user };
+            vm.ApplyPolicies(workstation, user.AuthPolicies[0]);
+            Assert.Equal("password", Assert.Single(vm.KnowAuthMethods).ID);
+
+            vm.NextCommand.Execute(null);
+            Assert.Empty(vm.KnowAuthMethods);
+            Assert.Equal("totp", Assert.Single(vm.HaveAuthMethods).ID);
+            vm.StopInactivityTimer();
+        }
+
+        class ForgotUsername : ZALNERO.ForgotUsername.ForgotUsernameViewModelBase
+        {
+            protected override void CreateCommandButtons() { }
+            protected override void OnButtonStateChange() { }
+            protected override void ShowErrorToUser(string error, bool AuthFailedError = false) { }
+        }
+
+        [Fact]
+        public void ForgotUsernameAcceptsTheChannelsTheServerOffers()
+        {
+            var vm = new ForgotUsername();
+            vm.ApplyPluginSettings(_factory.CurrentConfiguration(), null);
+            Assert.True(vm.InitForgotUsernameProcess());
+            Assert.True(vm.CheckUserMessage(null));
+            Assert.Equal(ZALNERO.ForgotUsername.ResponseType.Email, vm.CheckInputType("alice@example.test"));
+            Assert.True(vm.CheckButtonVisibility("+1 555 000 1001"));
+            Assert.False(vm.CheckButtonVisibility("alice"));
+        }
+
+        [Fact]
+        public void DuoPasscodeIsCheckedByTheServer()
+        {
+            IUser user = _factory.NewUser();
+            user.UserID = "u-1001";
+            ISettings settings = _factory.CurrentConfiguration();
+            Assert.True(ZALNERO.Auth.Duo.CP.SendAgainCommand.VerifyPasscode(user, settings, null, "246810").Result);
+            Assert.False(ZALNERO.Auth.Duo.CP.SendAgainCommand.VerifyPasscode(user, settings, null, "000000").Result);
+        }
+    }
+}
