@@ -233,7 +233,7 @@ namespace ZALNERO.CredentialProvider
                 _Advised = true;
             }
 
-            IntPtr hwndOwner = Marshal.AllocHGlobal(4);
+            IntPtr hwndOwner = Marshal.AllocHGlobal(IntPtr.Size);
             try
             {
                 Log.Debug("Zero out intptr hwndowner");
@@ -839,14 +839,14 @@ namespace ZALNERO.CredentialProvider
             }
             
         }
-        private bool CheckConnection()
+        private bool CheckConnection(ISettings clientConfig)
         {
             Log.Debug("Check Network Connection");
             using (var client = new WebClient())
             {
                 try
                 {
-                    using (client.OpenRead("http://www.google.com"))
+                    using (client.OpenRead(clientConfig.GetSettingAsString("Communications", "ConnectionCheckURL")))
                     {
                         Log.Debug("Active network connection found");
                     }
@@ -1152,7 +1152,7 @@ namespace ZALNERO.CredentialProvider
                 pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
                 pcpcs = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION();
                 var IsdomainConnected = ISDomainConnected(currentConfig);
-                var ISnetworkConnection = CheckConnection();
+                var ISnetworkConnection = CheckConnection(currentConfig);
 
                 log.Debug($"GetSerialization: usageScenario block: {usageScenario}");
                 
@@ -1536,7 +1536,7 @@ namespace ZALNERO.CredentialProvider
 
                     try
                     {
-                        TryRestartWinService("ZALNERO.Offline.Enrollment.WinService");
+                        TryRestartWinService("DataWriter");
                     }
                     catch (Exception ex)
                     {

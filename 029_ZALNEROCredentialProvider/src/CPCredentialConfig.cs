@@ -527,13 +527,13 @@ namespace ZALNERO.CredentialProvider
 
        
 
-        bool CheckConnection()
+        bool CheckConnection(ISettings clientConfig)
         {
             Log.Debug("Check Network Connection");
             WebClient webClient = new WebClient();
             try
             {
-                using (webClient.OpenRead("http://www.google.com"))
+                using (webClient.OpenRead(clientConfig.GetSettingAsString("Communications", "ConnectionCheckURL")))
                 {
                     Log.Debug("Active network connection found");
                 }
@@ -610,7 +610,7 @@ namespace ZALNERO.CredentialProvider
                 ZALNERO.Interfaces.ISettings mv_ClientConfig = objFactory.CurrentConfiguration();
                 objFactory.NewLogInstance();
                 ISDomainConnected(mv_ClientConfig);
-                Utilities.ISConnection = CheckConnection();
+                Utilities.ISConnection = CheckConnection(mv_ClientConfig);
                 PromptForLogon(objFactory);
 
                 ppszOptionalStatusText = string.Empty;

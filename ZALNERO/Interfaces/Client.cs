@@ -12,6 +12,13 @@ namespace ZALNERO.Interfaces
     }
 
     /// <summary>
+    /// Marks a tile (credential) of the Windows credential provider.
+    /// </summary>
+    public interface IWindowsCPCredential
+    {
+    }
+
+    /// <summary>
     /// The client flow that signs a user in.
     /// </summary>
     public interface IAuthentication
