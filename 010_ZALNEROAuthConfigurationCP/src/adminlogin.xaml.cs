@@ -153,6 +153,7 @@ namespace ZALNERO.Auth.Configuration.CP
     #endregion
     private void passwordChanged(object sender, RoutedEventArgs e)
     {
+      AdminloginViewModel.Password = txtPassword.Password;
       if (txtPassword.Password.Length == 0)
       {
         txtPasswordMask.Visibility = Visibility.Visible;

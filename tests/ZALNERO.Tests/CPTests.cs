@@ -71,5 +71,22 @@ namespace ZALNERO.Tests
             Assert.True(ZALNERO.Auth.Duo.CP.SendAgainCommand.VerifyPasscode(user, settings, null, "246810").Result);
             Assert.False(ZALNERO.Auth.Duo.CP.SendAgainCommand.VerifyPasscode(user, settings, null, "000000").Result);
         }
+
+        [Fact]
+        public void ClaimAccountChecksWhoTheUserIsBeforeTheNewPassword()
+        {
+            var vm = new ZALNERO.Claim.CP.ClaimViewModel();
+            Assert.True(vm.Start(_factory.CurrentConfiguration()));
+            vm.Fields[0].Value = "bob";
+            vm.Fields[1].Value = "someone@example.test";
+            vm.Next();
+            Assert.Equal(ZALNERO.Claim.CP.ClaimViewModel.WhoAreYou, vm.Step);
+            Assert.NotEmpty(vm.UserMessage);
+
+            vm.Fields[1].Value = "bob@example.test";
+            vm.Next();
+            Assert.Equal(ZALNERO.Claim.CP.ClaimViewModel.NewPassword, vm.Step);
+            Assert.True(vm.Fields[0].IsSecret);
+        }
     }
 }
