@@ -7,7 +7,6 @@ namespace CredentialProvider.Interop
 {
     public enum _CREDENTIAL_PROVIDER_USAGE_SCENARIO
     {
-        CPUS_INVALID = 0,
         CPUS_LOGON = 1,
         CPUS_UNLOCK_WORKSTATION = 2,
         CPUS_CHANGE_PASSWORD = 3,
@@ -17,12 +16,10 @@ namespace CredentialProvider.Interop
 
     public enum _CREDENTIAL_PROVIDER_FIELD_TYPE
     {
-        CPFT_INVALID = 0,
         CPFT_LARGE_TEXT = 1,
         CPFT_SMALL_TEXT = 2,
         CPFT_COMMAND_LINK = 3,
         CPFT_EDIT_TEXT = 4,
-        CPFT_PASSWORD_TEXT = 5,
         CPFT_TILE_IMAGE = 6,
         CPFT_CHECKBOX = 7,
         CPFT_COMBOBOX = 8,
@@ -32,8 +29,6 @@ namespace CredentialProvider.Interop
     public enum _CREDENTIAL_PROVIDER_FIELD_STATE
     {
         CPFS_HIDDEN = 0,
-        CPFS_DISPLAY_IN_SELECTED_TILE = 1,
-        CPFS_DISPLAY_IN_DESELECTED_TILE = 2,
         CPFS_DISPLAY_IN_BOTH = 3
     }
 
@@ -41,23 +36,19 @@ namespace CredentialProvider.Interop
     {
         CPFIS_NONE = 0,
         CPFIS_READONLY = 1,
-        CPFIS_DISABLED = 2,
         CPFIS_FOCUSED = 3
     }
 
     public enum _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE
     {
         CPGSR_NO_CREDENTIAL_NOT_FINISHED = 0,
-        CPGSR_NO_CREDENTIAL_FINISHED = 1,
-        CPGSR_RETURN_CREDENTIAL_FINISHED = 2,
-        CPGSR_RETURN_NO_CREDENTIAL_FINISHED = 3
+        CPGSR_RETURN_CREDENTIAL_FINISHED = 2
     }
 
     public enum _CREDENTIAL_PROVIDER_STATUS_ICON
     {
         CPSI_NONE = 0,
         CPSI_ERROR = 1,
-        CPSI_WARNING = 2,
         CPSI_SUCCESS = 3
     }
 
