@@ -21,7 +21,7 @@ namespace ZALNERO.Tests
         public IdentityServerFixture()
         {
             // Another run's server may still hold the port: wait for it to go.
-            for (int i = 0; i < 300 && Listening(); i++) Thread.Sleep(200);
+            for (int i = 0; i < 1500 && Listening(); i++) Thread.Sleep(200);
             if (Listening()) throw new InvalidOperationException("Another program holds 127.0.0.1:5080");
             var info = new ProcessStartInfo("dotnet", $"\"{FindServer()}\" --urls http://127.0.0.1:5080") { UseShellExecute = false };
             info.EnvironmentVariables["IDS_OUTBOX"] = OutboxPath;

@@ -6,6 +6,7 @@ using System.Text;
 using OtpNet;
 using Xunit;
 using ZALNERO.Auth.Agreement;
+using ZALNERO.Auth.Configuration;
 using ZALNERO.Auth.Duo;
 using ZALNERO.Auth.Email;
 using ZALNERO.Auth.Fido;
@@ -97,6 +98,19 @@ namespace ZALNERO.Tests
             Assert.Equal("Alice#2024pass", Encoding.Default.GetString(password));
             _server.ExchangeClaimForToken(alice);
             Assert.NotEmpty(alice.SessionAccount.GetSettingAsString("useridentity", "token"));
+        }
+
+        [Fact]
+        public void AdminTileNeedsAdminRoleAndPassword()
+        {
+            Environment.SetEnvironmentVariable("ACCOUNTS_STANDIN_DIR", Path.Combine(Path.GetTempPath(), "accounts-" + Guid.NewGuid()));
+            var api = (IAdminConfigurationAPI)_server.GetConfigAPI();
+            IUser alice = _factory.NewUser(), bob = _factory.NewUser();
+            alice.SessionAccount.SetSettingAsString("useridentity", "username", "alice");
+            bob.SessionAccount.SetSettingAsString("useridentity", "username", "bob");
+            Assert.False(api.VerifyAdmin(alice, _settings, "wrong"));
+            Assert.True(api.VerifyAdmin(alice, _settings, "Alice#2024pass"));
+            Assert.False(api.VerifyAdmin(bob, _settings, "Bob!2024pass"));
         }
 
         [Fact]
