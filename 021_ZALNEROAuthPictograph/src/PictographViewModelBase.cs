@@ -130,8 +130,7 @@ namespace ZALNERO.Auth.Pictograph
                   // starts.
                   if(Process.GetProcessesByName("Narrator").Length>0)
                 {
-                    SpeechSynthesizer speech = new SpeechSynthesizer();
-                    speech.Speak("Processing your request");
+                    Speak("Processing your request");
                 }
                   // VerifyUser runs on a pool thread while this thread stays in the loop below.
                   Task.Run(async () => {
@@ -197,6 +196,12 @@ namespace ZALNERO.Auth.Pictograph
        
 
         protected abstract void ShowErrorToUser(String error, bool AuthFailedError = false);
+
+        // In its own method so the speech library is loaded only when Narrator runs (Mono has none).
+        private static void Speak(string text)
+        {
+            new SpeechSynthesizer().Speak(text);
+        }
 
         public ICommand CancelCommand { get; protected set; }
         public ICommand ImageSelected { get; protected set; }
