@@ -1,6 +1,6 @@
 using ZALNERO.Interfaces;
 using ZALNERO.Offline.Enrollment.Services;
-using ZALNERO.Offline.Enrollment.Services.FidoService;
+using static ZALNERO.Offline.Enrollment.Services.FidoService;
 using ZALNERO.Offline.Enrollment.Services.Interfaces;
 using ZALNERO.RapidIdentityAPI;
 using ZALNERO.RapidIdentityAPI.Database;
@@ -103,7 +103,7 @@ namespace ZALNERO.Offline.Enrollment.WinService
                     {
                         if (string.IsNullOrEmpty(request)) continue;
 
-                        var parts = request.Split('|');
+                        var parts = request.Split(new[] { '|' }, 2);
                         var command = parts[0];
                         var payload = parts.Length > 1 ? parts[1] : null;
 

@@ -38,5 +38,14 @@ namespace ZALNERO.Auth.Fido
             public string id { get; set; }
             public string[] transports { get; set; }
         }
+
+        /// <summary>
+        /// An assertion read from a key offline: the key's CTAP status and whether its signature checked out.
+        /// </summary>
+        public class ResponseData
+        {
+            public int status { get; set; }
+            public bool verified { get; set; }
+        }
     }
 }

@@ -209,9 +209,13 @@ namespace ZALNERO.RapidIdentityAPI.Database
             return Task.Run(() => Run(db => db.Table<WebAuthnKey>().Where(k => k.UserId == userId).Count() > 0));
         }
 
+        /// <summary>
+        /// True once the user has no TOTP keys left, also when there were none: the enrollment app
+        /// deletes before it hands out a new seed, the first time too.
+        /// </summary>
         public static Task<bool> DeleteTotpKeysForAsync(string userId)
         {
-            return Task.Run(() => Run(db => db.Execute("DELETE FROM TotpKeys WHERE UserId = ?", userId) > 0));
+            return Task.Run(() => Run(db => { db.Execute("DELETE FROM TotpKeys WHERE UserId = ?", userId); return true; }));
         }
 
         public static Task<List<WebAuthnKey>> GetFidoDeviceListForAsync(string userId)

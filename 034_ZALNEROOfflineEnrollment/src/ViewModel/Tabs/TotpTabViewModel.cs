@@ -1,7 +1,6 @@
 using ZALNERO.Interfaces;
 using ZALNERO.Offline.Enrollment.Services;
 using ZALNERO.RapidIdentityAPI;
-using ZALNERO.RapidIdentityAPI.CredentialProvider.Services;
 using ZALNERO.RapidIdentityAPI.Encryption;
 using ZALNERO.RapidIdentityAPI.Database;
 using Newtonsoft.Json;
@@ -9,26 +8,13 @@ using System;
 using System.Linq;
 using System.Windows.Input;
 using System.Threading.Tasks;
-using static ZALNERO.Offline.Enrollment.Services.Interfaces;
+using ZALNERO.Offline.Enrollment.Services.Interfaces;
 using System.Windows.Media.Imaging;
 using System.Windows.Controls;
 using System.Windows;
 
 namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
 {
-    public enum FidoComponentViews
-    {
-        DashboardView,
-        EnrollmentView,
-        EditView,
-        DeleteView
-    }
-    public enum EnrollmentComponentViews
-    {
-        AddDeviceView,
-        AttestationView
-    }
-
     public enum TotpComponentViews
     {
         EnrollmentView,

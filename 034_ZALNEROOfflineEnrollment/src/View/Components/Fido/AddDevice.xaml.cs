@@ -21,6 +21,7 @@ namespace ZALNERO.Offline.Enrollment.View.Components.Fido
 
         private void DevicePinChanged(object sender, RoutedEventArgs e)
         {
+            (DataContext as FidoTabViewModel).EnrollmentDevicePin = FidoDevicePinPasswordBox.Password;
             if (FidoDevicePinPasswordBox.Password.Length == 0)
             {
                 FidoDevicePinTextBoxMask.Text = "Enter Device Pin";
