@@ -135,10 +135,10 @@ namespace ZALNERO.Tests
         public void TotpWrongThenRightThenPasswordOfTheSamePolicy()
         {
             IUser user = _factory.NewUser();
-            Assert.True(SignIn(user, UserName("bob"), Choose("Password and authenticator code", "TOTP"),
-                Enter(nameof(TOTPPlugin), null, "000000"), Enter(nameof(TOTPPlugin), "Failed", () => new[] { Totp("MJXWELLUN52HALLTMVSWILJQGAYDAMBS") }),
-                Press(nameof(UserAuthPage), "Submit"), Enter(nameof(PasswordPlugin), null, "Bob!2024pass")));
-            Assert.Equal("Bob!2024pass", Password(user));
+            Assert.True(SignIn(user, UserName("alice"), Choose("Password and authenticator code", "TOTP"),
+                Enter(nameof(TOTPPlugin), null, "000000"), Enter(nameof(TOTPPlugin), "Failed", () => new[] { Totp("MFWGSY3FFV2G65DQFVZWKZLEFUYDAMBR") }),
+                Press(nameof(UserAuthPage), "Submit"), Enter(nameof(PasswordPlugin), null, "Alice#2024pass")));
+            Assert.Equal("Alice#2024pass", Password(user));
         }
 
         [Fact]
