@@ -36,6 +36,7 @@ namespace ZALNERO.Tests
             Assert.IsType<ZALNERO.Communications.Rest>(factory.NewServerInstance());
             Assert.IsType<ZALNERO.Crypto.WPF.DPAPI>(factory.NewDefaultCrypto());
             Assert.IsType<ZALNERO.Accounts.Windows.LocalAccount>((factory as IFactory2).NewLocalAccountHelper());
+            Assert.IsType<ZALNERO.Auth.CP.UserAuthPromptViewModel>(factory.InstantiateAPI("ZALNERO.Auth.dll;ZALNERO.Auth.UserAuthPromptViewModel", "CP"));
             Assert.Throws<TypeLoadException>(() => factory.InstantiateAPI("ZALNERO.dll;ZALNERO.Classes.Settings", "CP"));
         }
 
