@@ -33,6 +33,8 @@ namespace ZALNERO.Tests
         public void FactoryResolvesConfiguredClasses()
         {
             IFactory factory = new Factory();
+            Assert.IsType<ZALNERO.Client.API>(factory.NewClientInstance());
+            Assert.IsType<ZALNERO.Client.CredAPI>(factory.NewCredClientInstance());
             Assert.IsType<ZALNERO.Communications.Rest>(factory.NewServerInstance());
             Assert.IsType<ZALNERO.Crypto.WPF.DPAPI>(factory.NewDefaultCrypto());
             Assert.IsType<ZALNERO.Accounts.Windows.LocalAccount>((factory as IFactory2).NewLocalAccountHelper());
