@@ -74,6 +74,7 @@ namespace ZALNERO.Auth.Configuration.CP
             catch (System.Exception)
             {
                _uvm.AuthenticationResult = 9;
+               _uvm.waitingForServer = false;
             }
          });
          await WaitForServerAsync();

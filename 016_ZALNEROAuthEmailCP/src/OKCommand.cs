@@ -82,6 +82,7 @@ namespace ZALNERO.Auth.Email.CP
                 {
                     // All kind of problems with the server, lets try another Authentication provider.
                     _uvm.AuthenticationResult = 9;     // Error foce to try another
+                    _uvm.WaitingForServer = false;
                 }
             });
 
