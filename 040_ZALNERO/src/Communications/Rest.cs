@@ -896,7 +896,8 @@ namespace ZALNERO.Communications
                                                                                                 NullValueHandling = NullValueHandling.Ignore,
                                                                                             });
 
-                var type = model.type.ToLower();
+                // Enum.Parse is case-sensitive and the members here are spelled with capitals (Challenge, ChallengeQuestion...), so the type is parsed as sent.
+                var type = model.type;
                 var flow = AuthenticationType.Unknown;
                 try
                 {
