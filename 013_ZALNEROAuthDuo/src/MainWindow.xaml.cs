@@ -22,6 +22,7 @@ namespace ZALNERO.Auth.Duo
         public MainWindow()
         {
             InitializeComponent();
+            DuoViewModel.EntryComplete += (sender, e) => EntryComplete?.Invoke(sender, e);
         }
 
     }

@@ -227,13 +227,51 @@ namespace ZALNERO.Tests
         }
 
         [Fact]
-        public void PingMePageCompletesWhenTheUserApproves()
+        public void PingMeCompletesWhenTheUserApprovesAndFailsWhenDenied()
         {
             var page = Page<ZALNERO.Auth.PingMe.MainWindow>(NewUser("alice", "u-1001"));
             bool completed = false;
             page.EntryComplete += (s, e) => completed = true;
             WaitFor(() => completed);
             Assert.Equal((int)AuthenticationResult.Succeeded, page.AuthenticationResult);
+
+            // The page's own error display is a WPF message box (not on Mono): the refusal is read from the base.
+            var denied = new PingMe();
+            completed = false;
+            denied.EntryComplete += (s, e) => completed = true;
+            denied.ApplyPluginSettings(Settings, new NoCallback());
+            denied.User = NewUser("bob", "u-1002");
+            Assert.False(denied.Tick());
+            Assert.Equal((int)AuthenticationResult.Failed, denied.AuthenticationResult);
+            Assert.Equal(ZALNERO.Auth.PingMe.PingMeViewModelBase.INVALID_PINGME, denied.Error);
+            Assert.False(completed);
+        }
+
+        class PingMe : ZALNERO.Auth.PingMe.PingMeViewModelBase
+        {
+            public string Error;
+            public bool Tick() => OnTimerTick();
+            protected override void CreateCommandButtons() { }
+            protected override void OnButtonStateChange() { }
+            protected override void ShowErrorToUser(string error, bool AuthFailedError = false) => Error = error;
+        }
+
+        [Fact]
+        public void DuoPushCompletesWithTheServersAnswer()
+        {
+            foreach (var (name, id, device, result) in new[] { ("alice", "u-1001", "DPALICE01", AuthenticationResult.Succeeded), ("bob", "u-1002", "DPBOB01", AuthenticationResult.Failed) })
+            {
+                var page = new ZALNERO.Auth.Duo.MainWindow();
+                var vm = (ZALNERO.Auth.Duo.DuoViewModel)page.BindingContext;
+                bool completed = false;
+                page.EntryComplete += (s, e) => completed = true;
+                vm.ApplyPluginSettings(Settings, new NoCallback());
+                vm.User = NewUser(name, id);
+                vm.SelectedDevice = device;
+                vm.DuoPushButtonCommand.Execute(null);
+                WaitFor(() => completed);
+                Assert.Equal((int)result, vm.AuthenticationResult);
+            }
         }
 
         [Fact]
@@ -247,11 +285,17 @@ namespace ZALNERO.Tests
             page.EntryComplete += (s, e) => completed = true;
             var tiles = typeof(ZALNERO.Auth.Pictograph.PictographViewModelBase).GetProperties().Where(p => p.Name.StartsWith("Row") && p.Name.EndsWith("ID"));
             var mine = new[] { "img03", "img07", "img12" };
-            for (int round = 0; round < 3; round++)
+            Action<Func<string, bool>> choose = which =>
             {
-                string id = tiles.Select(p => p.GetValue(vm) as string).First(mine.Contains);
-                vm.ImageSelected.Execute(id);
-            }
+                for (int round = 0; round < 3; round++)
+                    vm.ImageSelected.Execute(tiles.Select(p => p.GetValue(vm) as string).First(which));
+            };
+            bool reloaded = false;
+            vm.PropertyChanged += (s, e) => reloaded |= e.PropertyName == nameof(vm.PictoGrid) && vm.AuthenticationResult == (int)AuthenticationResult.Failed;
+            choose(id => id != null && !mine.Contains(id));
+            WaitFor(() => reloaded);
+            Assert.False(completed);
+            choose(mine.Contains);
             WaitFor(() => completed);
             Assert.Equal((int)AuthenticationResult.Succeeded, vm.AuthenticationResult);
         }
