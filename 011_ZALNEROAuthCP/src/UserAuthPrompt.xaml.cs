@@ -30,6 +30,8 @@ namespace ZALNERO.Auth.CP
 
         public void ApplyPolicies(IAuthPolicies WorkstationPolicies, IAuthPolicies UserPolicies)
         {
+            // Recovery's step one (004) sets "ismfapolicy"; the method choice then sends the policy choice.
+            UserAuthPromptViewModel.IsPasswordRecovery = User.SessionAccount.GetSettingAsBool("useridentity", "ismfapolicy");
             UserAuthPromptViewModel.ApplyPolicies(WorkstationPolicies, UserPolicies);
         }
 

@@ -29,6 +29,7 @@ namespace ZALNERO.Forgot
         rapidportalchallenge,
         fail,
         resetpassword,
+        ri_passwordpolicy = resetpassword, // 049's RI_PASSWORDPOLICY as AuthType lower-cases it: the expired-password reset step
         useragreement,
         password,
         email,

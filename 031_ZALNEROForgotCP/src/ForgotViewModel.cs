@@ -142,21 +142,21 @@ namespace ZALNERO.Forgot.CP
                 case 1: //ConfirmChallenge
                     switch (AuthType)
                     {
-                        case AuthenticationType.PortalChallenge:
+                        case AuthenticationType.portalchallenge:
                             return HandlePortalChallenge();
-                        case AuthenticationType.Sms:
+                        case AuthenticationType.sms:
                             return HandleSMS();
-                        case AuthenticationType.Email:
+                        case AuthenticationType.email:
                             return HandleEmail();
-                        case AuthenticationType.Pictograph:
+                        case AuthenticationType.pictograph:
                             return HandlePictograph();
-                        case AuthenticationType.PingMe:
+                        case AuthenticationType.pingme:
                             return HandlePingme();
-                        case AuthenticationType.Totp:
+                        case AuthenticationType.totp:
                             return HandleTotp();
-                        case AuthenticationType.Duo:
+                        case AuthenticationType.duo:
                             return HandleDuo();
-                        case AuthenticationType.Reset:
+                        case AuthenticationType.resetpassword:
                             return HandleReset();
                     }
                     break;
@@ -868,7 +868,7 @@ namespace ZALNERO.Forgot.CP
 
         public bool ShowPingmeDialog()
         {
-            return CommonShowDialog(AuthenticationType.PingMe);
+            return CommonShowDialog(AuthenticationType.pingme);
         }
 
         /// <summary>
@@ -1579,32 +1579,32 @@ namespace ZALNERO.Forgot.CP
 
         public bool ShowOTPDialog()
         {
-            return CommonShowDialog(AuthenticationType.Totp);
+            return CommonShowDialog(AuthenticationType.totp);
         }
 
         public bool ShowPictographDialog()
         {
-            return CommonShowDialog(AuthenticationType.Pictograph);
+            return CommonShowDialog(AuthenticationType.pictograph);
         }
 
         public bool ShowSMSDialog()
         {
-            return CommonShowDialog(AuthenticationType.Sms);
+            return CommonShowDialog(AuthenticationType.sms);
         }
 
         public bool ShowEmailDialog()
         {
-            return CommonShowDialog(AuthenticationType.Email);
+            return CommonShowDialog(AuthenticationType.email);
         }
 
         public bool ShowDuoDialog()
         {
-            return CommonShowDialog(AuthenticationType.Duo);
+            return CommonShowDialog(AuthenticationType.duo);
         }
 
         public bool ShowPortalChallangeDialog()
         {
-            return CommonShowDialog(AuthenticationType.PortalChallenge);
+            return CommonShowDialog(AuthenticationType.portalchallenge);
         }
 
         public bool ShowUserAgreement()
@@ -1647,7 +1647,7 @@ namespace ZALNERO.Forgot.CP
 
                 // AzureCIBA, Reset and Whatsapp are never opened as a follow-up MFA dialog from
                 // here.
-                if (IsMFA == true && restoreMFATypeEnum != AuthenticationType.AzureCIBA && restoreMFATypeEnum != AuthenticationType.Reset && restoreMFATypeEnum != AuthenticationType.Whatsapp)
+                if (IsMFA == true && restoreMFATypeEnum != AuthenticationType.AzureCIBA && restoreMFATypeEnum != AuthenticationType.resetpassword && restoreMFATypeEnum != AuthenticationType.Whatsapp)
                 {
                     CommonShowDialog(restoreMFATypeEnum);
                 }
@@ -1710,12 +1710,12 @@ namespace ZALNERO.Forgot.CP
             try
             {
                 _user.SessionAccount.SetSettingAsString("useridentity", "passwordrecoveryid", _AuthnStepOneResponse.id);
-                if (type == AuthenticationType.Pictograph && !IsMFA)
+                if (type == AuthenticationType.pictograph && !IsMFA)
                 {
                     _user.SessionAccount.SetSettingAsString("useridentity", "challenges", JsonConvert.SerializeObject(_AuthnStepOneResponse.step.challenges));
                 }
 
-                if (type == AuthenticationType.PortalChallenge && !IsMFA)
+                if (type == AuthenticationType.portalchallenge && !IsMFA)
                 {
                     _user.SessionAccount.SetSettingAsString("useridentity", "type", _AuthnStepOneResponse.type);
                     _user.SessionAccount.SetSettingAsString("useridentity", "steptype", _AuthnStepOneResponse.step.type);
@@ -1730,11 +1730,11 @@ namespace ZALNERO.Forgot.CP
                 plugin.UnInitialize();
 
                 recoveryToken = _user.SessionAccount.GetSettingAsString("useridentity", "recoverytoken");
-                if (type == AuthenticationType.Pictograph)
+                if (type == AuthenticationType.pictograph)
                 {
                     _user.SessionAccount.SetSettingAsString("useridentity", "challenges", "");
                 }
-                if (type == AuthenticationType.PortalChallenge)
+                if (type == AuthenticationType.portalchallenge)
                 {
                     _user.SessionAccount.SetSettingAsString("useridentity", "challangequestions", "");
                 }

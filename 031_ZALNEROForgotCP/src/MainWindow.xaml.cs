@@ -128,29 +128,29 @@ namespace ZALNERO.Forgot.CP
                         // result. Any auth type not listed here counts as a cancel.
                         switch ((_viewModel as ForgotViewModelBase).AuthType)
                         {
-                            case AuthenticationType.MFA:
+                            case AuthenticationType.mfa_policy:
                                 return HandleMFA();
-                            case AuthenticationType.PortalChallenge:
+                            case AuthenticationType.portalchallenge:
                                 return HandlePortalChallengeDialog();
 
-                            case AuthenticationType.SMS:
+                            case AuthenticationType.sms:
                                 return HandleSMSDialog();
 
-                            case AuthenticationType.Email:
+                            case AuthenticationType.email:
                                 return HandleEmailDialog();
 
-                            case AuthenticationType.Pictograph:
+                            case AuthenticationType.pictograph:
                                 return HandlePictographDialog();
 
-                            case AuthenticationType.PINGme:
+                            case AuthenticationType.pingme:
                                 return HandlePingmeDialog();
-                            case AuthenticationType.OTP:
+                            case AuthenticationType.totp:
                                 return HandleTotpDialog();
-                            case AuthenticationType.Duo:
+                            case AuthenticationType.duo:
                                 return HandleDuoDialog();
-                            case AuthenticationType.IAFail:
+                            case AuthenticationType.fail:
                                 return HandleFail();
-                            case AuthenticationType.IAReset:
+                            case AuthenticationType.resetpassword:
                                 return HandleResetDialog();
                             default:
                                 return WVCDialogResult.Cancel;

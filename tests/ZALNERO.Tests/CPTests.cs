@@ -62,6 +62,23 @@ namespace ZALNERO.Tests
             Assert.False(vm.CheckButtonVisibility("alice"));
         }
 
+        class Forgot : ZALNERO.Forgot.ForgotViewModelBase
+        {
+            public Forgot(string stepOneType) { _AuthnStepOneResponse = new ZALNERO.Forgot.ForgotAuthnStepOneResponse { type = stepOneType }; }
+            protected override void CreateCommandButtons() { }
+            protected override void OnButtonStateChange() { }
+        }
+
+        // The forgot window (031) switches on AuthType: the server's step one, then, for an expired password, the reset step 049 stores.
+        [Fact]
+        public void ForgotStepOneThenTheExpiredPasswordResetStep()
+        {
+            var vm = new Forgot("mfa_policy");
+            Assert.Equal(ZALNERO.Forgot.AuthenticationType.mfa_policy, vm.AuthType);
+            vm.MFA_Authtype = ZALNERO.Forgot.AuthenticationType.RI_PASSWORDPOLICY;
+            Assert.Equal(ZALNERO.Forgot.AuthenticationType.resetpassword, vm.AuthType);
+        }
+
         [Fact]
         public void DuoPasscodeIsCheckedByTheServer()
         {
