@@ -428,7 +428,7 @@ static IResult NewPassword(JsonObject b, bool update)
     var u = ById(uid);
     var pw = S(b, "newPassword");
     var f = PolicyFailures(u, pw);
-    if (f.Count > 0) return J(new { result = false, details = "Password " + string.Join("; ", f) });
+    if (f.Count > 0) return J(new { result = false, details = "Password " + string.Join("; ", f) }, 400);
     if (update) { u.password = pw; u.locked = false; ResetTokens.Remove(token); }
     return J(new { result = true, details = update ? "Password changed" : "Password meets the policy" });
 }

@@ -253,7 +253,7 @@ namespace ZALNERO.Tests
             var forgot = (IForgotAPI)_server.GetForgotAPI();
             Assert.Equal("username", forgot.InitForgot(_settings, true).type);
             ForgotPasswordResetInitResponse reset = forgot.ForgotResetInit(_settings, new ForgotPasswordResetInitRequest { userId = bob.UserID, recoveryToken = recoveryToken });
-            Assert.False(forgot.ForgotPasswordTest(_settings, new ForgotPasswordUpdateRequest { token = reset.token, newPassword = "password" }).result);
+            Assert.False(forgot.ForgotPasswordTest(_settings, new ForgotPasswordUpdateRequest { token = reset.token, newPassword = "password" }).Success);
             Assert.True(forgot.ForgotPasswordUpdate(_settings, new ForgotPasswordUpdateRequest { token = reset.token, newPassword = "River!Reset2025" }).result);
             Assert.True(((IPasswordAPI)_server.GetPasswordAPI()).VerifyUser(bob, "River!Reset2025", _settings));
         }
