@@ -82,8 +82,9 @@ namespace ZALNERO.Forgot
             get
             {
                 // Valid only after ForgotAuthnStepOne has stored a response, and it throws if the
-                // stored type names no member of the enum.
-                return (AuthenticationType)Enum.Parse(typeof(AuthenticationType), _AuthnStepOneResponse.type.ToLower());
+                // stored type names no member of the enum. Case is ignored, so the clients'
+                // camel-case step words (recoveryTokenAuthn, ...) are found too.
+                return (AuthenticationType)Enum.Parse(typeof(AuthenticationType), _AuthnStepOneResponse.type.ToLower(), true);
             }
         }
         public ICallback Callback { get { return _callback; } }

@@ -156,6 +156,13 @@ namespace ZALNERO.Forgot.CP
                             return HandleTotp();
                         case AuthenticationType.duo:
                             return HandleDuo();
+                        // The clients' recovery-token steps: the token they stored is what the
+                        // reset step sends.
+                        case AuthenticationType.recovery:
+                        case AuthenticationType.recoverytoken:
+                        case AuthenticationType.recoveryTokenAuthn:
+                        case AuthenticationType.recovery_token:
+                        case AuthenticationType.authySoftIdPush:
                         case AuthenticationType.resetpassword:
                             return HandleReset();
                     }

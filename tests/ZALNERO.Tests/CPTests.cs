@@ -77,6 +77,8 @@ namespace ZALNERO.Tests
             Assert.Equal(ZALNERO.Forgot.AuthenticationType.mfa_policy, vm.AuthType);
             vm.MFA_Authtype = ZALNERO.Forgot.AuthenticationType.RI_PASSWORDPOLICY;
             Assert.Equal(ZALNERO.Forgot.AuthenticationType.resetpassword, vm.AuthType);
+            vm.MFA_Authtype = ZALNERO.Forgot.AuthenticationType.recoveryTokenAuthn;
+            Assert.Equal(ZALNERO.Forgot.AuthenticationType.recoveryTokenAuthn, vm.AuthType);
         }
 
         [Fact]
