@@ -397,7 +397,7 @@ namespace ZALNERO.CredentialProvider
 
         string GetDefaultDomain(ISettings clientConfig) => clientConfig.GetSettingAsString("Workstation", "DefaultDomain".ToLower());
 
-        string GetBaseFilePath()
+        internal static string GetBaseFilePath()
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RapidIdentity Client for Windows"); ;
         }

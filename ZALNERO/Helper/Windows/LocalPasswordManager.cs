@@ -39,7 +39,7 @@ namespace ZALNERO.Helper.Windows
         static string GetPasswordFilePath(string userName)
         {
             userName = Path.GetInvalidFileNameChars().Aggregate(userName, (current, c) => current.Replace(c, '-'));
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RapidIdentity Client for Windows", userName);
+            string folder = Path.Combine(ZALNERO.CredentialProvider.CPCredentialConfig.GetBaseFilePath(), userName);
             Directory.CreateDirectory(folder);
             return Path.Combine(folder, userName + ".dat");
         }
