@@ -397,7 +397,7 @@ namespace ZALNERO.CredentialProvider
 
         string GetDefaultDomain(ISettings clientConfig) => clientConfig.GetSettingAsString("Workstation", "DefaultDomain".ToLower());
 
-        internal static string GetBaseFilePath()
+        string GetBaseFilePath()
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RapidIdentity Client for Windows"); ;
         }
@@ -455,7 +455,7 @@ namespace ZALNERO.CredentialProvider
         /// <param name="userName"></param>
         /// <param name="password"></param>
         /// <param name="credCrypt"></param>
-        void CacheLocalPassword(string userName, string password, ZALNERO.Interfaces.ICrypto credCrypt)
+        internal static void CacheLocalPassword(string userName, string password, ZALNERO.Interfaces.ICrypto credCrypt)
         {
             string filePath = GetPasswordFilePath(userName);
             byte[] password2;
@@ -470,7 +470,7 @@ namespace ZALNERO.CredentialProvider
         /// </summary>
         /// <param name="userName"></param>
         /// <returns></returns>
-        byte[] GetOldPasswordBytes(string userName)
+        internal static byte[] GetOldPasswordBytes(string userName)
         {
             string filePath = GetPasswordFilePath(userName);
             string passwordFromFile = "";
@@ -491,7 +491,7 @@ namespace ZALNERO.CredentialProvider
         /// old password file for username
         /// </summary>
         /// <param name="userName"></param>
-        void CleanUpOldUserFiles(string userName)
+        internal static void CleanUpOldUserFiles(string userName)
         {
             string filePath = GetPasswordFilePath(userName);
             if (File.Exists(filePath))
@@ -505,7 +505,7 @@ namespace ZALNERO.CredentialProvider
         /// </summary>
         /// <param name="userName"></param>
         /// <returns></returns>
-        string GetPasswordFilePath(string userName)
+        static string GetPasswordFilePath(string userName)
         {
             try
             {
