@@ -17,6 +17,7 @@ namespace ZALNERO.RapidIdentityAPI.Database
         public const string FILE_NAME = "ZALNERO.Offline.db";
 
         private static readonly object _lock = new object();
+        private static bool _tablesCreated;
 
         public static string DatabasePath => Path.Combine(Utilities.InstallFolder(), FILE_NAME);
 
@@ -26,14 +27,19 @@ namespace ZALNERO.RapidIdentityAPI.Database
             {
                 using (SQLiteConnection db = new SQLiteConnection(DatabasePath))
                 {
-                    db.CreateTable<User>();
-                    db.CreateTable<Username>();
-                    db.CreateTable<UserPolicy>();
-                    db.CreateTable<Policy>();
-                    db.CreateTable<AuthMethod>();
-                    db.CreateTable<CryptographicKey>();
-                    db.CreateTable<TotpKey>();
-                    db.CreateTable<WebAuthnKey>();
+                    // The tables are made once a process, on its first call.
+                    if (!_tablesCreated)
+                    {
+                        db.CreateTable<User>();
+                        db.CreateTable<Username>();
+                        db.CreateTable<UserPolicy>();
+                        db.CreateTable<Policy>();
+                        db.CreateTable<AuthMethod>();
+                        db.CreateTable<CryptographicKey>();
+                        db.CreateTable<TotpKey>();
+                        db.CreateTable<WebAuthnKey>();
+                        _tablesCreated = true;
+                    }
                     return action(db);
                 }
             }
