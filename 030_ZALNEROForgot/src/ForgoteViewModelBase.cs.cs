@@ -39,13 +39,12 @@ namespace ZALNERO.Forgot
         authzCode, AzureCIBA, captcha, challanges, challangeStart, Challenge, challenge,
         ChallengeAnswers, ChallengeQuestion, challengeResponse, discovery, Duo, Email, emailotp,
         emailtoken, Enrollment, error, externalOIDC, failed, forgotPolicyAgreement,
-        forgotpolicyagreement, google, IAFail, IAReset, Identifier, image, knowledgebase, ldap,
-        mask, messageotp, MFA, mfa_policy, MobileApp, none, oath, openquestion, OTP, otp, Password,
-        passwordreset, Pictograph, pingFederateFedEx, PINGme, PingMe, pingMe, pingMeWritable,
-        policy_agreement, policyagreement, Portal, PortalChallenge, question, quiz, recovery,
-        recovery_token, recoverytoken, recoveryTokenAuthn, Reset, response, RI_PASSWORDPOLICY,
-        saml, SMS, Sms, smsotp, Status, termsofuse, testauthn, token, TOTP, Totp, truefaotp,
-        truefasms, u2f, Unknown, unknown, voiceotp, Whatsapp
+        forgotpolicyagreement, google, Identifier, image, knowledgebase, ldap, mask, messageotp,
+        MFA, mfa_policy, none, oath, openquestion, otp, Password, passwordreset, pingFederateFedEx,
+        PingMe, pingMe, pingMeWritable, policy_agreement, policyagreement, PortalChallenge,
+        question, quiz, recovery, recovery_token, recoverytoken, recoveryTokenAuthn, response,
+        RI_PASSWORDPOLICY, saml, SMS, smsotp, Status, termsofuse, testauthn, token, TOTP,
+        truefaotp, truefasms, u2f, Unknown, unknown, voiceotp, Whatsapp
     }
 
     /// <summary>
