@@ -234,7 +234,7 @@ namespace ZALNERO.Server.SMS
                         // A policy agreement does not count as an MFA step: the auth type is set
                         // to an empty string, and the agreement is kept with read set to false
                         // until the user accepts it.
-                        case AuthenticationType.forgotPolicyAgreement: //background type for not showing to end user.
+                        case AuthenticationType.forgotPolicyAgreement:
                             user.SessionAccount.SetSettingAsString("useridentity", "forgotpolicyagreementtype", AuthenticationType.forgotPolicyAgreement.ToString());
                             user.SessionAccount.SetSettingAsString("useridentity", "useragreementid", stepTwoResponse.id);
                             user.SessionAccount.SetSettingAsBool("useridentity", "useragreementeverytime", stepTwoResponse.agreementRequired);

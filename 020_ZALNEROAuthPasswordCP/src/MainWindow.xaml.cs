@@ -323,6 +323,7 @@ namespace ZALNERO.Auth.Password.CP
         /// </summary>
         private void passwordChanged(object sender, RoutedEventArgs e)
         {
+            PasswordViewModel.Password = txtPassword.Password;
             if (txtPassword.Password.Length == 0)
             {
                 txtPasswordMask.Visibility = Visibility.Visible;

@@ -35,16 +35,20 @@ namespace ZALNERO.Forgot
         email,
 
         // Recovery step types of the method clients and the screens' method names
-        accesscode, agreementPolicy, AgreementValidation, alert, attribute, auth, authySoftIdPush,
-        authzCode, AzureCIBA, captcha, challanges, challangeStart, Challenge, challenge,
-        ChallengeAnswers, ChallengeQuestion, challengeResponse, discovery, Duo, Email, emailotp,
-        emailtoken, Enrollment, error, externalOIDC, failed, forgotPolicyAgreement,
-        forgotpolicyagreement, google, Identifier, image, knowledgebase, ldap, mask, messageotp,
+        accesscode, alert, attribute, auth, authySoftIdPush, authzCode, AzureCIBA, captcha,
+        challanges, challangeStart, Challenge, challenge, ChallengeAnswers, ChallengeQuestion,
+        challengeResponse, discovery, Duo, Email, emailotp, emailtoken, Enrollment, error,
+        externalOIDC, failed, google, Identifier, image, knowledgebase, ldap, mask, messageotp,
         MFA, mfa_policy, none, oath, openquestion, otp, Password, passwordreset, pingFederateFedEx,
-        PingMe, pingMe, pingMeWritable, policy_agreement, policyagreement, PortalChallenge,
+        PingMe, pingMe, pingMeWritable, PortalChallenge,
         question, quiz, recovery, recovery_token, recoverytoken, recoveryTokenAuthn, response,
         RI_PASSWORDPOLICY, saml, SMS, smsotp, Status, termsofuse, testauthn, token, TOTP,
-        truefaotp, truefasms, u2f, Unknown, unknown, voiceotp, Whatsapp
+        truefaotp, truefasms, u2f, Unknown, unknown, voiceotp, Whatsapp,
+
+        // Each method client's name for the user agreement that ends a reset policy: one step, the
+        // one the agreement window (008) shows in recovery
+        AgreementValidation = useragreement, agreementPolicy = useragreement, forgotPolicyAgreement = useragreement,
+        forgotpolicyagreement = useragreement, policy_agreement = useragreement, policyagreement = useragreement
     }
 
     /// <summary>
@@ -300,13 +304,14 @@ namespace ZALNERO.Forgot
 
         /// <summary>
         /// Builds the step two result locally from the token and the current user's ID. No server
-        /// request is made here, and Success is always true.
+        /// request is made here, and Success is always true. An empty token is read from the
+        /// session, where the method of the policy prompt left it.
         /// </summary>
         protected ForgotAuthnStepTwoResponse ForgotAuthnStepTwo(string recoverytoken)
         {
             _AuthnStepTwoResponse = new ForgotAuthnStepTwoResponse
             {
-                recoveryToken = recoverytoken,
+                recoveryToken = string.IsNullOrWhiteSpace(recoverytoken) ? _user.SessionAccount.GetSettingAsString("useridentity", "recoverytoken") : recoverytoken,
                 userId = _user.UserID,
                 Success = true,
             };

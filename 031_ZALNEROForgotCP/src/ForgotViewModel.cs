@@ -1572,7 +1572,8 @@ namespace ZALNERO.Forgot.CP
         }
        
         /// <summary>
-        /// The recovery token is loaded only when the MFA dialog returns NEXT.
+        /// The recovery token is loaded here only when the MFA dialog returns NEXT; after OK the
+        /// reset step reads it from the session.
         /// </summary>
         public WVCDialogResult MFAShowDialog(AuthenticationType type)
         {

@@ -1,5 +1,12 @@
+using System;
 using System.Collections.Generic;
+using OtpNet;
 using Xunit;
+using ZALNERO.Auth.Agreement;
+using ZALNERO.Auth.Email;
+using ZALNERO.Auth.OTP;
+using ZALNERO.Auth.Password;
+using ZALNERO.Forgot;
 using ZALNERO.Interfaces;
 using ZALNERO.RapidIdentityAPI;
 
@@ -12,6 +19,12 @@ namespace ZALNERO.Tests
     public class CPTests
     {
         readonly IFactory _factory = new Factory();
+        readonly IdentityServerFixture _ids;
+
+        public CPTests(IdentityServerFixture ids)
+        {
+            _ids = ids;
+        }
 
         IAuthPolicies PolicySet(string id, PolicyType kind)
         {
@@ -64,9 +77,78 @@ namespace ZALNERO.Tests
 
         class Forgot : ZALNERO.Forgot.ForgotViewModelBase
         {
+            // ApplyPluginSettings' init and step one, without the WPF message box it shows when no server answers.
+            public Forgot(IUser user, ISettings settings)
+            {
+                User = user;
+                _pluginSettings = settings;
+                IRapidIdentityAPI api = new Factory(settings).NewServerInstance();
+                api.Initialize(settings);
+                _ForgotAPI = (IForgotAPI)api.GetForgotAPI();
+                _InitResponse = _ForgotAPI.InitForgot(settings, false);
+                baseurl = _InitResponse.base_url;
+                client = _InitResponse.client;
+                _AuthnStepOneResponse = _ForgotAPI.ForgotAuthnStepOne(user, settings, new ForgotAuthnStepOneRequest { id = _InitResponse.id, type = _InitResponse.type, isPasswordRecovery = true, username = user.SessionAccount.GetSettingAsString("useridentity", "username") });
+            }
+
             public Forgot(string stepOneType) { _AuthnStepOneResponse = new ZALNERO.Forgot.ForgotAuthnStepOneResponse { type = stepOneType }; }
             protected override void CreateCommandButtons() { }
             protected override void OnButtonStateChange() { }
+
+            // 031 after the policy prompt answers OK: setStep takes the step the method stored, then the reset
+            // step runs step two with the window's token, which the prompt leaves empty, and reset init.
+            public bool ResetStep()
+            {
+                MFA_Authtype = (ZALNERO.Forgot.AuthenticationType)Enum.Parse(typeof(ZALNERO.Forgot.AuthenticationType), User.SessionAccount.GetSettingAsString("useridentity", "mfaauthtype"));
+                return ForgotAuthnStepTwo(null).Success && ForgotResetInit().Success;
+            }
+
+            public bool UpdatePassword(string password) => ForgotPasswordTest(password).Success && ForgotPasswordUpdate(password).result;
+        }
+
+        // Forgot password as 031 starts it (init and step one), then the policy prompt's choice of a reset policy.
+        (Forgot, IRapidIdentityAPI) StartRecovery(string username, string userId, string resetPolicy)
+        {
+            IUser user = _factory.NewUser();
+            user.UserID = userId;
+            user.SessionAccount.SetSettingAsString("useridentity", "username", username);
+            var vm = new Forgot(user, _factory.CurrentConfiguration());
+            Assert.Equal(ZALNERO.Forgot.AuthenticationType.mfa_policy, vm.AuthType);
+            IRapidIdentityAPI api = _factory.NewServerInstance();
+            api.Initialize(vm.PluginSettings);
+            api.ForgotPasswordStepOneRequest(user, vm.PluginSettings, resetPolicy);
+            return (vm, api);
+        }
+
+        string RecoveryId(Forgot vm) => vm.User.SessionAccount.GetSettingAsString("useridentity", "passwordrecoveryid");
+
+        [Fact]
+        public void ForgotThroughThePolicyPromptResetsThePassword()
+        {
+            var (vm, api) = StartRecovery("bob", "u-1002", "rp-totp");
+            // The OTP window's OK in recovery.
+            var totp = new ForgotAuthnStepTwoRequestTotp { type = "TOTP", id = RecoveryId(vm), otpCode = new Totp(Base32Encoding.ToBytes("MJXWELLUN52HALLTMVSWILJQGAYDAMBS")).ComputeTotp() };
+            Assert.True(((IOTPAPI)api.GetOTPAPI()).VerifyRecoveryPasswordUser(vm.User, vm.PluginSettings, totp, ForgotViewModelBase.baseurl, ForgotViewModelBase.client));
+
+            Assert.True(vm.ResetStep());
+            Assert.True(vm.UpdatePassword("Cedar!Reset2026"));
+            Assert.True(((IPasswordAPI)api.GetPasswordAPI()).VerifyUser(vm.User, "Cedar!Reset2026", vm.PluginSettings));
+        }
+
+        [Fact]
+        public void ForgotPolicyEndingWithTheAgreementShowsItThenReachesTheNewPassword()
+        {
+            var (vm, api) = StartRecovery("alice", "u-1001", "rp-email");
+            // The e-mail window's OK in recovery: the server answers with the agreement step.
+            var email = new ForgotAuthnStepTwoRequestEmail { type = "Email", id = RecoveryId(vm), emailAuthCode = _ids.LastCode("email", "alice") };
+            Assert.True(((IEmailAPI)api.GetEmailAPI()).VerifyRecoveryPasswordUser(vm.User, vm.PluginSettings, email, ForgotViewModelBase.baseurl, ForgotViewModelBase.client));
+
+            // 008 shows the agreement in recovery only for this step type; its OK sends the acceptance.
+            ISettings session = vm.User.SessionAccount;
+            Assert.Equal(ZALNERO.Forgot.AuthenticationType.AgreementValidation, (ZALNERO.Forgot.AuthenticationType)Enum.Parse(typeof(ZALNERO.Forgot.AuthenticationType), session.GetSettingAsString("useridentity", "forgotpolicyagreementtype")));
+            Assert.True(((IAgreementAPI)api.GetAgreementAPI()).VerifyUserAgreementPasswordRecovery(vm.User, vm.PluginSettings, ForgotViewModelBase.baseurl, ForgotViewModelBase.client, session.GetSettingAsString("useridentity", "useragreementid"), true));
+
+            Assert.True(vm.ResetStep());
         }
 
         // The forgot window (031) switches on AuthType: the server's step one, then, for an expired password, the reset step 049 stores.
