@@ -189,5 +189,69 @@ namespace ZALNERO.Tests
             Assert.Equal(ZALNERO.Claim.CP.ClaimViewModel.NewPassword, vm.Step);
             Assert.True(vm.Fields[0].IsSecret);
         }
+
+        IUser MethodUser(string name, string id)
+        {
+            IUser user = _factory.NewUser();
+            user.UserID = id;
+            user.SessionAccount.SetSettingAsString("useridentity", "username", name);
+            return user;
+        }
+
+        // The CP view models' timers tick on this thread's dispatcher, which their DoEvents runs.
+        static void PumpUntil(System.Action doEvents, System.Func<bool> done)
+        {
+            for (int i = 0; i < 200 && !done(); i++)
+            {
+                doEvents();
+                System.Threading.Thread.Sleep(50);
+            }
+            Assert.True(done());
+        }
+
+        [Fact]
+        public void PingMeWindowCompletesWhenAliceApprovesAndShowsBobsRefusal()
+        {
+            foreach (var (name, id, result) in new[] { ("alice", "u-1001", AuthenticationResult.Succeeded), ("bob", "u-1002", AuthenticationResult.Failed) })
+            {
+                var vm = new ZALNERO.Auth.PingMe.CP.PingMeViewModel { User = MethodUser(name, id) };
+                bool completed = false;
+                vm.EntryComplete += (s, e) => completed = true;
+                vm.ApplyPluginSettings(_factory.CurrentConfiguration(), new NoCallback());
+                PumpUntil(vm.DoEvents, () => completed || vm.UserMessage == ZALNERO.Auth.PingMe.PingMeViewModelBase.INVALID_PINGME);
+                Assert.Equal((int)result, vm.AuthenticationResult);
+                Assert.Equal(result == AuthenticationResult.Succeeded, completed);
+            }
+        }
+
+        [Fact]
+        public void PictographWindowRefusesWrongPicturesAndAcceptsTheEnrolledOnes()
+        {
+            IUser alice = MethodUser("alice", "u-1001");
+            alice.SessionAccount.SetSettingAsString("useridentity", "ripolicy", "pol-pictograph");
+            var vm = new ZALNERO.Auth.Pictograph.CP.PictographViewModel { User = alice };
+            bool completed = false;
+            vm.EntryComplete += (s, e) => completed = true;
+            vm.ApplyPluginSettings(_factory.CurrentConfiguration(), new NoCallback());
+            var mine = new List<string> { "img03", "img07", "img12" };
+            // A tile of each set, as the window's buttons pass their picture's ID.
+            System.Action<System.Func<string, bool>> choose = which =>
+            {
+                for (int set = 0; set < 3; set++)
+                    foreach (var tile in typeof(ZALNERO.Auth.Pictograph.PictographViewModelBase).GetProperties())
+                        if (tile.Name.StartsWith("Row") && tile.Name.EndsWith("ID") && which((string)tile.GetValue(vm)))
+                        {
+                            vm.ImageSelected.Execute(tile.GetValue(vm));
+                            break;
+                        }
+            };
+            choose(id => id != null && !mine.Contains(id));
+            PumpUntil(vm.DoEvents, () => vm.UserMessage == ZALNERO.Auth.Pictograph.PictographViewModelBase.INVALID_PICTOGRAPH);
+            Assert.Equal((int)AuthenticationResult.Failed, vm.AuthenticationResult);
+            Assert.False(completed);
+            choose(mine.Contains);
+            PumpUntil(vm.DoEvents, () => completed);
+            Assert.Equal((int)AuthenticationResult.Succeeded, vm.AuthenticationResult);
+        }
     }
 }
