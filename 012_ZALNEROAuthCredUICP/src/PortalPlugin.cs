@@ -116,6 +116,11 @@ namespace ZALNERO.Auth.CredUI.CP
                 questionPanel.Controls.Add(textBox);
                 top += GAP_AFTER_TEXTBOX;
             }
+            if (questionTextBoxFields.Count > 0)
+            {
+                // Enter in the last answer box submits the answers.
+                questionTextBoxFields[questionTextBoxFields.Count - 1].KeyUp += OnLastQuestionTextBoxEnterPress;
+            }
             Controls.Add(questionPanel);
         }
 

@@ -1424,7 +1424,11 @@ namespace ZALNERO.CredentialProvider
                                 }
                             }
                             
-                            CacheLocalPassword(username1, passwordFromPrompt, credCrypt);
+                            // Offline the password is cached only once LogonUser accepts it (below).
+                            if (ISConnection)
+                            {
+                                CacheLocalPassword(username1, passwordFromPrompt, credCrypt);
+                            }
 
                             LOCAL_USERNAME = username1;
                         }
@@ -1510,6 +1514,7 @@ namespace ZALNERO.CredentialProvider
 
                                 if (isAuthenticated)
                                 {
+                                    CacheLocalPassword(username1, passwordFromPrompt, credCrypt);
                                     if (userToken != IntPtr.Zero)
                                     {
                                         PInvoke.CloseHandle(userToken);

@@ -145,9 +145,12 @@ namespace ZALNERO.Portal.Launcher
 
             try
             {
-                // Runs on every launch that reaches here; if nothing was decrypted, secret is
-                // still an empty string when it is stored.
-                CredentialManagerHelper.SetCred(secret);
+                // Only a password read from creds.txt is stored; a launch without one keeps the
+                // password stored before.
+                if (!string.IsNullOrEmpty(secret))
+                {
+                    CredentialManagerHelper.SetCred(secret);
+                }
             }
             catch (Exception)
             {

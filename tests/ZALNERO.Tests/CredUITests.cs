@@ -1,14 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
+using CredentialProvider.Interop;
 using OtpNet;
 using Xunit;
 using ZALNERO.Auth.CredUI;
 using ZALNERO.Auth.CredUI.CP;
 using ZALNERO.Auth.CredUI.CP.BasePlugin;
+using ZALNERO.CredentialProvider;
 using ZALNERO.Forgot;
 using ZALNERO.Interfaces;
 using ZALNERO.RapidIdentityAPI;
@@ -31,6 +36,18 @@ namespace ZALNERO.Tests
         public CredUITests(IdentityServerFixture ids)
         {
             _ids = ids;
+        }
+
+        static CredUITests()
+        {
+            WebRequest.RegisterPrefix(new Factory().CurrentConfiguration().GetSettingAsString("Communications", "ConnectionCheckURL"), new Offline());
+        }
+
+        /// <summary>While On, 029's connection check cannot fetch its address: the server is unreachable.</summary>
+        sealed class Offline : IWebRequestCreate
+        {
+            public static bool On;
+            public WebRequest Create(Uri uri) => On ? throw new WebException("offline") : WebRequest.CreateDefault(uri);
         }
 
         /// <summary>Acts on the top form once it is the named form and shows the label text "when" (if given).</summary>
@@ -56,6 +73,10 @@ namespace ZALNERO.Tests
             Button button = Controls<Button>(form).First(b => b.Text == text);
             form.BeginInvoke((Action)button.PerformClick);
         }
+
+        // Return released in the box (the box raises KeyUp), posted as Click is.
+        static void Return(TextBox box) => box.BeginInvoke((Action)(() =>
+            typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { new KeyEventArgs(Keys.Return) })));
 
         static Step Choose(string policy, string method = null) => On(nameof(UserAuthPage), page =>
         {
@@ -113,6 +134,16 @@ namespace ZALNERO.Tests
         /// <summary>The CredUI sign-in as the credential provider starts it.</summary>
         bool SignIn(IUser user, params Step[] steps) => Drive(() => _factory.NewCredClientInstance("").AuthenticateAnyUser(user, ""), steps);
 
+        /// <summary>The CredUI sign-in as the logon host drives 029's tile.</summary>
+        bool Serialize(params Step[] steps)
+        {
+            var provider = new CredentialProvider.CredentialProvider();
+            provider.SetUsageScenario(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI, 0);
+            provider.GetCredentialAt(0, out ICredentialProviderCredential tile);
+            tile.SetSelected(out _);
+            return Drive(() => tile.GetSerialization(out _, out _, out _, out _) == HRESULT.S_OK, steps);
+        }
+
         string Password(IUser user)
         {
             _factory.NewDefaultCrypto().UnProtect(user.SessionAccount.GetSettingAsBytes("useridentity", "password"), out byte[] password);
@@ -167,12 +198,13 @@ namespace ZALNERO.Tests
                 Enter(nameof(EmailPlugin), null, "000000"), Enter(nameof(EmailPlugin), "Invalid", () => new[] { _ids.LastCode("email", "alice") })));
         }
 
+        // The wrong answers go by the Submit button, the right ones by Return in the last box.
         [Fact]
         public void ChallengeAnswersWrongThenRight()
         {
             var answers = new Dictionary<string, string> { ["First pet's name?"] = "rex", ["City of birth?"] = "springfield", ["Favourite colour?"] = "green" };
             Assert.True(SignIn(_factory.NewUser(), UserName("alice"), Choose("Challenge questions"), Enter(nameof(PortalPlugin), null, "x", "y"),
-                On(nameof(PortalPlugin), f => { Type(f, Controls<Label>(f).Where(l => answers.ContainsKey(l.Text)).Select(l => answers[l.Text]).ToArray()); Click(f, "Submit"); }, "Failed")));
+                On(nameof(PortalPlugin), f => { Type(f, Controls<Label>(f).Where(l => answers.ContainsKey(l.Text)).Select(l => answers[l.Text]).ToArray()); Return(Controls<TextBox>(f).Last()); }, "Failed")));
         }
 
         [Fact]
@@ -196,6 +228,31 @@ namespace ZALNERO.Tests
         {
             Assert.False(SignIn(_factory.NewUser(), UserName("bob"), Choose("PingMe"), Press(nameof(PingMePlugin), "Cancel", "Failed"), Press(nameof(UserAuthPage), "Cancel")));
             Assert.True(SignIn(_factory.NewUser(), UserName("alice"), Choose("PingMe")));
+        }
+
+        // Offline the password form takes any password; the local account refuses a wrong one, and the
+        // password cached at the online sign-in stays.
+        [Fact]
+        public void WrongOfflinePasswordLeavesTheCachedPassword()
+        {
+            Environment.SetEnvironmentVariable("ACCOUNTS_STANDIN_DIR", Path.Combine(Path.GetTempPath(), "accounts-" + Guid.NewGuid()));
+            string folder = ZALNERO.Portal.Launcher.Program.GetBaseFilePath(); // where 029 keeps its files
+            try
+            {
+                Assert.True(Serialize(UserName("alice"), Choose("Password"), Enter(nameof(PasswordPlugin), null, "Alice#2024pass")));
+                string cached = File.ReadAllText(Path.Combine(folder, "alice", "alice.dat"));
+                Offline.On = true;
+                Assert.True(Serialize(UserName("alice"), Choose("Default Offline Password Policy"), Enter(nameof(PasswordPlugin), null, "wrong")));
+                Assert.Equal(cached, File.ReadAllText(Path.Combine(folder, "alice", "alice.dat")));
+            }
+            finally
+            {
+                Offline.On = false;
+                Utilities.ISConnection = true;
+                Directory.Delete(Path.Combine(folder, "alice"), true);
+                File.Delete(Path.Combine(folder, "portalLauncher.txt"));
+                Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "creds"), true);
+            }
         }
 
         [Fact]

@@ -48,10 +48,11 @@ namespace ZALNERO.Tests
             File.WriteAllText(path, Encoding.Default.GetString(encrypted));
         }
 
-        string Opened()
+        // The last URL opened, once "lines" URLs are.
+        string Opened(int lines = 1)
         {
-            for (int i = 0; i < 50 && !File.Exists(_opened); i++) Thread.Sleep(100);
-            return File.ReadAllText(_opened).Trim();
+            for (int i = 0; i < 50 && (!File.Exists(_opened) || File.ReadAllLines(_opened).Length < lines); i++) Thread.Sleep(100);
+            return File.ReadAllLines(_opened).Last().Trim();
         }
 
         void StoreCredential(string username, string password)
@@ -76,6 +77,15 @@ namespace ZALNERO.Tests
                 var cred = new Credential { Target = _user + " cred" };
                 Assert.True(cred.Load());
                 Assert.Equal("Alice#2024pass", cred.Password);
+
+                // A later launch finds no creds.txt and leaves the stored credential (here as the launcher stores it
+                // when alice runs it), with which 038 signs in.
+                StoreCredential("alice", "Alice#2024pass");
+                Launcher.Main(new string[0]);
+                Assert.Equal("https://portal.test/tokenLogin?token=t-1", Opened(2));
+                Handler.HandleProtocolUrl("ia.protocol.handler://rilogin/", _factory.NewLogInstance());
+                using (var http = new HttpClient())
+                    Assert.Contains("(alice)", http.GetStringAsync(Opened(3)).Result);
             }
             finally
             {

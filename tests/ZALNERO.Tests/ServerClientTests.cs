@@ -22,6 +22,7 @@ using ZALNERO.Forgot;
 using ZALNERO.ForgotUsername;
 using ZALNERO.Interfaces;
 using ZALNERO.RapidIdentityAPI;
+using ZALNERO.RapidIdentityAPI.Database;
 
 namespace ZALNERO.Tests
 {
@@ -69,6 +70,8 @@ namespace ZALNERO.Tests
             Assert.Equal(1, Claims(alice));
             Assert.True(alice.AuthPolicies.Count >= 8);
             Assert.Contains(alice.AuthPolicies, p => p.Name == "Password and authenticator code" && p.Count == 2);
+            Assert.Equal(new[] { "Default Offline Password Policy", "Offline authenticator code", "Offline security key" },
+                Database.GetPoliciesForAsync(LookUp("bob").UserID).Result.Select(p => p.PolicyName).OrderBy(n => n));
         }
 
         [Fact]
