@@ -9,8 +9,10 @@ using static CredentialProvider.Interop._CREDENTIAL_PROVIDER_USAGE_SCENARIO;
 namespace ZALNERO.Tests
 {
     /// <summary>
-    /// The credential provider as the logon host drives it (part 029).
+    /// The credential provider as the logon host drives it (part 029). It shares 029's statics with
+    /// CredUITests' offline sign-in, so it takes its turn in their collection.
     /// </summary>
+    [Collection("IdentityServer")]
     public class CredentialProviderTests
     {
         static ICredentialProviderCredential TileFor(ICredentialProvider provider, _CREDENTIAL_PROVIDER_USAGE_SCENARIO scenario)
