@@ -109,9 +109,7 @@ namespace ZALNERO.Tests
         // Forgot password as 031 starts it (init and step one), then the policy prompt's choice of a reset policy.
         (Forgot, IRapidIdentityAPI) StartRecovery(string username, string userId, string resetPolicy)
         {
-            IUser user = _factory.NewUser();
-            user.UserID = userId;
-            user.SessionAccount.SetSettingAsString("useridentity", "username", username);
+            IUser user = ScreenTests.NewUser(username, userId);
             var vm = new Forgot(user, _factory.CurrentConfiguration());
             Assert.Equal(ZALNERO.Forgot.AuthenticationType.mfa_policy, vm.AuthType);
             IRapidIdentityAPI api = _factory.NewServerInstance();
@@ -190,31 +188,15 @@ namespace ZALNERO.Tests
             Assert.True(vm.Fields[0].IsSecret);
         }
 
-        IUser MethodUser(string name, string id)
-        {
-            IUser user = _factory.NewUser();
-            user.UserID = id;
-            user.SessionAccount.SetSettingAsString("useridentity", "username", name);
-            return user;
-        }
-
         // The CP view models' timers tick on this thread's dispatcher, which their DoEvents runs.
-        static void PumpUntil(System.Action doEvents, System.Func<bool> done)
-        {
-            for (int i = 0; i < 200 && !done(); i++)
-            {
-                doEvents();
-                System.Threading.Thread.Sleep(50);
-            }
-            Assert.True(done());
-        }
+        static void PumpUntil(System.Action doEvents, System.Func<bool> done) => ScreenTests.WaitFor(() => { doEvents(); return done(); });
 
         [Fact]
         public void PingMeWindowCompletesWhenAliceApprovesAndShowsBobsRefusal()
         {
             foreach (var (name, id, result) in new[] { ("alice", "u-1001", AuthenticationResult.Succeeded), ("bob", "u-1002", AuthenticationResult.Failed) })
             {
-                var vm = new ZALNERO.Auth.PingMe.CP.PingMeViewModel { User = MethodUser(name, id) };
+                var vm = new ZALNERO.Auth.PingMe.CP.PingMeViewModel { User = ScreenTests.NewUser(name, id) };
                 bool completed = false;
                 vm.EntryComplete += (s, e) => completed = true;
                 vm.ApplyPluginSettings(_factory.CurrentConfiguration(), new NoCallback());
@@ -227,7 +209,7 @@ namespace ZALNERO.Tests
         [Fact]
         public void PictographWindowRefusesWrongPicturesAndAcceptsTheEnrolledOnes()
         {
-            IUser alice = MethodUser("alice", "u-1001");
+            IUser alice = ScreenTests.NewUser("alice", "u-1001");
             alice.SessionAccount.SetSettingAsString("useridentity", "ripolicy", "pol-pictograph");
             var vm = new ZALNERO.Auth.Pictograph.CP.PictographViewModel { User = alice };
             bool completed = false;

@@ -83,15 +83,15 @@ namespace ZALNERO.Tests
             Device.PlatformServices = new MockPlatformServices();
         }
 
-        IUser NewUser(string name, string id)
+        internal static IUser NewUser(string name, string id)
         {
-            IUser user = _factory.NewUser();
+            IUser user = new Factory().NewUser();
             user.UserID = id;
             user.SessionAccount.SetSettingAsString("useridentity", "username", name);
             return user;
         }
 
-        static void WaitFor(Func<bool> done)
+        internal static void WaitFor(Func<bool> done)
         {
             for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
             Assert.True(done());
