@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.ComponentModel;
 using ZALNERO.Interfaces;
 using ZALNERO.Auth.OTP;
+using ZALNERO.RapidIdentityAPI;
 using System.Threading;
 
 namespace ZALNERO.Auth.CredUI.CP
@@ -36,7 +37,7 @@ namespace ZALNERO.Auth.CredUI.CP
 
         #region Constructors
         /// <summary>
-        /// Constructor for TOTP authentication against the server.
+        /// Constructor for TOTP authentication against the server, or offline against the enrolled seed.
         /// </summary>
         /// <param name="user">The user</param>
         /// <param name="API">The totp API</param>
@@ -209,7 +210,14 @@ namespace ZALNERO.Auth.CredUI.CP
             {
                 try
                 {
-                    totpValidated = _API.VerifyUser(_user, input, _clientConfig);
+                    if (Utilities.ISConnection)
+                    {
+                        totpValidated = _API.VerifyUser(_user, input, _clientConfig);
+                    }
+                    else
+                    {
+                        totpValidated = await OTPViewModelBase.VerifyOfflineOTP(_user, input, _clientConfig);
+                    }
                 }
                 catch (Exception) //we need to catch when the server returns a failure
                 {

@@ -1,9 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using ZALNERO.Interfaces;
+using ZALNERO.Offline.Enrollment.Services;
+using ZALNERO.Offline.Enrollment.Services.Interfaces;
+using ZALNERO.RapidIdentityAPI;
+using ZALNERO.RapidIdentityAPI.Database;
+using ZALNERO.RapidIdentityAPI.Encryption;
 
 namespace ZALNERO.Auth.OTP
 {
@@ -170,6 +178,61 @@ namespace ZALNERO.Auth.OTP
         {
             // With no subscribers, clicking OK does nothing.
             if (EntryComplete != null) EntryComplete(this, new EventArgs());
+        }
+
+        /// <summary>
+        /// Checks the code offline against the user's locally stored encrypted seed, which the
+        /// offline enrollment saved. The logon screen's OTP window and the CredUI TOTP form call it.
+        /// </summary>
+        public static async Task<bool> VerifyOfflineOTP(IUser user, string otp, ISettings pluginSettings)
+        {
+            IFactory factory = new Factory(pluginSettings);
+            ILog theLogger = factory.NewLogInstance();
+            //service
+            IEnrollment enrollmentService = factory.NewServiceInstance();
+            enrollmentService.Initialize(pluginSettings);
+            ITotpService totpService = enrollmentService.GetTotpService() as ITotpService;
+            totpService = new TotpService();
+
+            // Returning early leaves the result false, so the dialog reports an
+            // invalid code.
+            if (string.IsNullOrWhiteSpace(user.UserID))
+            {
+                return false;
+            }
+            CryptographicKey cryptoKey = await Database.FindCryptographicKeyForAsync(user.UserID);
+
+            if (cryptoKey == null)
+            {
+                theLogger.Error("No cryptographic keys found.");
+                return false;
+            }
+            CryptoKeyObject cryptoKeyObject = new CryptoKeyObject(cryptoKey, true);
+            // The user's key must be decrypted first, since it decrypts the stored
+            // seed below.
+            cryptoKeyObject = Encrypter.DecryptCryptographicKey(cryptoKeyObject, user.UserID);
+
+            List<TotpKey> totpKeys = await Database.FindAuthMethodKeysForAsync<TotpKey>(user.UserID);
+
+            if (totpKeys == null || totpKeys.Count() < 1) /// If no TOTP seeds or cannot be verified, stop.
+            {
+                theLogger.Error("No totp keys found for the user.");
+                return false;
+            }
+            // Only the first stored seed is checked.
+            TotpKey totpKey = totpKeys.FirstOrDefault(); /// Find the TOTP seed it self.
+
+            byte[] iv = Convert.FromBase64String(totpKey.IV);
+            byte[] seed = Convert.FromBase64String(totpKey.Seed);
+            byte[] MAC = Convert.FromBase64String(totpKey.MAC);
+
+            CryptoDataObject cryptoDataObject = new CryptoDataObject(iv, seed, MAC);
+            byte[] decryptedseed = Encrypter.DecryptData(cryptoKeyObject, cryptoDataObject);
+            totpService.SetSeed(decryptedseed);
+            bool VerificationResult = totpService.ValidateTotp(otp,1);
+
+            theLogger.Error(String.Format("Login Totp Result: {0}", VerificationResult));
+            return VerificationResult;
         }
 
         public void ApplyPluginSettings(ISettings pluginSettings, ICallback callback)

@@ -97,54 +97,8 @@ namespace ZALNERO.Auth.OTP.CP
 					}
 					else
 					{
-						//service
-						IEnrollment enrollmentService = factory.NewServiceInstance();
-						enrollmentService.Initialize(_uvm.PluginSettings);
 						_uvm.waitingForServer = true;
-						ITotpService totpService = enrollmentService.GetTotpService() as ITotpService;
-						totpService = new TotpService();
-
-						// Returning early leaves the result false, so the dialog reports an
-						// invalid code.
-						if (string.IsNullOrWhiteSpace(_uvm.User.UserID))
-						{
-							_uvm.waitingForServer = false;
-							return;
-						}
-						CryptographicKey cryptoKey = await Database.FindCryptographicKeyForAsync(_uvm.User.UserID);
-
-						if (cryptoKey == null)
-						{
-							theLogger.Error("No cryptographic keys found.");
-							_uvm.waitingForServer = false;
-							return;
-						}
-						CryptoKeyObject cryptoKeyObject = new CryptoKeyObject(cryptoKey, true);
-						// The user's key must be decrypted first, since it decrypts the stored
-						// seed below.
-						cryptoKeyObject = Encrypter.DecryptCryptographicKey(cryptoKeyObject, _uvm.User.UserID);
-
-						List<TotpKey> totpKeys = await Database.FindAuthMethodKeysForAsync<TotpKey>(_uvm.User.UserID);
-
-						if (totpKeys == null || totpKeys.Count() < 1) /// If no TOTP seeds or cannot be verified, stop.
-						{
-							theLogger.Error("No totp keys found for the user.");
-							_uvm.waitingForServer = false;
-							return;
-						}
-						// Only the first stored seed is checked.
-						TotpKey totpKey = totpKeys.FirstOrDefault(); /// Find the TOTP seed it self.
-
-						byte[] iv = Convert.FromBase64String(totpKey.IV);
-						byte[] seed = Convert.FromBase64String(totpKey.Seed);
-						byte[] MAC = Convert.FromBase64String(totpKey.MAC);
-
-						CryptoDataObject cryptoDataObject = new CryptoDataObject(iv, seed, MAC);
-						byte[] decryptedseed = Encrypter.DecryptData(cryptoKeyObject, cryptoDataObject);
-						totpService.SetSeed(decryptedseed);
-						VerificationResult = totpService.ValidateTotp(_uvm.OTP,1);
-
-						theLogger.Error(String.Format("Login Totp Result: {0}", VerificationResult));
+						VerificationResult = await VerifyOfflineOTP(_uvm.User, _uvm.OTP, _uvm.PluginSettings);
 
 						await Task.Delay(TimeSpan.FromMilliseconds(10));
 						_uvm.waitingForServer = false;

@@ -130,6 +130,7 @@ namespace ZALNERO.Tests
 
             Assert.True(vm.ResetStep());
             Assert.True(vm.UpdatePassword("Cedar!Reset2026"));
+            _ids.BobPassword = "Cedar!Reset2026";
             Assert.True(((IPasswordAPI)api.GetPasswordAPI()).VerifyUser(vm.User, "Cedar!Reset2026", vm.PluginSettings));
         }
 

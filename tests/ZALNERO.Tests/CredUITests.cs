@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using CredentialProvider.Interop;
@@ -17,6 +18,8 @@ using ZALNERO.CredentialProvider;
 using ZALNERO.Forgot;
 using ZALNERO.Interfaces;
 using ZALNERO.RapidIdentityAPI;
+using ZALNERO.RapidIdentityAPI.Database;
+using ZALNERO.RapidIdentityAPI.Encryption;
 
 namespace ZALNERO.Tests
 {
@@ -134,14 +137,17 @@ namespace ZALNERO.Tests
         /// <summary>The CredUI sign-in as the credential provider starts it.</summary>
         bool SignIn(IUser user, params Step[] steps) => Drive(() => _factory.NewCredClientInstance("").AuthenticateAnyUser(user, ""), steps);
 
-        /// <summary>The CredUI sign-in as the logon host drives 029's tile.</summary>
-        bool Serialize(params Step[] steps)
+        /// <summary>The CredUI sign-in as the logon host drives 029's tile: the user name it serializes, or null.</summary>
+        string Serialize(params Step[] steps)
         {
             var provider = new CredentialProvider.CredentialProvider();
             provider.SetUsageScenario(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI, 0);
             provider.GetCredentialAt(0, out ICredentialProviderCredential tile);
             tile.SetSelected(out _);
-            return Drive(() => tile.GetSerialization(out _, out _, out _, out _) == HRESULT.S_OK, steps);
+            _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION serialization = default;
+            if (!Drive(() => tile.GetSerialization(out _, out serialization, out _, out _) == HRESULT.S_OK, steps)) return null;
+            var user = Marshal.PtrToStructure<PInvoke.KERB_INTERACTIVE_UNLOCK_LOGON>(serialization.rgbSerialization).Logon.UserName;
+            return Marshal.PtrToStringUni(IntPtr.Add(serialization.rgbSerialization, (int)user.Buffer), user.Length / 2);
         }
 
         string Password(IUser user)
@@ -239,10 +245,10 @@ namespace ZALNERO.Tests
             string folder = ZALNERO.Portal.Launcher.Program.GetBaseFilePath(); // where 029 keeps its files
             try
             {
-                Assert.True(Serialize(UserName("alice"), Choose("Password"), Enter(nameof(PasswordPlugin), null, "Alice#2024pass")));
+                Assert.Equal("alice", Serialize(UserName("alice"), Choose("Password"), Enter(nameof(PasswordPlugin), null, "Alice#2024pass")));
                 string cached = File.ReadAllText(Path.Combine(folder, "alice", "alice.dat"));
                 Offline.On = true;
-                Assert.True(Serialize(UserName("alice"), Choose("Default Offline Password Policy"), Enter(nameof(PasswordPlugin), null, "wrong")));
+                Assert.Equal("", Serialize(UserName("alice"), Choose("Default Offline Password Policy"), Enter(nameof(PasswordPlugin), null, "wrong")));
                 Assert.Equal(cached, File.ReadAllText(Path.Combine(folder, "alice", "alice.dat")));
             }
             finally
@@ -250,6 +256,39 @@ namespace ZALNERO.Tests
                 Offline.On = false;
                 Utilities.ISConnection = true;
                 Directory.Delete(Path.Combine(folder, "alice"), true);
+                File.Delete(Path.Combine(folder, "portalLauncher.txt"));
+                Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "creds"), true);
+            }
+        }
+
+        // Offline, bob's TOTP policy takes his password, then checks the code against the seed that 034
+        // enrolled through 036, and the local account signs him in.
+        [Fact]
+        public void OfflineTotpEnrolledThroughTheServiceSignsBobIn()
+        {
+            Environment.SetEnvironmentVariable("ACCOUNTS_STANDIN_DIR", Path.Combine(Path.GetTempPath(), "accounts-" + Guid.NewGuid()));
+            string folder = ZALNERO.Portal.Launcher.Program.GetBaseFilePath();
+            try
+            {
+                Assert.Equal("bob", Serialize(UserName("bob"), Choose("Password"), Enter(nameof(PasswordPlugin), null, _ids.BobPassword)));
+                // 034's TOTP tab: the user's new keys wrapped for him and the seed encrypted with them, stored as 036 stores them.
+                string seed = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
+                CryptoKeyObject keys = Encrypter.GenerateNewCryptographicKeys(), wrapped = Encrypter.EncryptCryptographicKey(keys, "u-1002");
+                Assert.True(Database.SaveCryptographicKeyForAsync(new CryptographicKey { CryptographicKeyId = Guid.NewGuid().ToString("N"), UserId = "u-1002",
+                    AesKey = Convert.ToBase64String(wrapped.AesKey), HmacKey = Convert.ToBase64String(wrapped.HmacKey) }).Result);
+                CryptoDataObject encrypted = Encrypter.EncryptData(keys, Encrypter.FromBase32String(seed));
+                Assert.True(Database.SaveAuthKeysForAsync(new TotpKey { TotpKeyId = Guid.NewGuid().ToString("N"), UserId = "u-1002",
+                    Seed = Convert.ToBase64String(encrypted.CipherBytes), IV = Convert.ToBase64String(encrypted.IV), MAC = Convert.ToBase64String(encrypted.MAC) }).Result);
+                Offline.On = true;
+                Assert.Equal("bob", Serialize(UserName("bob"), Choose("Offline authenticator code"), Enter(nameof(PasswordPlugin), null, _ids.BobPassword),
+                    Press(nameof(UserAuthPage), "Submit"), Enter(nameof(TOTPPlugin), null, "000000"), Enter(nameof(TOTPPlugin), "Failed", () => new[] { Totp(seed) })));
+            }
+            finally
+            {
+                Offline.On = false;
+                Utilities.ISConnection = true;
+                Database.DeleteTotpKeysForAsync("u-1002").Wait();
+                Directory.Delete(Path.Combine(folder, "bob"), true);
                 File.Delete(Path.Combine(folder, "portalLauncher.txt"));
                 Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "creds"), true);
             }

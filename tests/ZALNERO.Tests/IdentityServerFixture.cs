@@ -18,6 +18,9 @@ namespace ZALNERO.Tests
         readonly Process _server;
         public string OutboxPath { get; } = Path.Combine(Path.GetTempPath(), "ids-outbox-" + Guid.NewGuid() + ".txt");
 
+        /// <summary>bob's password on the server; a test that resets it records the new one here.</summary>
+        public string BobPassword { get; set; } = "Bob!2024pass";
+
         public IdentityServerFixture()
         {
             // Another run's server may still hold the port: wait for it to go.

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using OtpNet;
 using Xunit;
+using ZALNERO.Auth.OTP;
 using ZALNERO.Interfaces;
 using ZALNERO.Offline.Enrollment;
 using ZALNERO.Offline.Enrollment.Services;
@@ -129,11 +130,7 @@ namespace ZALNERO.Tests
                 MAC = Convert.ToBase64String(encrypted.MAC)
             }));
 
-            CryptoKeyObject keys = Encrypter.DecryptCryptographicKey(new CryptoKeyObject(Database.FindCryptographicKeyForAsync(_userId).Result, true), _userId);
-            TotpKey stored = Database.FindAuthMethodKeysForAsync<TotpKey>(_userId).Result.Single();
-            ITotpService signIn = new TotpService();
-            signIn.SetSeed(Encrypter.DecryptData(keys, new CryptoDataObject(stored.IV, stored.Seed, stored.MAC)));
-            Assert.True(signIn.ValidateTotp(new Totp(Base32Encoding.ToBytes(seed)).ComputeTotp(), 1));
+            Assert.True(OTPViewModelBase.VerifyOfflineOTP(ScreenTests.NewUser("alice", _userId), new Totp(Base32Encoding.ToBytes(seed)).ComputeTotp(), new Factory().CurrentConfiguration()).Result);
 
             Assert.True(Send<bool>("DeleteTotpKeys", _userId));
             Assert.False(Database.IsTotpEnrolled(_userId).Result);

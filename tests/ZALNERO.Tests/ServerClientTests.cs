@@ -258,6 +258,7 @@ namespace ZALNERO.Tests
             ForgotPasswordResetInitResponse reset = forgot.ForgotResetInit(_settings, new ForgotPasswordResetInitRequest { userId = bob.UserID, recoveryToken = recoveryToken });
             Assert.False(forgot.ForgotPasswordTest(_settings, new ForgotPasswordUpdateRequest { token = reset.token, newPassword = "password" }).Success);
             Assert.True(forgot.ForgotPasswordUpdate(_settings, new ForgotPasswordUpdateRequest { token = reset.token, newPassword = "River!Reset2025" }).result);
+            _ids.BobPassword = "River!Reset2025";
             Assert.True(((IPasswordAPI)_server.GetPasswordAPI()).VerifyUser(bob, "River!Reset2025", _settings));
         }
 
@@ -296,6 +297,7 @@ namespace ZALNERO.Tests
             Assert.True(api.ClaimStepOne(_settings, new ClaimStepOneRequest { id = init.id, attributes = who }).Success);
             ClaimStepTwoResponse two = api.ClaimStepTwo(_settings, new ClaimStepTwoRequest { id = init.id, password = "Sunny#Claimed2025" }, out bool userQuestions, out bool helpdesk);
             Assert.True(two.Success && userQuestions && !helpdesk);
+            _ids.BobPassword = "Sunny#Claimed2025";
             var answers = two.challengeSetup.userQuestions.Take(2).Select(q => new QuestionsAndAnswer { question = q, answer = "answer" }).ToList();
             Assert.True(api.ClaimStepThree(_settings, new ClaimStepThreeRequest { id = init.id, userQuestions = answers }));
         }
