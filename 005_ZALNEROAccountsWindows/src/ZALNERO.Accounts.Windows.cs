@@ -69,6 +69,7 @@ namespace ZALNERO.Accounts.Windows
                             IFactory k = new Factory((Dictionary<string, string>)null);
                             ILog log = k.NewLogInstance();
                             log.Error("Failed to created/update local account " + ex.ToString() + " - trace: " + ex.StackTrace);
+                            throw;
                         }
                         return AcctState.Created;
                     }
