@@ -627,9 +627,9 @@ namespace ZALNERO.Auth
 
 
         /// <summary>
-        /// Recomputes the page count from the policies not yet passed and returns to page 0. For
-        /// example, 7 policies with 1 passed at 4 per page gives 6 / 4 = 1, remainder 2, so 2
-        /// pages.
+        /// Recomputes the page count from the policies ApplyPoliciesPages lists (enabled, supported
+        /// by the workstation, not yet passed) and returns to page 0. For example, 6 such policies
+        /// at 4 per page give 6 / 4 = 1, remainder 2, so 2 pages.
         /// </summary>
         public void ApplyPolicies(IAuthPolicies WorkstationPolicies, IAuthPolicies UserPolicies)
         {
@@ -644,8 +644,21 @@ namespace ZALNERO.Auth
             if (UserPolicies != null)
             {
                 
-                totalPage = ((UserPolicies.Count - User.AuthenticatedWith.Count) / itemPerPage);
-                if (((UserPolicies.Count - User.AuthenticatedWith.Count) % itemPerPage) != 0)
+                int listedCount = 0;
+                List<string> listedWorkstationIDs = new List<string>();
+                foreach (IAuthPolicy method in WorkstationPolicies)
+                {
+                    listedWorkstationIDs.Add(method.PolicyID);
+                }
+                foreach (IAuthPolicy method in UserPolicies)
+                {
+                    if (method.Enabled && listedWorkstationIDs.Contains(method.PolicyID) && User.AuthenticatedWith.GetPolicy(method.PolicyID) != method)
+                    {
+                        listedCount++;
+                    }
+                }
+                totalPage = (listedCount / itemPerPage);
+                if ((listedCount % itemPerPage) != 0)
                     totalPage = totalPage + 1;
                 currentPageIndex = 0;
             }

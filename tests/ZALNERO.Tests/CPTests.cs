@@ -53,6 +53,18 @@ namespace ZALNERO.Tests
             vm.NextCommand.Execute(null);
             Assert.Empty(vm.KnowAuthMethods);
             Assert.Equal("totp", Assert.Single(vm.HaveAuthMethods).ID);
+
+            // Policies the workstation does not offer are not listed, so they make no second page.
+            foreach (string id in new[] { "gone1", "gone2", "gone3", "gone4" })
+            {
+                IAuthPolicy policy = _factory.NewAuthPolicy();
+                policy.PolicyID = id;
+                policy.Enabled = true;
+                user.AuthPolicies[0].Append(policy);
+            }
+            vm.ApplyPolicies(workstation, user.AuthPolicies[0]);
+            Assert.Equal("password", Assert.Single(vm.KnowAuthMethods).ID);
+            Assert.False(vm.IsNextEnabled);
             vm.StopInactivityTimer();
         }
 
