@@ -29,6 +29,7 @@ namespace ZALNERO.Auth.Agreement.CP {
 
         public async void Execute(object parameter) {
             bool VerificationResult = false;
+            bool VerificationFailed = false;
             // Read on the UI thread before the background task runs.
             var Accepted = _uvm.Accepted;
             // Set before the task starts so the wait loop cannot exit at once.
@@ -46,8 +47,8 @@ namespace ZALNERO.Auth.Agreement.CP {
                 catch (Exception) {
                     // Clearing the flag here as well lets the wait loop end even when verification
                     // throws; VerificationResult then stays false.
+                    VerificationFailed = true;
                     _uvm.waitingForServer = false;
-                    _uvm.AuthenticationResult = IAuthentication.AuthResult.ERROR_CANNOT_COMPLETE;
                 }
             });
 
@@ -61,6 +62,10 @@ namespace ZALNERO.Auth.Agreement.CP {
 
             if (VerificationResult) {
                 _uvm.AuthenticationResult = IAuthentication.AuthResult.SUCCESS;
+                _uvm.OnOKButtonClick();
+            }
+            else if (VerificationFailed) {
+                _uvm.AuthenticationResult = IAuthentication.AuthResult.ERROR_CANNOT_COMPLETE;
                 _uvm.OnOKButtonClick();
             }
             else {
