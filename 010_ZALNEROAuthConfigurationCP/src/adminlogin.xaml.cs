@@ -244,7 +244,7 @@ namespace ZALNERO.Auth.Configuration.CP
       else
       {
         txtPassword.Visibility = Visibility.Visible;
-        txtPasswordMask.Visibility = Visibility.Visible;
+        txtPasswordMask.Visibility = txtPassword.Password.Length == 0 ? Visibility.Visible : Visibility.Hidden;
         // The eye stays hidden after the spinner goes away; it reappears only on the next password
         // change.
         imgEye.Visibility = Visibility.Hidden;
