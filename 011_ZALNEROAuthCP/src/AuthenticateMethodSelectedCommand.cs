@@ -55,8 +55,9 @@ namespace ZALNERO.Auth.CP
 			}
 			catch (Exception ex)
 			{
-				// Exceptions are logged and swallowed, and the spinner is not hidden here.
+				// Exceptions are logged and swallowed, and the spinner is hidden here.
 				log.Debug("Received failure activating plugin : " + ex.ToString());
+				_uvm.IsSpinnerVisible = false;
 			}
 			finally
 			{
