@@ -111,7 +111,10 @@ namespace ZALNERO.Auth.CredUI.CP
 		{
 			errorMessage.Text = "";
 			TOTPPlugin passcodeForm = new TOTPPlugin("Duo Passcode Authentication");
-			passcodeForm.Run();
+			if (!passcodeForm.Run())
+			{
+				return;
+			}
 			
 			spinner = CredControlFactory.GetSpinner(this);
 			spinner.Show();
@@ -349,6 +352,8 @@ namespace ZALNERO.Auth.CredUI.CP
 			pushValidated = false;
 			pushCancelled = false;
 			operationComplete = false;
+			bool callValidated = false;
+			bool callComplete = false;
 			
 			// With a single device there is no combo box, so the first device is used directly;
 			// deviceComboBox is only created when there are at least MIN_DEVICE_FOR_MANUAL_PUSH
@@ -370,15 +375,15 @@ namespace ZALNERO.Auth.CredUI.CP
 						target = _user.UserID
 					};
 					
-					pushValidated = _API.DuoAuth(duoAuthRequest, _user, _clientConfig);
+					callValidated = _API.DuoAuth(duoAuthRequest, _user, _clientConfig);
 				}
 				catch (Exception)
 				{
-					pushValidated = false;
+					callValidated = false;
 				}
 				finally
 				{
-					operationComplete = true;
+					callComplete = true;
 				}
 			});
 			
@@ -391,7 +396,7 @@ namespace ZALNERO.Auth.CredUI.CP
 				// and 60 cycles the spinner gives up after about 60 seconds even if the DuoAuth
 				// call is still running; pushValidated stays false in that case and the form
 				// reports failure.
-				while(!pushCancelled && !pushValidated && !operationComplete)
+				while(!pushCancelled && !callValidated && !callComplete && !operationComplete)
 				{
 					Thread.Sleep(CYCLE_DURATION);
 					++cycles;
@@ -401,8 +406,9 @@ namespace ZALNERO.Auth.CredUI.CP
 					}
 				}
 				// Marks the operation complete even when the loop ended by timeout, so a later
-				// cancel or retry starts from a known state; the background task may still set
-				// pushValidated afterwards.
+				// cancel or retry starts from a known state; a background task that finishes later
+				// does not change pushValidated.
+				pushValidated = callValidated;
 				operationComplete = true;
 			};
 			

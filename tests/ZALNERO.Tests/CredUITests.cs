@@ -216,9 +216,17 @@ namespace ZALNERO.Tests
         [Fact]
         public void DuoPushDeniedThenPasscodeWrongThenRight()
         {
+            // A cancelled passcode form sends nothing: no failure shows in the 2 s after it.
+            Stopwatch cancelled = null;
+            string shown = null;
+            Step cancel = Press(nameof(TOTPPlugin), "Cancel");
             Assert.True(SignIn(_factory.NewUser(), UserName("bob"), Choose("Duo push"), Press(nameof(DuoPlugin), "Send me a Push"),
-                Press("PushDuoPlugin", "Cancel", "Failed"), Press(nameof(DuoPlugin), "Enter a Passcode"), Enter(nameof(TOTPPlugin), null, "000000"),
+                Press("PushDuoPlugin", "Cancel", "Failed"), Press(nameof(DuoPlugin), "Enter a Passcode"),
+                form => cancel(form) && (cancelled = Stopwatch.StartNew()) != null,
+                form => cancelled.Elapsed.TotalSeconds > 2 && On(nameof(DuoPlugin), f => { shown = string.Concat(Controls<Label>(f).Select(l => l.Text)); Click(f, "Enter a Passcode"); })(form),
+                Enter(nameof(TOTPPlugin), null, "000000"),
                 Press(nameof(DuoPlugin), "Enter a Passcode", "Failed"), Enter(nameof(TOTPPlugin), null, "135790")));
+            Assert.DoesNotContain("Failed", shown);
         }
 
         [Fact]
