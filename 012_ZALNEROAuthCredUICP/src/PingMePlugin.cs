@@ -18,6 +18,8 @@ namespace ZALNERO.Auth.CredUI.CP
         private  bool pingValidated = false;
         private bool pingCancelled = false;
         private bool operationComplete = false;
+        private int attemptId = 0;
+        private readonly object attemptLock = new object();
 
 
         private Label label;
@@ -91,23 +93,36 @@ namespace ZALNERO.Auth.CredUI.CP
             spinner = Spinner.GetSpinnerForPartialOverlay(this);
             spinner.Show();
             
-            pingValidated = false;
-            pingCancelled = false;
-            operationComplete = false;
+            int attempt;
+            lock (attemptLock)
+            {
+                attempt = ++attemptId;
+                pingValidated = false;
+                pingCancelled = false;
+                operationComplete = false;
+            }
             
             Task.Run(async () =>
             {
+                bool result = false;
                 try
                 {
-                    pingValidated = _API.VerifyUser(_user, _clientConfig);
+                    result = _API.VerifyUser(_user, _clientConfig);
                 }
                 catch (Exception )
                 {
-                    pingValidated = false;
+                    result = false;
                 }
                 finally
                 {
-                    operationComplete = true;
+                    lock (attemptLock)
+                    {
+                        if (attempt == attemptId)
+                        {
+                            pingValidated = result;
+                            operationComplete = true;
+                        }
+                    }
                 }
             });
             
