@@ -108,7 +108,7 @@ namespace ZALNERO.Auth.Duo.CP
 
             // Device setup needs a non-null response, at least one device and the result "auth".
             // Every other outcome closes with AuthenticationResult 1 and no dialog.
-            if (dr != null && dr.Devices!=null && dr.Devices.Any() && dr.Result.ToLower()== "auth")
+            if (dr != null && dr.Devices!=null && dr.Devices.Any() && dr.Result != null && dr.Result.ToLower()== "auth")
             {
                 // With several devices the user picks from the dropdown. With one device its
                 // capabilities are applied directly.
