@@ -30,7 +30,7 @@ namespace ZALNERO.Auth.Email.CP
             bool VerificationResult = false;
 
             // Prepare authentication at server
-            _ = Task.Run(async () =>
+            Task serverTask = Task.Run(async () =>
             {
                 IRapidIdentityAPI api = ((IFactory)new Factory(_uvm.PluginSettings)).NewServerInstance();
                 api.Initialize(_uvm.PluginSettings);
@@ -69,10 +69,12 @@ namespace ZALNERO.Auth.Email.CP
                 {
                     // All kind of problems with the server, lets try another Authentication provider.
                     _uvm.AuthenticationResult = 9;     // Error foce to try another
+                    _uvm.WaitingForServer = false;
                 }
             });
 
             // wait for server and check information
+            await Task.WhenAny(serverTask);
             await WaitForServerAsync();
 
             // wait for server and check id user pwd
