@@ -310,7 +310,7 @@ namespace ZALNERO.Auth.Password
                     if (initResult.enableDefaultPasswordHelp)
                     {
                         // start forgot password process to do validation
-                        string username = _user.SessionAccount.GetSettingAsString("useridentity", "username");
+                        string username = user.SessionAccount.GetSettingAsString("useridentity", "username");
                         Forgot.ForgotAuthnStepOneRequest stepOneRequest = new Forgot.ForgotAuthnStepOneRequest
                         {
                             id = initResult.id,
@@ -323,7 +323,7 @@ namespace ZALNERO.Auth.Password
                         // as failure.
                         if (stepOneResult != null && stepOneResult.type.ToLower() != "fail")
                         {
-                            string policyid = _user.SessionAccount.GetSettingAsString("useridentity", "ripolicy");
+                            string policyid = user.SessionAccount.GetSettingAsString("useridentity", "ripolicy");
                             {
                                 Forgot.ForgotPasswordChoiceRequest stepOneReviseRequest = new Forgot.ForgotPasswordChoiceRequest
                                 {
