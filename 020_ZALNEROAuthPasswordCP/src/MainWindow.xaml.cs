@@ -456,7 +456,7 @@ namespace ZALNERO.Auth.Password.CP
             else
             {
                 txtPassword.Visibility = Visibility.Visible;
-                txtPasswordMask.Visibility = Visibility.Visible;
+                txtPasswordMask.Visibility = txtPassword.Password.Length == 0 ? Visibility.Visible : Visibility.Hidden;
                 imgEye.Visibility = Visibility.Hidden;
             }
         }
