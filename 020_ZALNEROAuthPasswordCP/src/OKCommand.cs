@@ -106,9 +106,20 @@ namespace ZALNERO.Auth.Password.CP
                     var verificationTask = Task.Run(async () =>
                     {
                         _uvm.waitingForServer = true;
-                        VerificationResult = API.VerifyUser(_uvm.User, _uvm.Password, _uvm.PluginSettings);
-                        await Task.Delay(TimeSpan.FromMilliseconds(10));
-                        _uvm.waitingForServer = false;
+                        try
+                        {
+                            VerificationResult = API.VerifyUser(_uvm.User, _uvm.Password, _uvm.PluginSettings);
+                            await Task.Delay(TimeSpan.FromMilliseconds(10));
+                        }
+                        catch (Exception ex)
+                        {
+                            log.Error(string.Format("Password Execute: verification failed: {0}", ex.Message));
+                            VerificationResult = false;
+                        }
+                        finally
+                        {
+                            _uvm.waitingForServer = false;
+                        }
                     });
 
                     await WaitForServerAsync();
