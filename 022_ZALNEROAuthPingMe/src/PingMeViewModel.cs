@@ -17,11 +17,11 @@ namespace ZALNERO.Auth.PingMe
             //// setup timer logic for pinging
             Device.StartTimer(TimeSpan.FromSeconds(1), OnTimerTick);
 
-            // Cancel sets result 2 and then closes through the OK path, so the host reads a failed
-            // sign-in rather than a dismissal.
+            // Cancel stops the check and closes through the OK path with result 2 (Cancelled).
             CancelCommand = new Command(() => 
             {
                 // stop the checking, fail the authentication
+                CancelVerify();
                 AuthenticationResult = 2;
                 OnOKButtonClick();
             });

@@ -26,6 +26,7 @@ namespace ZALNERO.Auth.PingMe
         public ICommand RetryCommand { get; protected set; } 
         public void CancelVerify()
         {
+            _cancelled = true;
             // Does nothing before the first verification has created the API.
             API?.CancelVerify();
         }
@@ -208,6 +209,11 @@ namespace ZALNERO.Auth.PingMe
                     DoEvents();
                     Thread.Sleep(100);
                 }
+                // A cancelled round keeps the cancel's result and raises nothing more.
+                if (_cancelled)
+                {
+                    return false;
+                }
 
                 // After an exception, response stays false, so the server message is followed by
                 // the generic failure message.
@@ -350,6 +356,7 @@ namespace ZALNERO.Auth.PingMe
         /// Indicates that verification with the server is in progress.
         /// </summary>  
         protected bool _authenticationStarted = false;
+        private bool _cancelled;
         private bool _PerformAnimation;
         IPingMeAPI API;
     }

@@ -245,6 +245,18 @@ namespace ZALNERO.Tests
             Assert.Equal((int)AuthenticationResult.Failed, denied.AuthenticationResult);
             Assert.Equal(ZALNERO.Auth.PingMe.PingMeViewModelBase.INVALID_PINGME, denied.Error);
             Assert.False(completed);
+
+            // Cancelled while the push waits: alice's later approval changes nothing.
+            int Pushes() => File.ReadAllLines(_server.OutboxPath).Count(l => l.Split('\t')[1] == "pingme" && l.Split('\t')[2] == "alice");
+            int sent = Pushes();
+            page = Page<ZALNERO.Auth.PingMe.MainWindow>(NewUser("alice", "u-1001"));
+            int completions = 0;
+            page.EntryComplete += (s, e) => completions++;
+            WaitFor(() => Pushes() > sent);
+            ((ZALNERO.Auth.PingMe.PingMeViewModelBase)page.BindingContext).CancelCommand.Execute(null);
+            Thread.Sleep(4000); // the phone answers at the next poll, 2 s on
+            Assert.Equal((int)AuthenticationResult.Cancelled, page.AuthenticationResult);
+            Assert.Equal(1, completions);
         }
 
         class PingMe : ZALNERO.Auth.PingMe.PingMeViewModelBase
