@@ -181,13 +181,13 @@ namespace ZALNERO.Auth.PingMe
                 // messages every 100 ms, so the UI stays responsive while this method blocks.
                 Task.Run(async () =>
                 {
-                    IRapidIdentityAPI API0 = new ZALNERO.RapidIdentityAPI.Factory(_pluginSettings).NewServerInstance();
-                    API0.Initialize(_pluginSettings);
-                    API = API0.GetPingMeAPI() as IPingMeAPI;
-                    // Set before the call so overlapping ticks do not start a second verification.
-                    _authenticationStarted = true;
                     try
                     {
+                        IRapidIdentityAPI API0 = new ZALNERO.RapidIdentityAPI.Factory(_pluginSettings).NewServerInstance();
+                        API0.Initialize(_pluginSettings);
+                        API = API0.GetPingMeAPI() as IPingMeAPI;
+                        // Set before the call so overlapping ticks do not start a second verification.
+                        _authenticationStarted = true;
                         waitingForServer = true;
                         response = API.VerifyUser(_user, _pluginSettings);
                         await Task.Delay(TimeSpan.FromMilliseconds(10));                        
