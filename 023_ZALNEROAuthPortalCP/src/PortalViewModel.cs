@@ -308,6 +308,7 @@ namespace ZALNERO.Auth.Portal.CP
             myTextBox.KeyUp += delegate
             {
                 ConcealPassword(myPassBox, myTextBox);
+                myTextBox.Text = placeHolder;
             };
 
             myPassBox = new PasswordBox()
