@@ -109,8 +109,8 @@ namespace ZALNERO.Classes
             if (string.IsNullOrEmpty(section))
             {
                 List<string> ret = new List<string>();
-                // SETTINGS_KEY is filtered only at the root; for other sections the returned names
-                // include it.
+                // SETTINGS_KEY is filtered at the root and for other sections, so only child
+                // section names are returned.
                 foreach (string name in _sections.Keys)
                 {
                     if (name != SETTINGS_KEY)
@@ -128,7 +128,10 @@ namespace ZALNERO.Classes
                 List<string> ret = new List<string>();
                 foreach (string name in root.Keys)
                 {
-                    ret.Add(name);
+                    if (name != SETTINGS_KEY)
+                    {
+                        ret.Add(name);
+                    }
                 }
                 return ret.GetEnumerator();
             }
