@@ -304,6 +304,7 @@ namespace ZALNERO.Classes
             User ret = new User();
             (ret as IUser).UserID = this._userID;
             (ret as IUser).UserDisplayName = this._displayName;
+            (ret as IUser).KerberosName = this._kerberosName;
             (ret as IUser).UserPrincipalName = this._upn;
             (ret as IUser).SamAccountName = this._adUsername;
             (ret as IUser).AlternateEmail = this._alternateEmail;
