@@ -116,7 +116,7 @@ namespace ZALNERO.Classes
             string id = ID.ToLower();
             foreach (IAuthPolicy policy in _policies)
             {
-                if (policy.forgotPolicyID.ToLower() == id)
+                if (policy.forgotPolicyID != null && policy.forgotPolicyID.ToLower() == id)
                 {
                     return policy;
                 }
@@ -129,7 +129,7 @@ namespace ZALNERO.Classes
             string md = method.ToLower();
             foreach (IAuthPolicy policy in _policies)
             {
-                if (policy.MethodType.ToLower() == md)
+                if (policy.MethodType != null && policy.MethodType.ToLower() == md)
                 {
                     return policy;
                 }
