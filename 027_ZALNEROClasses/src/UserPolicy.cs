@@ -296,9 +296,8 @@ namespace ZALNERO.Classes
         }
 
         /// <summary>
-        /// Copies only the IAuthPolicy fields, through the new object's interface setters. Display
-        /// name, kind, Enabled, MethodType and every nullable setting stay at their defaults in the
-        /// copy.
+        /// Copies every field except ImageIds, which stays null in the copy. IAuthPolicy fields go
+        /// through the new object's interface setters.
         /// </summary>
         object ITransfer.ShallowCopy()
         {
@@ -317,6 +316,15 @@ namespace ZALNERO.Classes
             ret.UIIconURL= this._UIIconURL;
             ret.forgotPolicyID = this._forgotPolicyID;
             ret.riPolicyID = this._riPolicyID;
+            ret.PolicyDisplayName = this._displayName;
+            ret.PolicyKind = this._policyKind;
+            ret.Enabled = this._enabled;
+            ret.MethodType = this._methodType;
+            ret.ExpirationWarningEnabled = this.ExpirationWarningEnabled;
+            ret.NumToChallenge = this.NumToChallenge;
+            ret.NumToChoose = this.NumToChoose;
+            ret.UseDefaultImagePool = this.UseDefaultImagePool;
+            ret.NativePingMe = this.NativePingMe;
 
             return ret;
         }
