@@ -19,10 +19,9 @@ namespace ZALNERO.ForgotUsername.CP
         /// </summary>
         private const int TIMEOUT_TIME = 60 - 1;
         /// <summary>
-        /// Static, so the count is shared by every instance in the process. After the first tick
-        /// ever, later dialogs skip the z-order block.
+        /// Per instance, so each dialog runs the z-order block on its own first tick.
         /// </summary>
-        private static ulong tickNumber = 0;
+        private ulong tickNumber = 0;
         private DispatcherTimer inactivityTimer;
 
         /// <summary>
