@@ -426,7 +426,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
             SharedUtility.TabHelper.SetTotpTabEnabledStatus(false);
             UserMessage = "";
             // Resetting the flag here lets each new attempt be cancelled once. CancelAttestation
-            // sets it and never clears it, so this is the only place it goes back to false.
+            // also clears it when its request could not be sent, so the user can try again.
             isEnrollmentCancellationAlreadyRequested = false;
             try
             {
@@ -568,7 +568,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
         private async Task CancelAttestation()
         {
             // Only the first cancel of an attempt sends anything. Later clicks do nothing until
-            // BeginAttestation resets the flag.
+            // BeginAttestation resets the flag, or the send failed.
             if (!isEnrollmentCancellationAlreadyRequested)
             {
                 // This is necessary to prevent doubling up TCP cancellation requests if the user spams it
@@ -579,14 +579,23 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
                 // Cancellation opens its own short-lived connection to the local service and
                 // writes a single line. It does not go through TcpService.Instance, which may
                 // still be waiting on the enrollment request.
-                using (var cancelClient = new TcpClient())
+                try
                 {
-                    await cancelClient.ConnectAsync("127.0.0.1", 5000);
-                    using (var stream = cancelClient.GetStream())
-                    using (var writer = new System.IO.StreamWriter(stream, Encoding.UTF8) { AutoFlush = true })
+                    using (var cancelClient = new TcpClient())
                     {
-                        await writer.WriteLineAsync(serviceCancelCommand);
+                        await cancelClient.ConnectAsync("127.0.0.1", 5000);
+                        using (var stream = cancelClient.GetStream())
+                        using (var writer = new System.IO.StreamWriter(stream, Encoding.UTF8) { AutoFlush = true })
+                        {
+                            await writer.WriteLineAsync(serviceCancelCommand);
+                        }
                     }
+                }
+                catch (Exception ex)
+                {
+                    Log.Error($"Error cancelling fido attestation: {ex.Message}");
+                    isEnrollmentCancellationAlreadyRequested = false;
+                    return;
                 }
                 // After a cancel request is sent, the form returns to add-device with name and PIN
                 // cleared.
@@ -654,7 +663,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
             });
             // The service is expected to answer with a JSON boolean, where true means the rename
             // was applied. Failure leaves the edit view open with an error.
-            bool deleteResult = JsonConvert.DeserializeObject<bool>(serializedDeleteResult);
+            bool deleteResult = !string.IsNullOrWhiteSpace(serializedDeleteResult) && JsonConvert.DeserializeObject<bool>(serializedDeleteResult);
             if (deleteResult)
             {
                 RefreshAndShowDashboard();
@@ -692,7 +701,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
             });
             // The service is expected to answer with a JSON boolean. The dashboard is refreshed
             // whatever the result, so the list always matches the database.
-            bool deleteResult = JsonConvert.DeserializeObject<bool>(serializedDeleteResult);
+            bool deleteResult = !string.IsNullOrWhiteSpace(serializedDeleteResult) && JsonConvert.DeserializeObject<bool>(serializedDeleteResult);
             // The refresh must come before the error message. RefreshAndShowDashboard ends in
             // ShowDashboardView, which blanks UserMessage, so a message set earlier would never be
             // shown.
