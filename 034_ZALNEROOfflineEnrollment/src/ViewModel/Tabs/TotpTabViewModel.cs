@@ -168,6 +168,20 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
             }
             else
             {
+                try
+                {
+                    IEnrollment server = factory.NewServiceInstance();
+                    server.Initialize(clientConfig);
+                    var _totpService = server.GetTotpService() as ITotpService;
+                    var enrollmentPath = _totpService.GetTotpEnrollmentUri(SharedUtility.GetCurrentUsername(), out string totpSeed, "RI");
+                    TotpSeed = totpSeed;
+                    QrCodeImageData = SharedUtility.QrHelper.GenerateQRCode(enrollmentPath);
+                }
+                catch (Exception ex)
+                {
+                    UserMessage = "We ran into some error";
+                    Log.Error(ex.Message);
+                }
                 CurrentComponentView = TotpComponentViews.EnrollmentView;
             }
 
@@ -193,7 +207,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
                     server.GetTotpService();
                     ITotpService _totpService = new ZALNERO.Offline.Enrollment.Services.TotpService();
                     _totpService.SetSeed(TotpSeed);
-                    // TotpSeed is set only by ConfirmResetTotpDevice; the entered code is trimmed
+                    // TotpSeed is set by the constructor or ConfirmResetTotpDevice; the entered code is trimmed
                     // and checked against that seed with a tolerance argument of 1 before anything
                     // is encrypted or saved.
                     if (_totpService.ValidateTotp(EnteredTotpCode.Trim(), 1))
