@@ -17,7 +17,7 @@ namespace ZALNERO.Offline.Enrollment.Services
 
     // --------------------
     // Delegates
-    public delegate void fido_dev_io_open_t(string id);
+    public unsafe delegate void* fido_dev_io_open_t(string id);
     /// <summary>
     /// Unsafe pointer signatures mirror the native libfido2 I/O callbacks; the device pointer is an
     /// opaque native handle.
