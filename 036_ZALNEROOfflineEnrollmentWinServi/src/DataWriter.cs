@@ -295,6 +295,11 @@ namespace ZALNERO.Offline.Enrollment.WinService
 
                 var isFidoKeysSaved = await SaveFidoKey(writer, fidoEnrollPayload, enrollResponse.FidoCredentialId, enrollResponse.FidoPublicKey);
                 LogMessage($"Service: Fido keys save status: {isFidoKeysSaved}");
+                if (!isFidoKeysSaved)
+                {
+                    await writer.WriteLineAsync(JsonConvert.SerializeObject(new FidoVerificationStatus(false, CtapStatus.CTAP1_ERR_OTHER, 0)));
+                    return;
+                }
 
                 await writer.WriteLineAsync(JsonConvert.SerializeObject(enrollResponse));
             }
