@@ -167,7 +167,7 @@ namespace ZALNERO.RapidIdentityAPI.Encryption
                 using (var tpm = new Tpm2(tpmDevice))
                 {
                     Tpm2Lib.TpmPublic primaryPublic;
-                    var primaryKey = GetGenericPrimaryKey(tpm, out primaryPublic, entropy, "Root");
+                    var primaryKey = GetGenericPrimaryKey(tpm, out primaryPublic, entropy, String.IsNullOrWhiteSpace(sensitiveData) ? "Root" : sensitiveData);
                     if (primaryPublic?.parameters is RsaParms parms)
                     {
                         return ((Tpm2bPublicKeyRsa)(primaryPublic.unique)).buffer;
