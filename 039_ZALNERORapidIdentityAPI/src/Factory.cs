@@ -107,8 +107,11 @@ namespace ZALNERO.RapidIdentityAPI
             // from configuration.
             this._classList = new Dictionary<string, string>();
 
-            // The server entry is always added, even when its setting is empty.
-            this._classList.Add(ck_ServerAPIClass, APIClassName);
+            // The server entry is added only when its setting is present.
+            if (!string.IsNullOrEmpty(APIClassName))
+            {
+                this._classList.Add(ck_ServerAPIClass, APIClassName);
+            }
 
             // compatible with scenarios where the client class is not needed
 
@@ -233,7 +236,7 @@ namespace ZALNERO.RapidIdentityAPI
             {
                 string apiClassDLL = this._classList[Factory.key_Logging];
 
-                return this.InstantiateAPI(apiClassDLL) as ILog;
+                return ClassLoader.InstantiateAPI(apiClassDLL, string.Empty, new CommonLog()) as ILog;
             }
 
             // load defaults

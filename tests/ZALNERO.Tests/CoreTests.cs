@@ -40,6 +40,11 @@ namespace ZALNERO.Tests
             Assert.IsType<ZALNERO.Accounts.Windows.LocalAccount>((factory as IFactory2).NewLocalAccountHelper());
             Assert.IsType<ZALNERO.Auth.CP.UserAuthPromptViewModel>(factory.InstantiateAPI("ZALNERO.Auth.dll;ZALNERO.Auth.UserAuthPromptViewModel", "CP"));
             Assert.Throws<TypeLoadException>(() => factory.InstantiateAPI("ZALNERO.dll;ZALNERO.Classes.Settings", "CP"));
+
+            // A configuration that names no server class gets the built-in one.
+            ISettings settings = new Settings();
+            settings.SetSettingAsString("Communications", "RestURL", "http://127.0.0.1:5080");
+            Assert.IsType<ZALNERO.Communications.Rest>(new Factory(settings).NewServerInstance());
         }
 
         [Fact]
