@@ -229,8 +229,8 @@ namespace ZALNERO.Server.Agreement
                     if (clientresponse != null)
                     {
                         // type is lowercased before Enum.Parse because the enum members are all
-                        // lowercase; a null type throws here and is not caught.
-                        string singleAuthenticationType = clientresponse.type.ToLower();
+                        // lowercase; a null type stays null and makes Enum.Parse throw below.
+                        string singleAuthenticationType = clientresponse.type?.ToLower();
 
                         try
                         {
