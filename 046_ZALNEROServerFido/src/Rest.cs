@@ -110,7 +110,7 @@ namespace ZALNERO.Server.Fido
                     // A failure body that is not an ErrorMessage throws here, out of this method.
                     ErrorMessage errorMessage = JsonConvert.DeserializeObject<ErrorMessage>(responseMessage.Content.ReadAsStringAsync().Result); // not much we can do here, but this will throw an exception if we cannot cast the object.
 
-                    logger.Trace("Device details server failure: " + errorMessage.message);
+                    logger.Trace("Device details server failure: " + errorMessage?.message);
 
                     // The server answers Forbidden when the user has no registered key; other
                     // failure codes give no message.
