@@ -22,10 +22,9 @@ namespace ZALNERO.Auth.Configuration.CP
         /// </summary>
         private const int TIMEOUT_TIME = 62;
         /// <summary>
-        /// Static, so the count covers every instance in the process. Only the first tick ever
-        /// reorders the windows, and later dialogs skip that step.
+        /// Per instance, so each dialog runs the z-order block on its own first tick.
         /// </summary>
-        private static ulong tickNumber = 0Ul;
+        private ulong tickNumber = 0Ul;
         private DispatcherTimer inactivityTimer;
 
         public Adminlogin UIWindow { get; set; }

@@ -33,9 +33,9 @@ namespace ZALNERO.Forgot.CP
         private string recoveryToken = string.Empty;
         private int _CurrentStep = 0;
         /// <summary>
-        /// Static, so it is shared by every instance in the process.
+        /// Per instance, so each dialog runs the z-order block on its own first tick.
         /// </summary>
-        private static ulong tickNumber = 0;
+        private ulong tickNumber = 0;
         /// <summary>
         /// Value in seconds, compared with idle input time by OnInactivityTimerTick.
         /// </summary>
@@ -1212,8 +1212,7 @@ namespace ZALNERO.Forgot.CP
         #region Privates
         /// <summary>
         /// setZOrderTimer fires once, one second after start, and stops itself on its first tick.
-        /// tickNumber is static, so only the first such tick in the whole process moves any
-        /// windows. The window-position calls below make this dialog topmost and push LogonUI to
+        /// tickNumber is per instance, so each dialog's first tick moves the windows. The window-position calls below make this dialog topmost and push LogonUI to
         /// the bottom without activating it. A handle of 0 skips the matching call.
         /// </summary>
         protected override void CreateCommandButtons()
