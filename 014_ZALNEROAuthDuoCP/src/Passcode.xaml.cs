@@ -224,7 +224,7 @@ namespace ZALNERO.Auth.Duo.CP
             {
                 //Reset the visibility back to data accepting from user.
                 txtPasscode.Visibility = Visibility.Visible;
-                txtPasscodeMask.Visibility = Visibility.Visible;
+                txtPasscodeMask.Visibility = txtPasscode.Password.Length == 0 ? Visibility.Visible : Visibility.Hidden;
                 // The eye icon stays hidden either way; PasscodeChanged shows it again on the next
                 // edit.
                 imgEye.Visibility = Visibility.Hidden;
