@@ -1063,6 +1063,7 @@ namespace ZALNERO.Forgot.CP
             myTextBox.KeyUp += delegate (object sender, KeyEventArgs e)
             {
                 ConcealPassword(myPassBox, myTextBox);
+                myTextBox.Text = placeHolder;
             };
 
             myPassBox = new PasswordBox();
