@@ -109,12 +109,11 @@ namespace ZALNERO.Auth.Duo
 				// dispatcher messages below. This keeps the screen responsive during the request.
 				Task.Run(async () =>
 				{
-					IRapidIdentityAPI api = new RapidIdentityAPI.Factory(_pluginSettings).NewServerInstance();
-					api.Initialize(_pluginSettings);
-					API = api.GetDuoAPI() as IDuoAPI;
-
 					try
 					{
+						IRapidIdentityAPI api = new RapidIdentityAPI.Factory(_pluginSettings).NewServerInstance();
+						api.Initialize(_pluginSettings);
+						API = api.GetDuoAPI() as IDuoAPI;
 						waitingForServer = true;
 						var request = new DuoEnrollStatusRequest()
 						{

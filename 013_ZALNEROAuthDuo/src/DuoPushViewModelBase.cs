@@ -144,12 +144,12 @@ namespace ZALNERO.Auth.Duo
 
 				Task.Run(async () =>
 				{
-					IRapidIdentityAPI api = new RapidIdentityAPI.Factory(_pluginSettings).NewServerInstance();
-					api.Initialize(_pluginSettings);
-					API = api.GetDuoAPI() as IDuoAPI;
-					_authenticationStarted = true;
 					try
 					{
+						IRapidIdentityAPI api = new RapidIdentityAPI.Factory(_pluginSettings).NewServerInstance();
+						api.Initialize(_pluginSettings);
+						API = api.GetDuoAPI() as IDuoAPI;
+						_authenticationStarted = true;
 						waitingForServer = true;
 						var request = new DuoAuthRequest()
 						{
