@@ -141,7 +141,7 @@ namespace ZALNERO.Server.Forgot
                 // The type is lowercased before parsing because Enum.Parse without ignoreCase is
                 // case-sensitive, so it matches only enum names written in lowercase, such as
                 // mfa_policy.
-                type = authnstepone.type.ToLower();
+                type = authnstepone.type?.ToLower();
                 
                 try
                 {
@@ -226,7 +226,7 @@ namespace ZALNERO.Server.Forgot
                     TypeNameHandling = TypeNameHandling.None,
                     NullValueHandling = NullValueHandling.Ignore
                 });
-                type = authnstepone.type.ToLower();
+                type = authnstepone.type?.ToLower();
                 
                 try
                 {

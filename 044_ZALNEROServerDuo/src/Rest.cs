@@ -481,7 +481,7 @@ namespace ZALNERO.Server.Duo
                     // The type is lowercased before parsing, so it only matches enum member names
                     // that are all lowercase. An unparsable type leaves enumType as error and
                     // falls to the default case.
-                    string sType = forgotAuthnStepTwoResponse.type.ToLower();
+                    string sType = forgotAuthnStepTwoResponse.type?.ToLower();
                     AuthenticationType enumType = AuthenticationType.error;
                     try
                     {

@@ -179,9 +179,9 @@ namespace ZALNERO.Server.Email
                         NullValueHandling = NullValueHandling.Ignore,
                     });
                     // Enum.Parse is called without ignoreCase, so the type is lower-cased to match
-                    // the lower-case member names. A null type throws here, and nothing in this
-                    // method catches it.
-                    string authTypeName = bodyResponse.type.ToLower();
+                    // the lower-case member names. A null type stays null and makes Enum.Parse throw
+                    // below.
+                    string authTypeName = bodyResponse.type?.ToLower();
                     try
                     {
                         enumValue = (AuthenticationType)Enum.Parse(typeof(AuthenticationType), authTypeName);

@@ -114,7 +114,7 @@ namespace ZALNERO.Server.Pictograph {
                     // still sees only null and an empty cookie.
                     ErrorMessage response2 = JsonConvert.DeserializeObject<ErrorMessage>(
                         response.Content.ReadAsStringAsync().Result );
-                    log.Trace( "Pictograph load picture server failure: " + response2.message );
+                    log.Trace( "Pictograph load picture server failure: " + response2?.message );
 
                     cookie = string.Empty;
 

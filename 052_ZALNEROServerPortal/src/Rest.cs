@@ -244,9 +244,9 @@ namespace ZALNERO.Server.Portal
                     {
                         string authnTypeString = result.type;
                         // Lower-casing before Enum.Parse makes a mixed-case type from the service
-                        // match the lower-case enum names. A null type throws here, outside the
-                        // try around the parse.
-                        authnTypeString = authnTypeString.ToLower();
+                        // match the lower-case enum names. A null type stays null and makes Enum.Parse
+                        // throw inside the try.
+                        authnTypeString = authnTypeString?.ToLower();
 
                         try
                         {
