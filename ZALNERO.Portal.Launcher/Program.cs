@@ -33,7 +33,7 @@ namespace ZALNERO.Portal.Launcher
             string encodedUrl = "";
             string url = "";
             string secret = "";
-            string cd = "";
+            string encryptedCreds = "";
 
             try
             {
@@ -116,13 +116,13 @@ namespace ZALNERO.Portal.Launcher
 
                     // If the folder exists but creds.txt does not, this throws and the outer catch
                     // skips the delete, leaving the folder in place.
-                    cd = File.ReadAllText(cdPath);
+                    encryptedCreds = File.ReadAllText(cdPath);
 
                     log.Information("ZALNERO.Portal.Launcher:Directory read :" + cdPath);
                     try
                     {
                         byte[] decSec;
-                        factory.NewDefaultCrypto().UnProtect(Encoding.Default.GetBytes(cd), out decSec);
+                        factory.NewDefaultCrypto().UnProtect(Encoding.Default.GetBytes(encryptedCreds), out decSec);
                         secret = Encoding.Default.GetString(decSec);
                         APISecurity.WipeArray(ref decSec);
                         log.Information("ZALNERO.Portal.Launcher: Cred dycrypt successfully");

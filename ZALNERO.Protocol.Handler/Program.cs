@@ -33,9 +33,9 @@ namespace ZALNERO.Protocol.Handler
         static extern bool GetComputerNameEx(COMPUTER_NAME_FORMAT NameType, StringBuilder lpBuffer, ref uint lpnSize);
         private static bool GetCacheCred(out string Password, ILog log, IFactory factory)
         {
-            bool val = false;
-            string raw = "";
-            string cipher = "";
+            bool cacheFound = false;
+            string encrypted = "";
+            string decrypted = "";
             Password = string.Empty;
             try
             {
@@ -45,15 +45,15 @@ namespace ZALNERO.Protocol.Handler
                 string file_path = Path.Combine(procometrixdir, "creds.txt");
                 if (!Directory.Exists(procometrixdir))
                 {
-                    val = false;
+                    cacheFound = false;
                     log.Information("IA.Protocol.Handler:GetCacheCred Directory not exists :" + procometrixdir);
-                    return val;
+                    return cacheFound;
                 }
-                val = true;
+                cacheFound = true;
                 // The result turns true as soon as the directory exists, so a true return means a
                 // cached secret was found, not that it decrypted. Any failure after this point,
                 // including a failed read, still leads to the credential store step below.
-                raw = File.ReadAllText(file_path);
+                encrypted = File.ReadAllText(file_path);
                 log.Information("IA.Protocol.Handler:GetCacheCred Directory read :...");
                 try
                 {
@@ -62,14 +62,14 @@ namespace ZALNERO.Protocol.Handler
                     var crypto = factory.NewDefaultCrypto();
                     // Encoding.Default is the machine's ANSI code page. The bytes decrypt
                     // correctly only if the writer used the same encoding on the same machine.
-                    crypto.UnProtect(Encoding.Default.GetBytes(raw), out outputBytes);
-                    cipher = Encoding.Default.GetString(outputBytes);
+                    crypto.UnProtect(Encoding.Default.GetBytes(encrypted), out outputBytes);
+                    decrypted = Encoding.Default.GetString(outputBytes);
                     // Clears the decrypted bytes. The string copy in Password still holds the
                     // secret.
                     APISecurity.WipeArray(ref outputBytes);
 
                     log.Information("IA.Protocol.Handler:GetCacheCred Cred dycrypt successfully clearCRED :...");
-                    Password = cipher;
+                    Password = decrypted;
                 }
                 catch (Exception e)
                 {
@@ -85,7 +85,7 @@ namespace ZALNERO.Protocol.Handler
             {
                 log.Information("IA.Protocol.Handler:GetCacheCred Exception while retrive creds from directory: " + ex.Message);
             }
-            if (val == true)
+            if (cacheFound == true)
             {
                 try
                 {
@@ -117,7 +117,7 @@ namespace ZALNERO.Protocol.Handler
                 }
             }
 
-            return val;
+            return cacheFound;
         }
         static void Main(string[] args)
         {
@@ -154,23 +154,23 @@ namespace ZALNERO.Protocol.Handler
                 {
                     string str = string.Empty;
                     String username = string.Empty;
-                    bool GetCreds = false;
+                    bool foundCachedPassword = false;
 
                     log.Information("IA.Protocol.Handler: Start credentials found.");
                     string password;
                     // This call also stores a newly found password, so the Load below can already
                     // see it.
-                    GetCreds = GetCacheCred(out password, log, fact);
+                    foundCachedPassword = GetCacheCred(out password, log, fact);
 
-                    string username1 = System.IO.Path.GetInvalidFileNameChars()
+                    string windowsUserName = System.IO.Path.GetInvalidFileNameChars()
                .Aggregate(Environment.UserName, (current, c) => current.Replace(c, '-'));
-                    string target_user1 = username1 + " cred";
+                    string credentialTarget = windowsUserName + " cred";
 
-                    log.Information("IA.Protocol.Handler: Start credentials found. target " + target_user1);
+                    log.Information("IA.Protocol.Handler: Start credentials found. target " + credentialTarget);
 
                     using (var cred = new Credential())
                     {
-                        cred.Target = target_user1;
+                        cred.Target = credentialTarget;
 
                         if (cred.Load())
                         {
@@ -180,7 +180,7 @@ namespace ZALNERO.Protocol.Handler
                             username = cred.Username;
                             // A password just read from disk takes precedence over the one
                             // previously stored.
-                            if (!GetCreds)
+                            if (!foundCachedPassword)
                             {
                                 password = cred.Password;
                             }

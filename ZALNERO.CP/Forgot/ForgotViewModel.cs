@@ -1486,9 +1486,9 @@ namespace ZALNERO.Forgot.CP
             {
                 if (!string.IsNullOrEmpty(_Password.Password))
                 {
-                    var stepTwoResponse = ForgotPasswordTest(_Password.Password);
+                    var passwordTestResponse = ForgotPasswordTest(_Password.Password);
                     await Task.Delay(TimeSpan.FromMilliseconds(100));
-                    if (stepTwoResponse.Success)
+                    if (passwordTestResponse.Success)
                     {
                         var response = ForgotPasswordUpdate(_Password.Password);
                         await Task.Delay(TimeSpan.FromMilliseconds(100));
@@ -1509,9 +1509,9 @@ namespace ZALNERO.Forgot.CP
                         VerificationResult = false;
                         // When the server sends details, they have already been shown to the user,
                         // so isErrorDetail stops the generic "Invalid Password" message below.
-                        if (stepTwoResponse.details != null)
+                        if (passwordTestResponse.details != null)
                         {
-                            ShowUserMessage(stepTwoResponse.details);
+                            ShowUserMessage(passwordTestResponse.details);
                             isErrorDetail = true;
                         }
                         else
@@ -1775,14 +1775,14 @@ namespace ZALNERO.Forgot.CP
                 return true;
 
             var strUseragreementid = _user.SessionAccount.GetSettingAsString("useridentity", "useragreementid");
-            var strUseragreementeverytime = _user.SessionAccount.GetSettingAsBool("useridentity", "useragreementeverytime");
+            var showAgreementEveryTime = _user.SessionAccount.GetSettingAsBool("useridentity", "useragreementeverytime");
 
             IFactory factory = new Factory(_pluginSettings);
 
             var useragreement = factory.NewAuthAgreement();
             useragreement.AgreementClassName = "ZALNERO.Auth.Agreement.dll;ZALNERO.Auth.Agreement.MainWindow";
             useragreement.Enabled = true;
-            useragreement.ShowUserAgreementEveryTime = strUseragreementeverytime;
+            useragreement.ShowUserAgreementEveryTime = showAgreementEveryTime;
             useragreement.UserAgreementId = strUseragreementid;
 
             // DisplayPlatform must be set before CreateInstance, because the plugin is created for

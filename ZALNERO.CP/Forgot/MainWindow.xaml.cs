@@ -54,20 +54,20 @@ namespace ZALNERO.Forgot.CP
             log.Debug("Forgot My Account: get new empty settings");
             // An empty configuration that the callback fills with the current state. The parent
             // window handle is read from its "state" section.
-            Interfaces.ISettings result = factory.NewConfiguration(null);
+            Interfaces.ISettings state = factory.NewConfiguration(null);
 
             log.Debug("Forgot My Account: get the current state via callback");
-            _callback.GetCurrentState(result);
+            _callback.GetCurrentState(state);
 
             // Zero means no sign-in screen handle. In that case neither window is disabled nor
             // re-enabled, and the view model gets zero for both handles.
             int hwndCurrentLogonUI = 0;
             // Determine if we have the handle to the Windows LogonUI so we can disable its window
             // disable the others windows under active desktop so that we will have modal effect
-            if (result.SectionExists("state") && result.SettingExists("state", "parentwindowhandle"))
+            if (state.SectionExists("state") && state.SettingExists("state", "parentwindowhandle"))
             {
                 log.Debug("Forgot My Account: have state settings - retrieve handle to parent window");
-                hwndCurrentLogonUI = result.GetSettingAsInt32("state", "parentwindowhandle");
+                hwndCurrentLogonUI = state.GetSettingAsInt32("state", "parentwindowhandle");
                 log.Debug(string.Format("handle: {0}", hwndCurrentLogonUI));
             }
 
@@ -339,9 +339,9 @@ namespace ZALNERO.Forgot.CP
         {
             // A non-OK result from the MFA dialog is passed through as it is. Declining the user
             // agreement or failing NextStep gives Cancel.
-            WVCDialogResult fetchtype = (_viewModel as ForgotViewModel).ShowMFADialog();
+            WVCDialogResult mfaResult = (_viewModel as ForgotViewModel).ShowMFADialog();
 
-            if (fetchtype == WVCDialogResult.OK)
+            if (mfaResult == WVCDialogResult.OK)
             {
                 // In the MFA flow the step is set only after the agreement is accepted, just
                 // before the password update.
@@ -364,13 +364,13 @@ namespace ZALNERO.Forgot.CP
                                 return WVCDialogResult.Cancel;
                             }
                         }
-                        catch (Exception) { return fetchtype; }
+                        catch (Exception) { return mfaResult; }
                     }
                     return WVCDialogResult.Cancel;
                 }
                 return WVCDialogResult.Cancel;
             }
-            return fetchtype;
+            return mfaResult;
         }
 
         /// <summary>

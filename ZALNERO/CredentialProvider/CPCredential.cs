@@ -567,7 +567,7 @@ namespace ZALNERO.CredentialProvider
             (authKeeper as IRapidIdentityClient).SetCallback(this);
 
             bool success = false;
-            bool gettingPrompt = false;
+            bool authenticated = false;
             try
             {
                 log.Debug("PromptForChangePassword...attempt");
@@ -591,7 +591,7 @@ namespace ZALNERO.CredentialProvider
                 log.Debug("PromptForChangePassword: failure authenticating a user: " + e.ToString());
             }
 
-            if (gettingPrompt)
+            if (authenticated)
             {
                 string username = UserObj.SessionAccount.GetSettingAsString("useridentity", "username");
                 log.Debug("user name: " + username);
@@ -645,11 +645,11 @@ namespace ZALNERO.CredentialProvider
             (authKeeper as IRapidIdentityClient).SetCallback(this);
 
             bool success = false;
-            bool gettingPrompt = false;
+            bool authenticated = false;
             try
             {
                 Log.Debug("prompting for user...attempt");
-                gettingPrompt = authKeeper.AuthenticateAnyUser(currentUser, "CP");
+                authenticated = authKeeper.AuthenticateAnyUser(currentUser, "CP");
                 Log.Debug($"prompting for user after getting prompt... IS_PASSWORD_EXPIRED_PROCESS {IS_PASSWORD_EXPIRED_PROCESS} ");
                 Log.Debug("prompting for user...complete");
             }
@@ -658,7 +658,7 @@ namespace ZALNERO.CredentialProvider
                 Log.Debug("failure authenticating a user: " + e.ToString());
             }
 
-            if (gettingPrompt)
+            if (authenticated)
             {
                 string username = currentUser.SessionAccount.GetSettingAsString("useridentity", "username");
                 Log.Debug("user name: " + username);
@@ -686,11 +686,11 @@ namespace ZALNERO.CredentialProvider
             IAuthentication authKeeper = factory.NewCredClientInstance("");
 
             bool success = false;
-            bool gettingPrompt = false;
+            bool authenticated = false;
             try
             {
                 Log.Debug("prompting for user...attempt");
-                gettingPrompt = authKeeper.AuthenticateAnyUser(newUser, "");
+                authenticated = authKeeper.AuthenticateAnyUser(newUser, "");
                 Log.Debug("prompting for user...complete");
             }
             catch (Exception e)
@@ -698,7 +698,7 @@ namespace ZALNERO.CredentialProvider
                 Log.Debug("failure authenticating a user: " + e.ToString());
             }
 
-            if (gettingPrompt)
+            if (authenticated)
             {
                 string username = newUser.SessionAccount.GetSettingAsString("useridentity", "username");
                 Log.Debug("user name: " + username);
@@ -990,7 +990,7 @@ namespace ZALNERO.CredentialProvider
             return result;
         }
 
-        private bool IsPasswordChange(string OldPassword, string NewPassword)
+        private bool TryChangePassword(string OldPassword, string NewPassword)
         {
             bool result = false;
             IFactory factory = new RapidIdentityAPI.Factory("Server.configuration");
@@ -1194,7 +1194,7 @@ namespace ZALNERO.CredentialProvider
                                 log.Debug("using existing account old password in string old password  ... new password ...");
                                 if (!String.IsNullOrWhiteSpace(OldPassword) && !String.IsNullOrWhiteSpace(NewPassword))
                                 {
-                                    IS_LAST_PASSWORD_CHANGE_SUCCESSFUL = IsPasswordChange(OldPassword, NewPassword);
+                                    IS_LAST_PASSWORD_CHANGE_SUCCESSFUL = TryChangePassword(OldPassword, NewPassword);
                                 }
                                 CacheLocalPassword(sessionUserName, NewPassword, credCrypt);
                             }
@@ -1207,7 +1207,7 @@ namespace ZALNERO.CredentialProvider
                                 log.Debug($"GetSerialization:Get old password .... new passord....");
                                 if (!String.IsNullOrWhiteSpace(OldPassword) && !String.IsNullOrWhiteSpace(NewPassword))
                                 {
-                                    IS_LAST_PASSWORD_CHANGE_SUCCESSFUL = IsPasswordChange(OldPassword, NewPassword);
+                                    IS_LAST_PASSWORD_CHANGE_SUCCESSFUL = TryChangePassword(OldPassword, NewPassword);
                                 }
                             }
                             catch (Exception ex)
@@ -1237,7 +1237,7 @@ namespace ZALNERO.CredentialProvider
                         user = PromptForChangePassword(CurrentUserObj, out OldPassword, out NewPassword);
                         if (!String.IsNullOrWhiteSpace(OldPassword) && !String.IsNullOrWhiteSpace(NewPassword))
                         {
-                            IS_LAST_PASSWORD_CHANGE_SUCCESSFUL = IsPasswordChange(OldPassword, NewPassword);
+                            IS_LAST_PASSWORD_CHANGE_SUCCESSFUL = TryChangePassword(OldPassword, NewPassword);
                         }
                         if (IS_LAST_PASSWORD_CHANGE_SUCCESSFUL)
                         {

@@ -197,13 +197,13 @@ namespace ZALNERO.Auth.Password.CP
         {
             if (Utilities.ISConnection)
             {
-                bool bExpecteduser = user.SessionAccount.GetSettingAsBool("useridentity", "passwordrelatedbuttons");
-                ((PasswordViewModelBase)_viewModel).DisplayPasswordRelatedButtons = bExpecteduser;
+                bool shouldShowPasswordRelatedButtons = user.SessionAccount.GetSettingAsBool("useridentity", "passwordrelatedbuttons");
+                ((PasswordViewModelBase)_viewModel).DisplayPasswordRelatedButtons = shouldShowPasswordRelatedButtons;
                 _viewModel.User = user;
 
                 if (!((PasswordViewModelBase)_viewModel).IsForgotEnableForUser(user) ||
                     _viewModel.User.SessionAccount.GetSettingAsBool("useridentity", "invaliduser")
-                    || bExpecteduser)
+                    || shouldShowPasswordRelatedButtons)
                 {
                     user.SessionAccount.SetSettingAsString("useridentity", "passwordrecoveryid", string.Empty);
 

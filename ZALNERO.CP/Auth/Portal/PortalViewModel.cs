@@ -187,14 +187,14 @@ namespace ZALNERO.Auth.Portal.CP
                     grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(330, GridUnitType.Star) });
                     grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(20, GridUnitType.Star) });
                     grid.Width = 392;
-                    var txtBlock = BuildTitleRichTextBox(q);
+                    var txtBlock = BuildQuestionTextBlock(q);
                     Grid.SetColumn(txtBlock, 0);
                     Grid.SetRow(txtBlock, 0);
                     grid.Children.Add(txtBlock);
 
                     UIStackPanel.Children.Add(grid);
-                    var testbox = BuildPassBox(q, placeHolder, UIStackPanel);
-                    testbox.PasswordChanged += delegate (Object sender, RoutedEventArgs e)
+                    var answerBox = BuildPassBox(q, placeHolder, UIStackPanel);
+                    answerBox.PasswordChanged += delegate (Object sender, RoutedEventArgs e)
                     {
                         // Each handler checks all boxes, not only the one that changed, so
                         // clearing any single answer disables Next again.
@@ -205,7 +205,7 @@ namespace ZALNERO.Auth.Portal.CP
                         }
                         NextButton.IsEnabled = true;
                     };
-                    _PassBoxList.Add(testbox);
+                    _PassBoxList.Add(answerBox);
                 }
             }
             else
@@ -241,7 +241,7 @@ namespace ZALNERO.Auth.Portal.CP
             label.Focusable = true;
             return label;
         }
-        private TextBlock BuildTitleRichTextBox(string caption)
+        private TextBlock BuildQuestionTextBlock(string caption)
         {
             var textblock = new System.Windows.Controls.TextBlock()
             {

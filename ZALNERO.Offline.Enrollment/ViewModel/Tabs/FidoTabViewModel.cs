@@ -656,15 +656,15 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
                 WebAuthnKeyName = NormalizedFidoDeviceName
             };
             var serializedFidoUpdatePayload = JsonConvert.SerializeObject(keyObj);
-            var serializedDeleteResult = await Task.Run(() =>
+            var serializedUpdateResult = await Task.Run(() =>
             {
                 var result = TcpService.Instance.SendRequest("UpdateFidoDevice", serializedFidoUpdatePayload);
                 return result;
             });
             // The service is expected to answer with a JSON boolean, where true means the rename
             // was applied. Failure leaves the edit view open with an error.
-            bool deleteResult = !string.IsNullOrWhiteSpace(serializedDeleteResult) && JsonConvert.DeserializeObject<bool>(serializedDeleteResult);
-            if (deleteResult)
+            bool updateResult = !string.IsNullOrWhiteSpace(serializedUpdateResult) && JsonConvert.DeserializeObject<bool>(serializedUpdateResult);
+            if (updateResult)
             {
                 RefreshAndShowDashboard();
             }

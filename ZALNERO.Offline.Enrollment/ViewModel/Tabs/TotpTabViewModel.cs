@@ -391,8 +391,8 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
             // TotpSeed holds the Base32 text from GetTotpEnrollmentUri; it is decoded to raw bytes
             // first, so the stored ciphertext covers the secret bytes rather than its Base32
             // spelling.
-            var base32TotpSeed = Encrypter.FromBase32String(TotpSeed);
-            CryptoDataObject encryptedTotpSeed = Encrypter.EncryptData(cryptoKeyObject, base32TotpSeed);
+            var totpSeedBytes = Encrypter.FromBase32String(TotpSeed);
+            CryptoDataObject encryptedTotpSeed = Encrypter.EncryptData(cryptoKeyObject, totpSeedBytes);
 
             // The ciphertext, IV and MAC are stored as Base64 text so the record serializes to
             // JSON for the save request.

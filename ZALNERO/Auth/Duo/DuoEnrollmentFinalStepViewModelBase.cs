@@ -183,8 +183,8 @@ namespace ZALNERO.Auth.Duo
 		{
 			var _log = (new RapidIdentityAPI.Factory(PluginSettings)).NewLogInstance();
 			int iteration = 1;
-			bool isRetryFailed = false;
-			while (iteration <= 3 && !isRetryFailed)
+			bool removed = false;
+			while (iteration <= 3 && !removed)
 			{
 				try
 				{
@@ -197,7 +197,7 @@ namespace ZALNERO.Auth.Duo
 						Directory.Delete(userEnrollDir);
 					}
 					// Set after a pass that threw nothing. This ends the retry loop.
-					isRetryFailed = true;
+					removed = true;
 				}
 				catch (Exception ex)
 				{

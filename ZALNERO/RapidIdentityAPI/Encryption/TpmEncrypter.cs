@@ -20,7 +20,7 @@ namespace ZALNERO.RapidIdentityAPI.Encryption
         private const string TPM_PRESENT_CMD_BLOB = "-TPM Present: True";
         private const string TPM_VERSION_CMD_BLOB = "-TPM Version: 2.0";
         private const string TPM_INITIALIZED_CMD_BLOB = "-Is Initialized: True";
-        private const string TPM_LOCKED_CMD_BLOB = "-Is Locked Out: False";
+        private const string TPM_NOT_LOCKED_CMD_BLOB = "-Is Locked Out: False";
         /// <summary>
         /// The big-endian bytes 01 00 01 equal 65537, the same value as RSA_EXPONENT.
         /// </summary>
@@ -80,12 +80,12 @@ namespace ZALNERO.RapidIdentityAPI.Encryption
             TkCreation creationTicket;
             // The returned handle is a transient object, not a session, and the caller must flush
             // it.
-            TpmHandle policySession = tpm.CreatePrimary(rhPrimary, sensCreate, tpmPublic, outsideInfo, pcrSel,
+            TpmHandle primaryKey = tpm.CreatePrimary(rhPrimary, sensCreate, tpmPublic, outsideInfo, pcrSel,
                                                         out pubKeyRsa, out creationData, out creationHash,
                                                         out creationTicket);
 #pragma warning restore 219
 
-            return policySession;
+            return primaryKey;
         }
 
         private static TpmHandle GetGenericPrimaryKey(Tpm2 tpm, out TpmPublic primaryPublicKey, string entropy = "", string sensitiveData = "Root")
@@ -132,12 +132,12 @@ namespace ZALNERO.RapidIdentityAPI.Encryption
             CreationData creationData;
             byte[] creationHash;
             TkCreation creationTicket;
-            TpmHandle policySession = tpm.CreatePrimary(rhPrimary, sensCreate, tpmPublic, outsideInfo, pcrSel,
+            TpmHandle primaryKey = tpm.CreatePrimary(rhPrimary, sensCreate, tpmPublic, outsideInfo, pcrSel,
                                                         out primaryPublicKey, out creationData, out creationHash,
                                                         out creationTicket);
 #pragma warning restore 219
 
-            return policySession;
+            return primaryKey;
         }
 
         private static byte[] Encrypt(Tpm2 tpm, TpmHandle userHandle, byte[] plainBytes)
@@ -305,7 +305,7 @@ namespace ZALNERO.RapidIdentityAPI.Encryption
                     {
                         throw new TssException(error);
                     }
-                    bool TPM_Present = false, TPM_Version2_0 = false, TPM_Initialized = false, TPM_IsLockedOut = false;
+                    bool TPM_Present = false, TPM_Version2_0 = false, TPM_Initialized = false, TPM_NotLockedOut = false;
                     using (StringReader reader = new StringReader(output))
                     {
                         String line;
@@ -330,14 +330,14 @@ namespace ZALNERO.RapidIdentityAPI.Encryption
                             {
                                 TPM_Initialized = true;
                             }
-                            if (TPM_LOCKED_CMD_BLOB.Equals(line))
+                            if (TPM_NOT_LOCKED_CMD_BLOB.Equals(line))
                             {
-                                TPM_IsLockedOut = true;
+                                TPM_NotLockedOut = true;
                             }
                         }
                     }
                     process.WaitForExit();
-                    if (TPM_Present && TPM_Version2_0 && TPM_Initialized && TPM_IsLockedOut)
+                    if (TPM_Present && TPM_Version2_0 && TPM_Initialized && TPM_NotLockedOut)
                     {
                         return true;
                     }

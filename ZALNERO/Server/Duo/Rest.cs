@@ -443,7 +443,7 @@ namespace ZALNERO.Server.Duo
             //Read stored values from session variable
             string Id = user.SessionAccount.GetSettingAsString("useridentity", "passwordrecoveryid");
 
-            var ForgotAuthnStepTwoRequest = new ForgotAuthnStepTwoRequestDuo
+            var stepTwoRequest = new ForgotAuthnStepTwoRequestDuo
             {
                 type = AuthenticationType.duo.ToString(),
                 id = Id,
@@ -458,7 +458,7 @@ namespace ZALNERO.Server.Duo
 
             HttpResponseMessage response = null;
 
-            StringContent content = new StringContent(JsonConvert.SerializeObject(ForgotAuthnStepTwoRequest), Encoding.UTF8, "application/json");
+            StringContent content = new StringContent(JsonConvert.SerializeObject(stepTwoRequest), Encoding.UTF8, "application/json");
             try
             {
                 response = ForgotViewModelBase.client.PostAsync(requestUri, content).Result;

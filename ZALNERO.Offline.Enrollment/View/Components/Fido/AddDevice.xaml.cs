@@ -12,7 +12,7 @@ namespace ZALNERO.Offline.Enrollment.View.Components.Fido
         /// True while the PIN is masked; the mask box's GotFocus uses it to decide whether to hand
         /// focus back to the PasswordBox.
         /// </summary>
-        private bool _IsFidoDevicePinVisible = true;
+        private bool _isFidoDevicePinMasked = true;
 
         public AddDevice()
         {
@@ -56,7 +56,7 @@ namespace ZALNERO.Offline.Enrollment.View.Components.Fido
         {
             // While the PIN is revealed, focus stays in the mask box so the plain text remains
             // shown.
-            if (_IsFidoDevicePinVisible)
+            if (_isFidoDevicePinMasked)
             {
                 FidoDevicePinTextBoxMask.Visibility = Visibility.Hidden;
                 FidoDevicePinPasswordBox.Visibility = Visibility.Visible;
@@ -87,7 +87,7 @@ namespace ZALNERO.Offline.Enrollment.View.Components.Fido
             if (FidoDevicePinPasswordBox.Password.Length > 0)
             {
                 (DataContext as FidoTabViewModel).IsEnrollmentDevicePinVisible = true;
-                _IsFidoDevicePinVisible = false;
+                _isFidoDevicePinMasked = false;
                 FidoDevicePinPasswordBox.Visibility = Visibility.Hidden;
                 FidoDevicePinTextBoxMask.Foreground = Brushes.Black;
                 FidoDevicePinTextBoxMask.Visibility = Visibility.Visible;
@@ -108,7 +108,7 @@ namespace ZALNERO.Offline.Enrollment.View.Components.Fido
                 FidoDevicePinPasswordBox.Focus();
                 FidoDevicePinTextBoxMask.Foreground = Brushes.LightGray;
                 FidoDevicePinTextBoxMask.Visibility = Visibility.Hidden;
-                _IsFidoDevicePinVisible = true;
+                _isFidoDevicePinMasked = true;
             }
         }
     }
