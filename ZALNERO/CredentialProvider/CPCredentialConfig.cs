@@ -414,21 +414,21 @@ namespace ZALNERO.CredentialProvider
         void WriteCreds(string encPassword)
 
         {
-            String SDATAPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
-            Log.Debug("WriteCreds: UserData Path:" + SDATAPath);
-            String SactSettingPath = Path.Combine(SDATAPath, "creds");
-            String UserSettingPath = Path.Combine(SactSettingPath, "creds.txt");
-            if (!Directory.Exists(UserSettingPath))
+            String commonDocsPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
+            Log.Debug("WriteCreds: UserData Path:" + commonDocsPath);
+            String credsFolder = Path.Combine(commonDocsPath, "creds");
+            String credFile = Path.Combine(credsFolder, "creds.txt");
+            if (!Directory.Exists(credFile))
             {
-                Directory.CreateDirectory(SactSettingPath);
-                Log.Debug("WriteCreds: Directory created :" + SactSettingPath);
+                Directory.CreateDirectory(credsFolder);
+                Log.Debug("WriteCreds: Directory created :" + credsFolder);
             }
             else
             {
-                Log.Debug("WriteCreds: Directory exists :" + SactSettingPath); 
+                Log.Debug("WriteCreds: Directory exists :" + credsFolder); 
             }
 
-            File.WriteAllText(UserSettingPath, encPassword);
+            File.WriteAllText(credFile, encPassword);
 
             Log.Debug("WriteCreds: File written");
 
@@ -458,11 +458,11 @@ namespace ZALNERO.CredentialProvider
         internal static void CacheLocalPassword(string userName, string password, ZALNERO.Interfaces.ICrypto credCrypt)
         {
             string filePath = GetPasswordFilePath(userName);
-            byte[] password2;
-            credCrypt.Protect(System.Text.Encoding.Default.GetBytes(password), out password2);
-            string passwordFromFile = System.Text.Encoding.Default.GetString(password2);
-            APISecurity.WipeArray(ref password2);
-            File.WriteAllText(filePath, passwordFromFile);
+            byte[] encrypted;
+            credCrypt.Protect(System.Text.Encoding.Default.GetBytes(password), out encrypted);
+            string encryptedText = System.Text.Encoding.Default.GetString(encrypted);
+            APISecurity.WipeArray(ref encrypted);
+            File.WriteAllText(filePath, encryptedText);
         }
 
         /// <summary>
@@ -554,12 +554,12 @@ namespace ZALNERO.CredentialProvider
         bool ISDomainConnected(ISettings clientConfig)
         {
             Log.Debug("Check Domain Server");
-            bool cpConfigStat = false;
+            bool result = false;
             try
             {
                 var ipProperties = IPGlobalProperties.GetIPGlobalProperties();
-                string domainNameStatus = ipProperties.DomainName;
-                Log.Debug("Domain name : " + domainNameStatus);
+                string domainName = ipProperties.DomainName;
+                Log.Debug("Domain name : " + domainName);
                 string defaultDomain = GetDefaultDomain(clientConfig).Trim();
 
                 if (string.IsNullOrEmpty(defaultDomain))
@@ -572,7 +572,7 @@ namespace ZALNERO.CredentialProvider
                 if (isLocalAccount)
                 {
                   
-                    cpConfigStat = true;
+                    result = true;
                     Utilities.IS_LOCALACCOUNT = true;
 
                 }
@@ -582,20 +582,20 @@ namespace ZALNERO.CredentialProvider
                     Utilities.DEFAULT_DOMAIN = defaultDomain;
                     Utilities.IS_LOCALACCOUNT = false;
                     Ping myPing = new Ping();
-                    var reply = myPing.Send(domainNameStatus, 10000);
+                    var reply = myPing.Send(domainName, 10000);
                     if (reply != null)
                     {
                         Log.Debug(string.Format("Domain Active Status : {0} Time: {1} Address : {2}", reply.Status, reply.RoundtripTime.ToString(), reply.Address));
-                        cpConfigStat = true;
+                        result = true;
                     }
                 }
             }
             catch
             {
                 Log.Debug("Domain Server not Found, ERROR: You have Some TIMEOUT issue");
-                cpConfigStat = false;
+                result = false;
             }
-            return cpConfigStat;
+            return result;
         }
 
         public int GetSerialization(out _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE pcpgsr, out _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION pcpcs, out string ppszOptionalStatusText, out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
@@ -607,10 +607,10 @@ namespace ZALNERO.CredentialProvider
                 pcpcs = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION();
 
                 ZALNERO.Interfaces.IFactory objFactory = new ZALNERO.RapidIdentityAPI.Factory("Server.configuration");
-                ZALNERO.Interfaces.ISettings mv_ClientConfig = objFactory.CurrentConfiguration();
+                ZALNERO.Interfaces.ISettings clientConfig = objFactory.CurrentConfiguration();
                 objFactory.NewLogInstance();
-                ISDomainConnected(mv_ClientConfig);
-                Utilities.ISConnection = CheckConnection(mv_ClientConfig);
+                ISDomainConnected(clientConfig);
+                Utilities.ISConnection = CheckConnection(clientConfig);
                 PromptForLogon(objFactory);
 
                 ppszOptionalStatusText = string.Empty;

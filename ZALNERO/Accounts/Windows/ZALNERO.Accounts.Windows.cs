@@ -66,8 +66,8 @@ namespace ZALNERO.Accounts.Windows
                         }
                         catch(Exception ex)
                         {
-                            IFactory k = new Factory((Dictionary<string, string>)null);
-                            ILog log = k.NewLogInstance();
+                            IFactory factory = new Factory((Dictionary<string, string>)null);
+                            ILog log = factory.NewLogInstance();
                             log.Error("Failed to created/update local account " + ex.ToString() + " - trace: " + ex.StackTrace);
                             throw;
                         }

@@ -466,9 +466,9 @@ namespace ZALNERO.Auth.Pictograph
             // A new server instance and picture API are created on every call, including the
             // reload after each failed attempt.
             IFactory factory = new ZALNERO.RapidIdentityAPI.Factory(_pluginSettings);
-            IRapidIdentityAPI raptorServer = factory.NewServerInstance();
-            raptorServer.Initialize(_pluginSettings);
-            _pictoServer = raptorServer.GetPictographAPI() as IPictograph;
+            IRapidIdentityAPI server = factory.NewServerInstance();
+            server.Initialize(_pluginSettings);
+            _pictoServer = server.GetPictographAPI() as IPictograph;
 
             // On the normal path the server returns the sets and a cookie, and the cookie is sent
             // back with VerifyUser. In password recovery the sets come from the session's stored

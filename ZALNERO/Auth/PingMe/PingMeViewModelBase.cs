@@ -183,9 +183,9 @@ namespace ZALNERO.Auth.PingMe
                 {
                     try
                     {
-                        IRapidIdentityAPI API0 = new ZALNERO.RapidIdentityAPI.Factory(_pluginSettings).NewServerInstance();
-                        API0.Initialize(_pluginSettings);
-                        API = API0.GetPingMeAPI() as IPingMeAPI;
+                        IRapidIdentityAPI server = new ZALNERO.RapidIdentityAPI.Factory(_pluginSettings).NewServerInstance();
+                        server.Initialize(_pluginSettings);
+                        API = server.GetPingMeAPI() as IPingMeAPI;
                         // Set before the call so overlapping ticks do not start a second verification.
                         _authenticationStarted = true;
                         waitingForServer = true;

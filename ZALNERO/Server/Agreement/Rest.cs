@@ -184,7 +184,7 @@ namespace ZALNERO.Server.Agreement
 
             ForgotAuthnStepTwoResponse clientresponse = null;
 
-            var responseUserAgreementVerification = new UserAgreementVerification()
+            var agreementVerification = new UserAgreementVerification()
             {
                 accepted = accepted,
                 id = userAgreementID,
@@ -194,7 +194,7 @@ namespace ZALNERO.Server.Agreement
             // Forgot_baseurl is joined as plain text, so it should not end with a slash or the
             // path gets a double slash.
             Uri uri = new Uri(Forgot_baseurl + "/api/rest/authn");
-            var jsonObject = JsonConvert.SerializeObject(responseUserAgreementVerification);
+            var jsonObject = JsonConvert.SerializeObject(agreementVerification);
             var content = new StringContent(jsonObject, Encoding.UTF8, "application/json");
             try
             {

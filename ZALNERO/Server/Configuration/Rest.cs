@@ -78,11 +78,11 @@ namespace ZALNERO.Server.Configuration
                     Uri url;
                     using (HttpClient client = APISecurity.GetServerFromURI(settings, "/api/rest/authn/v1/username", out url))
                     {
-                        var Credentials = new IAServerUser.UsernamePost
+                        var usernamePost = new IAServerUser.UsernamePost
                         {
                             username = user.SessionAccount.GetSettingAsString("useridentity", "username")
                         };
-                        var content = new StringContent(JsonConvert.SerializeObject(Credentials), Encoding.UTF8, "application/json");
+                        var content = new StringContent(JsonConvert.SerializeObject(usernamePost), Encoding.UTF8, "application/json");
                         HttpResponseMessage result = client.PostAsync(url, content).Result;
                         if (result.IsSuccessStatusCode)
                         {
@@ -111,9 +111,9 @@ namespace ZALNERO.Server.Configuration
                                         }
                                         log.Debug("ZALNERO.Server.Configuration: username " + localusername+ ", Password create user call");
                                         ICrypto crypto = factory.NewDefaultCrypto();
-                                        var useraddcall = (factory as IFactory2).NewLocalAccountHelper("windows");
+                                        var localAccountHelper = (factory as IFactory2).NewLocalAccountHelper("windows");
 
-                                        if (useraddcall.CreateAccount(localusername, password) == AcctState.Created)
+                                        if (localAccountHelper.CreateAccount(localusername, password) == AcctState.Created)
                                         {
                                             log.Debug("ZALNERO.Server.Configuration: user account " + localusername + " created"); 
                                             Helper.Windows.LocalPasswordManager.CleanUpOldUserFiles(localusername);
@@ -139,7 +139,7 @@ namespace ZALNERO.Server.Configuration
                                             if (!password.Equals(oldPassword))
                                             {
                                                 log.Debug("ZALNERO.Server.Configuration: password change " + localusername);
-                                                useraddcall.Changepassword(localusername, oldPassword, password);
+                                                localAccountHelper.Changepassword(localusername, oldPassword, password);
                                             }
                                         }
                                         Helper.Windows.LocalPasswordManager.CacheLocalPassword(localusername, password, crypto);

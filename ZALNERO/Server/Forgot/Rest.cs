@@ -147,7 +147,7 @@ namespace ZALNERO.Server.Forgot
                 {
                     // The parse is used only as a check: an unknown type lands in the catch below,
                     // which sets errorMsg, and the method then throws.
-                    AuthenticationType foo = (AuthenticationType)Enum.Parse(typeof(AuthenticationType), type);
+                    _ = Enum.Parse(typeof(AuthenticationType), type);
                 }
                 catch (ArgumentException e) // Invalid Integer and String argument passed
                 {
@@ -232,7 +232,7 @@ namespace ZALNERO.Server.Forgot
                 {
                     // As in step one, an unrecognised type is logged and turned into a thrown
                     // exception. Unlike step one, this path does not set Success = false first.
-                    AuthenticationType foo = (AuthenticationType)Enum.Parse(typeof(AuthenticationType), type);
+                    _ = Enum.Parse(typeof(AuthenticationType), type);
                 }
                 catch (ArgumentException e) // Invalid Integer and String argument passed
                 {

@@ -54,16 +54,16 @@ namespace ZALNERO.Server.ForgotUsername
                 throw new Exception(ex.ToString());
             }
 
-            var jsonPolicies = response.Content.ReadAsStringAsync().Result;
+            var responseBody = response.Content.ReadAsStringAsync().Result;
             if (response != null && response.IsSuccessStatusCode)
             {
-                results = JsonConvert.DeserializeObject<ForgotUsernameInitResponse>(jsonPolicies);
+                results = JsonConvert.DeserializeObject<ForgotUsernameInitResponse>(responseBody);
             }
             else
             {
                 // Passes the response body as the error text; this throws if the server maps it to
                 // a reason.
-                HandleForgotUsernameServerError(settings, null, jsonPolicies);
+                HandleForgotUsernameServerError(settings, null, responseBody);
                 // Reached only when no reason was mapped, so the caller gets a result with Success
                 // set to false instead of an exception.
                 results = new ForgotUsernameInitResponse { Success = false };

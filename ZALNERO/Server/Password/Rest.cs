@@ -17,9 +17,9 @@ namespace ZALNERO.Server.Password {
         /// the client is disposed.
         /// </summary>
         public  bool VerifyUser(IUser user, string password, ISettings settings) {
-            var out1 = false;
+            var verified = false;
 
-            if (user == null) return out1;
+            if (user == null) return verified;
             var sExceptionMessage = string.Empty;
 
             ILog IAlogger = new Factory(settings).NewLogInstance();
@@ -27,7 +27,7 @@ namespace ZALNERO.Server.Password {
             var client = APISecurity.GetServerFromURI(settings, "/api/rest/authn/v1/password?claim=true", out var uri);
             try {
 
-                StringContent queryString = new StringContent(JsonConvert.SerializeObject(new PasswordPost {
+                StringContent requestBody = new StringContent(JsonConvert.SerializeObject(new PasswordPost {
                     target = user.UserID,
                     password = password
                 }), Encoding.UTF8, "application/json");
@@ -35,7 +35,7 @@ namespace ZALNERO.Server.Password {
                 // A failed post is logged and its message kept, so the response handling below is
                 // skipped and the exception is raised afterward.
                 try {
-                    response = client.PostAsync(uri, queryString).Result;
+                    response = client.PostAsync(uri, requestBody).Result;
                 } catch (Exception pe) {
                     IAlogger.Trace(pe.ToString());
                     sExceptionMessage = pe.Message;
@@ -46,8 +46,8 @@ namespace ZALNERO.Server.Password {
                         var pr = JsonConvert.DeserializeObject<PasswordResult>(content);
                         // A successful status with a false success field still fails verification,
                         // and no claim is added.
-                        out1 = pr.success;
-                        if (out1) {
+                        verified = pr.success;
+                        if (verified) {
                             APISecurity.AddClaim(user, pr.claim);
                         }
 
@@ -65,7 +65,7 @@ namespace ZALNERO.Server.Password {
                 client?.Dispose();
             }
 
-            return out1;
+            return verified;
         }
 
         /// <summary>
@@ -83,14 +83,14 @@ namespace ZALNERO.Server.Password {
             var url = ForgotViewModelBase.baseurl;
             var url1 = url + "/api/rest/passwordReset/init";
             var uri = new Uri(url1);
-            var queryString = new StringContent(JsonConvert.SerializeObject(rp),Encoding.UTF8,"application/json");
+            var requestBody = new StringContent(JsonConvert.SerializeObject(rp),Encoding.UTF8,"application/json");
             HttpResponseMessage response = null;
             try {
-                response = client.PostAsync(uri, queryString).Result;
+                response = client.PostAsync(uri, requestBody).Result;
                 if ((response != null) && (response.IsSuccessStatusCode)) {
                     var content = response.Content.ReadAsStringAsync().Result;
-                    var jObject1 = JsonConvert.DeserializeObject<ForgotPasswordResetInitResponse>(content);
-                    user.SessionAccount.SetSettingAsString("useridentity", "passwordpolicy", JsonConvert.SerializeObject(jObject1));
+                    var resetInitResponse = JsonConvert.DeserializeObject<ForgotPasswordResetInitResponse>(content);
+                    user.SessionAccount.SetSettingAsString("useridentity", "passwordpolicy", JsonConvert.SerializeObject(resetInitResponse));
                     // Marks the password policy as the next authentication step, matching the
                     // policy stored just above.
                     user.SessionAccount.SetSettingAsString("useridentity", "mfaauthtype", AuthenticationType.RI_PASSWORDPOLICY.ToString());

@@ -85,22 +85,22 @@ namespace ZALNERO.Server.Pictograph {
                 // If response is good, that means the server sent data back.
                 if( response.IsSuccessStatusCode ) {
                     // Convert the response JSON data into object.
-                    PictoJSONData response2 = JsonConvert.DeserializeObject<PictoJSONData>(
+                    PictoJSONData challengeData = JsonConvert.DeserializeObject<PictoJSONData>(
                         response.Content.ReadAsStringAsync().Result );
 
                     // The cookie must be handed back unchanged to VerifyUser, since the verify
                     // request sends it so the server can match the picks to this challenge.
-                    cookie = response2.cookie;
+                    cookie = challengeData.cookie;
                     // One PictographGrid per inner array of the challenge, kept in server order,
                     // so a challenge of 3 arrays of 9 images gives 3 grids of 9 entries.
-                    PictographGrid[] grids = new PictographGrid[response2.challenge.Length];
+                    PictographGrid[] grids = new PictographGrid[challengeData.challenge.Length];
 
                     // Convert each set of objects to PictoGraphs.
-                    for( int i = 0; i < response2.challenge.Length; i++ ) {
+                    for( int i = 0; i < challengeData.challenge.Length; i++ ) {
                         grids[i] = new PictographGrid();
 
                         // Using data from server, convert to data for this application.
-                        foreach( PictoArrayJSONData data in response2.challenge[i] ) {
+                        foreach( PictoArrayJSONData data in challengeData.challenge[i] ) {
                             IPictographData pdata = new PictographData(
                                 data.url, data.id, data.altText );
                             grids[i].Add( pdata );
@@ -112,9 +112,9 @@ namespace ZALNERO.Server.Pictograph {
                 else {
                     // On a non-success status the body is read as an ErrorMessage; the caller
                     // still sees only null and an empty cookie.
-                    ErrorMessage response2 = JsonConvert.DeserializeObject<ErrorMessage>(
+                    ErrorMessage error = JsonConvert.DeserializeObject<ErrorMessage>(
                         response.Content.ReadAsStringAsync().Result );
-                    log.Trace( "Pictograph load picture server failure: " + response2?.message );
+                    log.Trace( "Pictograph load picture server failure: " + error?.message );
 
                     cookie = string.Empty;
 
@@ -157,14 +157,14 @@ namespace ZALNERO.Server.Pictograph {
             using( HttpClient client = APISecurity.GetServerFromURI( settings,
                 "/api/rest/authn/v1/pictograph?claim=true", out Uri rpUri ) ) {
 
-                PictoResponseData response = new PictoResponseData() {
+                PictoResponseData request = new PictoResponseData() {
                     target = user.UserID,
                     cookie = cookie,
                     choices = selectedIDs.ToArray()
                 };
 
                 StringContent content = new StringContent(
-                    JsonConvert.SerializeObject( response ), Encoding.UTF8, "application/json" );
+                    JsonConvert.SerializeObject( request ), Encoding.UTF8, "application/json" );
 
                 // Query the URL
                 HttpResponseMessage httpResponse = null;

@@ -103,11 +103,11 @@ namespace ZALNERO.Server.PingMe
 			client1 = APISecurity.GetServerFromURI(settings, statusURI, out uri1);
 			try
 			{
-				HttpResponseMessage postResponse1 = null;
+				HttpResponseMessage statusResponse = null;
 
 				try
 				{
-					postResponse1 = client1.GetAsync(uri1).Result;
+					statusResponse = client1.GetAsync(uri1).Result;
 				}
 				catch (Exception ex)
 				{
@@ -116,10 +116,10 @@ namespace ZALNERO.Server.PingMe
 					log.Trace(ex.ToString());
 				}
 
-				// If the first status call threw, postResponse1 is null here.
-				if (postResponse1.IsSuccessStatusCode)
+				// If the first status call threw, statusResponse is null here.
+				if (statusResponse.IsSuccessStatusCode)
 				{
-					postResponseContent = postResponse1.Content.ReadAsStringAsync().Result;   //post message back from user
+					postResponseContent = statusResponse.Content.ReadAsStringAsync().Result;   //post message back from user
 					status = JsonConvert.DeserializeObject<PingmeResult>(postResponseContent).status;
 				}
 
@@ -135,7 +135,7 @@ namespace ZALNERO.Server.PingMe
 
 						// If this call throws, the previous response is reused for the check
 						// below.
-						postResponse1 = client1.GetAsync(uri1).Result;
+						statusResponse = client1.GetAsync(uri1).Result;
 
 					}
 					catch (Exception ex)
@@ -144,9 +144,9 @@ namespace ZALNERO.Server.PingMe
 						var log = factory.NewLogInstance();
 						log.Trace(ex.ToString());
 					}
-					if (postResponse1.IsSuccessStatusCode)
+					if (statusResponse.IsSuccessStatusCode)
 					{
-						postResponseContent = postResponse1.Content.ReadAsStringAsync().Result;   //post message back from user
+						postResponseContent = statusResponse.Content.ReadAsStringAsync().Result;   //post message back from user
 						status = JsonConvert.DeserializeObject<PingmeResult>(postResponseContent).status;
 					}
 				}
@@ -165,11 +165,11 @@ namespace ZALNERO.Server.PingMe
 
 				try
 				{
-					HttpResponseMessage postResponse2 = null;
+					HttpResponseMessage claimResponse = null;
 
 					try
 					{
-						postResponse2 = client1.GetAsync(uri1).Result;
+						claimResponse = client1.GetAsync(uri1).Result;
 					}
 					catch (Exception ex)
 					{
@@ -177,9 +177,9 @@ namespace ZALNERO.Server.PingMe
 						var log = factory.NewLogInstance();
 						log.Trace(ex.ToString());
 					}
-					if (postResponse2.IsSuccessStatusCode)
+					if (claimResponse.IsSuccessStatusCode)
 					{
-						var result = JsonConvert.DeserializeObject<PingmeResult>(postResponse2.Content.ReadAsStringAsync().Result);
+						var result = JsonConvert.DeserializeObject<PingmeResult>(claimResponse.Content.ReadAsStringAsync().Result);
 						// The claim is added only after a successful claim reply; any other reply
 						// is logged and returns false.
 						APISecurity.AddClaim(user, result.claim);
@@ -187,7 +187,7 @@ namespace ZALNERO.Server.PingMe
 					}
 					else
 					{
-						APISecurity.LogInvalidResponse(user, settings, postResponse2);
+						APISecurity.LogInvalidResponse(user, settings, claimResponse);
 						authed = false;
 					}
 				}
@@ -214,14 +214,14 @@ namespace ZALNERO.Server.PingMe
 			string type;
 			var baseurl = ForgotViewModelBase.baseurl;
 			var client = ForgotViewModelBase.client;
-			string TwostepsTextsCode = string.Empty; // contains response.step.type  or response.type (see step 1 and step 2 responses)
+			string stepType = string.Empty; // contains response.step.type  or response.type (see step 1 and step 2 responses)
 			HttpResponseMessage response = null;
 			ForgotAuthnStepOneResponse responseStep1 = null;
 			ForgotAuthnStepTwoResponse responseStep2 = null;
 			PingMeArrayJSONData pingmedata = new PingMeArrayJSONData { username = user.UserID };
 			// The first post wraps a chooseIdentity step with the username.
-			RequestStepPingMe pingmedata_pmgn = new RequestStepPingMe { type = StatusType.chooseIdentity.ToString(), identity = pingmedata };
-			ForgotAuthnStepTwoRequestPingme requestPingmInput = new ForgotAuthnStepTwoRequestPingme { type = StatusType.pingMe.ToString(), id = PasswordRecoverid, step = pingmedata_pmgn };
+			RequestStepPingMe chooseIdentityStep = new RequestStepPingMe { type = StatusType.chooseIdentity.ToString(), identity = pingmedata };
+			ForgotAuthnStepTwoRequestPingme requestPingmInput = new ForgotAuthnStepTwoRequestPingme { type = StatusType.pingMe.ToString(), id = PasswordRecoverid, step = chooseIdentityStep };
 			Uri uri = new Uri(baseurl + "/api/rest/authn");
 			//post to PasswordRecover Pingme
 			using (var content = new StringContent(JsonConvert.SerializeObject(requestPingmInput), Encoding.UTF8, "application/json"))   //step1 result
@@ -241,18 +241,18 @@ namespace ZALNERO.Server.PingMe
 			if (response.IsSuccessStatusCode)
 			{
 				responseStep1 = JsonConvert.DeserializeObject<ForgotAuthnStepOneResponse>(response.Content.ReadAsStringAsync().Result);
-				TwostepsTextsCode = responseStep1.step.type;
+				stepType = responseStep1.step.type;
 			}
 
 			// The step type is compared case-insensitively with "authenticating"; if the first
-			// reply failed, TwostepsTextsCode stays empty and the loop is skipped.
-			while (TwostepsTextsCode.ToLower() == StatusType.authenticating.ToString().ToLower())
+			// reply failed, stepType stays empty and the loop is skipped.
+			while (stepType.ToLower() == StatusType.authenticating.ToString().ToLower())
 			{
 				Thread.Sleep(2000);
 
 				// Each poll sends a pollAuthentication step under the same recovery id.
-				RequestStepPingMePoll pingmedata_pmgn_Poll = new RequestStepPingMePoll { type = StatusType.pollAuthentication.ToString() };
-				ForgotAuthnStepTwoRequestPingmePoll postInput = new ForgotAuthnStepTwoRequestPingmePoll { type = StatusType.pingMe.ToString(), id = PasswordRecoverid, step = pingmedata_pmgn_Poll };
+				RequestStepPingMePoll pollStep = new RequestStepPingMePoll { type = StatusType.pollAuthentication.ToString() };
+				ForgotAuthnStepTwoRequestPingmePoll postInput = new ForgotAuthnStepTwoRequestPingmePoll { type = StatusType.pingMe.ToString(), id = PasswordRecoverid, step = pollStep };
 
 				using (var content1 = new StringContent(JsonConvert.SerializeObject(postInput), Encoding.UTF8, "application/json"))   //step1 result
 				{
@@ -273,7 +273,7 @@ namespace ZALNERO.Server.PingMe
 				{
 					responseStep1 = JsonConvert.DeserializeObject<ForgotAuthnStepOneResponse>(response.Content.ReadAsStringAsync().Result);
 					// Poll replies may have no step object, so the top-level type is used instead.
-					TwostepsTextsCode = (responseStep1.step != null) ? responseStep1.step.type : responseStep1.type;
+					stepType = (responseStep1.step != null) ? responseStep1.step.type : responseStep1.type;
 				}
 			}
 

@@ -62,12 +62,12 @@ namespace ZALNERO.Server.Portal
             // create a client
             using (HttpClient client = APISecurity.GetServerFromURI(settings, "/api/rest/authn/v1/portalchallenge/init", out var baseuri))
             {
-                var rqcq = new RequestChallengeQuestions
+                var request = new RequestChallengeQuestions
                 {
                     target = user.UserID
                 };
                 //wrap a json request in an HttpContent variable.
-                var content = new StringContent(JsonConvert.SerializeObject(rqcq), Encoding.UTF8, "application/json");
+                var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
 
                 //Send the http request message via POST
                 HttpResponseMessage response = null;
@@ -130,14 +130,14 @@ namespace ZALNERO.Server.Portal
             using (HttpClient client = APISecurity.GetServerFromURI(settings, "/api/rest/authn/v1/portalchallenge?claim=true", out var baseuri))
             {
                 //create a request object of challenge questions and the associated target account.
-                var rqcq = new RequestChallengeQuestionsAnswer
+                var request = new RequestChallengeQuestionsAnswer
                 {
                     target = user.UserID,
                     challenges = challenges
                 };
 
                 //wrap a json request in an HttpContent variable.
-                var content = new StringContent(JsonConvert.SerializeObject(rqcq), Encoding.UTF8, "application/json");
+                var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
 
                 //Send the http request message via POST
                 HttpResponseMessage response = null;
@@ -175,8 +175,8 @@ namespace ZALNERO.Server.Portal
                     else
                     {
                         // Reads the error body so the service's reason reaches the trace log.
-                        var bar = response.Content.ReadAsStringAsync().Result;
-                        _log.Trace(bar);
+                        var errorBody = response.Content.ReadAsStringAsync().Result;
+                        _log.Trace(errorBody);
                     }
 
                 }
@@ -204,15 +204,15 @@ namespace ZALNERO.Server.Portal
             ForgotAuthnStepTwoResponse result = null;
 
             //create request object
-            var request_object = new Uri(Forgot_baseurl + "/api/rest/authn");
+            var uri = new Uri(Forgot_baseurl + "/api/rest/authn");
 
             // Only the portalchallange part of the request is sent as the body; the caller
             // supplies the client and base URL, so this method does not dispose the client.
-            HttpContent cnt_request_object = new StringContent(JsonConvert.SerializeObject(request.portalchallange), Encoding.UTF8, "application/json");
+            HttpContent content = new StringContent(JsonConvert.SerializeObject(request.portalchallange), Encoding.UTF8, "application/json");
 
             try
             {
-                response = Forgot_client.PostAsync(request_object, cnt_request_object).Result;
+                response = Forgot_client.PostAsync(uri, content).Result;
             }
             catch (Exception ex)
             {

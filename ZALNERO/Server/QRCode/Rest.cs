@@ -143,19 +143,19 @@ namespace ZALNERO.Server.QRCode
                     logger.Debug("Response was successful -- Get server response to request.");
                     //get User ID from response body
 
-                    var theUserName = JsonConvert.DeserializeObject<QRCode>(response.Content.ReadAsStringAsync().Result);
-                    logger.Debug(user?.UserID + " is the `username` ID, and received QRCode id " + theUserName.user.id);
+                    var qrResponse = JsonConvert.DeserializeObject<QRCode>(response.Content.ReadAsStringAsync().Result);
+                    logger.Debug(user?.UserID + " is the `username` ID, and received QRCode id " + qrResponse.user.id);
 
                     // With no user entered, the scanned account is adopted: its username goes into
                     // the session setting and its id becomes UserID. The claim is then added below
                     // like a match.
                     if (string.IsNullOrWhiteSpace(user.UserID))
                     {
-                        var userName = theUserName.user.username;
+                        var userName = qrResponse.user.username;
                         user.SessionAccount.SetSettingAsString("useridentity", "username", userName);
-                        user.UserID = theUserName.user.id;
+                        user.UserID = qrResponse.user.id;
                     }
-                    else if (user.UserID != theUserName.user.id)
+                    else if (user.UserID != qrResponse.user.id)
                     {
                         logger.Debug("user id mismatch - entered user does not match qr id scanned");
                         // If the user had already passed some other credentials, clone the
@@ -168,7 +168,7 @@ namespace ZALNERO.Server.QRCode
                         var userCopy = (user as ITransfer).DeepCopy() as IUser;
                         try
                         {
-                            APISecurity.AddClaim(userCopy, theUserName.claim);
+                            APISecurity.AddClaim(userCopy, qrResponse.claim);
                             logger.Debug($"Copied User: {userCopy.AuthenticatedWith.Count} methods to validate and {userCopy.SessionAccount.GetSettingAsInt32("Authenication Claims", "Count")} claims to test");
                             api.ExchangeClaimForPassword(userCopy);
                             // The result is false whether the exchange succeeds or throws. A
@@ -183,10 +183,10 @@ namespace ZALNERO.Server.QRCode
                     }
 
                     // A null claim in the response throws here before AddClaim is reached.
-                    logger.Debug($"have claim? {theUserName.claim.Length > 0}");
+                    logger.Debug($"have claim? {qrResponse.claim.Length > 0}");
 
                     // Reached only when the ids match or were just adopted.
-                    APISecurity.AddClaim(user, theUserName.claim);
+                    APISecurity.AddClaim(user, qrResponse.claim);
 
                     result = true;
                 }
@@ -195,14 +195,14 @@ namespace ZALNERO.Server.QRCode
                     if (response != null && response.Content != null)
                     {
                         logger.Debug("Response was NOT successful -- Get reason for failure.");
-                        var result2 = response.Content.ReadAsStringAsync().Result;
+                        var errorBody = response.Content.ReadAsStringAsync().Result;
                         APISecurity.LogInvalidResponse(user, settings, response);
 
-                        logger.Debug("failure resonse from server: " + result2);
+                        logger.Debug("failure resonse from server: " + errorBody);
 
-                        var getReason = factory.NewServerInstance();
+                        var server = factory.NewServerInstance();
 
-                        var errorReason = getReason.getErrorReasonForServerFailure(result2);
+                        var errorReason = server.getErrorReasonForServerFailure(errorBody);
 
                         // Throws only when the server's body yields a reason. With an empty
                         // reason, or no content, the method returns false.

@@ -84,8 +84,8 @@ namespace ZALNERO.Server.SMS
             // verification result; the claim is only recorded when verification succeeds.
             using (var client = APISecurity.GetServerFromURI(settings, "/api/rest/authn/v1/sms?claim=true", out Uri endPoint))
             {
-                var sendSMS = new VerifySMS { target = user.UserID, otp = otpCode };
-                var content = new StringContent(JsonConvert.SerializeObject(sendSMS), Encoding.UTF8, "application/json");
+                var verifySMS = new VerifySMS { target = user.UserID, otp = otpCode };
+                var content = new StringContent(JsonConvert.SerializeObject(verifySMS), Encoding.UTF8, "application/json");
 
                 HttpResponseMessage response = null;
                 try

@@ -15,11 +15,11 @@ namespace ZALNERO.Auth.CredUI.CP.BasePlugin
         {
             // The hidden TopMost form is passed as the owner so the message box appears above
             // other windows instead of behind them.
-            Form ExampleForm = new Form();
-            ExampleForm.TopMost = true;
-            ExampleForm.Focus();
-            ExampleForm.Activate();
-            MessageBox.Show(ExampleForm, message);
+            Form ownerForm = new Form();
+            ownerForm.TopMost = true;
+            ownerForm.Focus();
+            ownerForm.Activate();
+            MessageBox.Show(ownerForm, message);
         }
     }
 }
