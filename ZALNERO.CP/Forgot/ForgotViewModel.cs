@@ -1577,7 +1577,7 @@ namespace ZALNERO.Forgot.CP
         /// </summary>
         public WVCDialogResult MFAShowDialog(AuthenticationType type)
         {
-            WVCDialogResult result = GetMFAluginClass(_pluginSettings);
+            WVCDialogResult result = GetMFAPluginClass(_pluginSettings);
             if (result == WVCDialogResult.NEXT)
             {
                 recoveryToken = _user.SessionAccount.GetSettingAsString("useridentity", "recoverytoken");

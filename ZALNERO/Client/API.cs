@@ -522,7 +522,7 @@ namespace ZALNERO.Client
               {
                 user.SessionAccount.SetSettingAsBool("useridentity", "invaliduser", true);
                 //correct username and then do password authentication
-                IAuthPlugin plugin = GetPasswordluginClass(_factory).CreateInstance(uiPlatformName, _factory);
+                IAuthPlugin plugin = GetPasswordPluginClass(_factory).CreateInstance(uiPlatformName, _factory);
                 // The fallback plugin is initialised with the stored client settings, not with the
                 // current configuration read above.
                 plugin.Initialize(_clientSettings, this);
@@ -551,7 +551,7 @@ namespace ZALNERO.Client
     /// Returns the first workstation policy whose display name is "password", compared without
     /// case, or null if there is none.
     /// </summary>
-    public IAuthPolicy GetPasswordluginClass(Interfaces.IFactory fact)
+    public IAuthPolicy GetPasswordPluginClass(Interfaces.IFactory fact)
     {
       IAuthPolicy class_ = null;
       IAuthPolicies policies = fact.NewAuthPolicies();

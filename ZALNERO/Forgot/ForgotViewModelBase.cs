@@ -381,7 +381,7 @@ namespace ZALNERO.Forgot
         #region authentication
         /// <summary>
         /// Policies given to this view model are ignored. The prompt gets its own policies in
-        /// GetMFAluginClass.
+        /// GetMFAPluginClass.
         /// </summary>
         public void ApplyPolicies(Interfaces.IAuthPolicies WorkstationPolicies, Interfaces.IAuthPolicies UserPolicies)
         {
@@ -444,7 +444,7 @@ namespace ZALNERO.Forgot
         /// <summary>
         /// Generate the user's reset password authenticator policies and show the authentication prompt.
         /// </summary>
-        public Interfaces.WVCDialogResult GetMFAluginClass(ISettings _pluginSettings)
+        public Interfaces.WVCDialogResult GetMFAPluginClass(ISettings _pluginSettings)
         {
             ZALNERO.Interfaces.IFactory factory = new RapidIdentityAPI.Factory(_pluginSettings);
             ZALNERO.Interfaces.IRapidIdentityAPI api = factory.NewServerInstance();

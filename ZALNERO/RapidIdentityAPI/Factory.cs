@@ -33,13 +33,13 @@ namespace ZALNERO.RapidIdentityAPI
 
         const string account_helper = "credHelper";
 
-        public Factory(ISettings setttings)
+        public Factory(ISettings settings)
         {
             // The settings are round-tripped through an in-memory export so this factory parses
             // its own copy, the same way as a file-based load.
             MemoryStream mem = new MemoryStream();
 
-            setttings.ExportSettings(string.Empty, mem);
+            settings.ExportSettings(string.Empty, mem);
 
             // Rewind after export, otherwise the import would read from the end of the stream and
             // see nothing.
