@@ -18,7 +18,7 @@ namespace ZALNERO.Auth.CP
         /// </summary>
         public UserNamePage()
         {
-            ILog log = ((IFactory)new Factory()).NewLogInstance();
+            ILog log = new Factory().NewLogInstance();
             log.Debug("UserNamePage: Initializing component");
             InitializeComponent();
 
@@ -50,9 +50,9 @@ namespace ZALNERO.Auth.CP
         public new WVCDialogResult ShowDialog()
         {
             ZALNERO.RapidIdentityAPI.Factory baseFactory = new Factory();
-            ILog log = ((IFactory)baseFactory).NewLogInstance();
+            ILog log = baseFactory.NewLogInstance();
             log.Debug("get new empty settings");
-            ISettings state = ((IFactory)baseFactory).NewConfiguration((System.IO.Stream)null);
+            ISettings state = baseFactory.NewConfiguration(null);
             log.Debug("get the current state via callback");
             // ApplyPluginSettings must run first; until then _callback is null.
             _callback.GetCurrentState(state);

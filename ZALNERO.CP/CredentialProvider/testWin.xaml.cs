@@ -40,7 +40,7 @@ namespace ZALNERO.CredentialProvider
             ISettings config = factory.CurrentConfiguration();
 
             Log.Debug("creating new user object instance");
-            _user = factory.NewUser() as IUser;
+            _user = factory.NewUser();
 
             Log.Debug("creating client API instance");
             // The client gets its configuration right after creation, before AuthenticateAnyUser
@@ -90,7 +90,7 @@ namespace ZALNERO.CredentialProvider
             IFactory factory = new Factory();
 
             Log.Debug("creating new user object instance");
-            _user = factory.NewUser() as IUser;
+            _user = factory.NewUser();
 
             Log.Debug("creating Cred API instance");
             // The credential client is used without a SetConfiguration call.

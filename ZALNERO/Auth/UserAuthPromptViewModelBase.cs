@@ -594,7 +594,7 @@ namespace ZALNERO.Auth
             AuthMethod selectedItem = new AuthMethod();
             IAuthAgreement authAgreement = _userPolicies.GetAgreement();
             selectedItem.ID = authAgreement.UserAgreementId;
-            IAuthPlugin selectedPlugin = (IAuthPlugin)authAgreement.CreateInstance(DisplayPlatform, authFactory);
+            IAuthPlugin selectedPlugin = authAgreement.CreateInstance(DisplayPlatform, authFactory);
             pluginResult = (int)Interfaces.AuthenticationResult.Unassigned;
             selectedPlugin.Initialize(_pluginSettings, _callback);
             try

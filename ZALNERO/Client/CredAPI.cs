@@ -75,7 +75,7 @@ namespace ZALNERO.Client
       UserNamePage wvcp = new UserNamePage();
       // The user name entered on the page is written into the session only when the form
       // completes; a cancel returns false.
-      if (((CredUIFormBase)wvcp).Run())
+      if (wvcp.Run())
       {
           user.SessionAccount.SetSettingAsString("useridentity", "username", wvcp.GetUsername());
           log.Debug("Prompt for authentication...complete");
@@ -108,7 +108,7 @@ namespace ZALNERO.Client
             return false;
           }
 
-          if (((CredUIFormBase)new UserAuthPage(user, server)).Run())
+          if (new UserAuthPage(user, server).Run())
           {
             return ValidateUser(user, server);
           }

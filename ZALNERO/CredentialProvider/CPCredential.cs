@@ -274,7 +274,7 @@ namespace ZALNERO.CredentialProvider
         {
             Log.LogMethodCall();
 
-            ILog log = ((IFactory)new RapidIdentityAPI.Factory("Server.configuration")).NewLogInstance();
+            ILog log = new RapidIdentityAPI.Factory("Server.configuration").NewLogInstance();
             log.Debug("SetSelected: start");
             string IsExpireDone, UpdatedUsername, UpdatedPassword;
 
@@ -533,7 +533,7 @@ namespace ZALNERO.CredentialProvider
 
         public static void TryRestartWinService(string serviceName)
         {
-            var _log = ((IFactory)new RapidIdentityAPI.Factory((Dictionary<string, string>)null)).NewLogInstance();
+            var _log = new RapidIdentityAPI.Factory((Dictionary<string, string>)null).NewLogInstance();
             var controller = new ServiceController(serviceName);
 
             try

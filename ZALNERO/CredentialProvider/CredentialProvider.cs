@@ -33,7 +33,7 @@ namespace ZALNERO.CredentialProvider
 
         public CredentialProvider()
         {
-            Log.Logger = ((IFactory)new Factory("Server.configuration")).NewLogInstance();
+            Log.Logger = new Factory("Server.configuration").NewLogInstance();
             string logo = Path.Combine(Utilities.InstallFolder(), Path.GetFileName(BrandingInfoHelper.DefaultBrandingImage));
             tileImage = File.Exists(logo) ? new Bitmap(logo) : new Bitmap(128, 128);
             cpImage = new Bitmap(tileImage);

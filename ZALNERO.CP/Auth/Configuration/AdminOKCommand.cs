@@ -53,7 +53,7 @@ namespace ZALNERO.Auth.Configuration.CP
          // verification has run.
          _uvm.waitingForServer = true;
          bool VerificationResult = false;
-         ZALNERO.Interfaces.IRapidIdentityAPI rIApi = ((ZALNERO.Interfaces.IFactory)new RapidIdentityAPI.Factory(_uvm.PluginSettings)).NewServerInstance();
+         ZALNERO.Interfaces.IRapidIdentityAPI rIApi = new RapidIdentityAPI.Factory(_uvm.PluginSettings).NewServerInstance();
          rIApi.Initialize(_uvm.PluginSettings);
          IAdminConfigurationAPI adminAPI = rIApi.GetConfigAPI() as IAdminConfigurationAPI;
          _uvm.AdminAuthResponse = false;

@@ -50,7 +50,7 @@ namespace ZALNERO.Auth.Configuration.CP
 
         protected override void OnButtonStateChange()
         {
-            ((AdminOKCommand)(object)base.AdminOKCommand).ChangeCanExecute();
+            ((AdminOKCommand)base.AdminOKCommand).ChangeCanExecute();
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace ZALNERO.Auth.Configuration.CP
             // open, while 62000 ms gives 62 and ends it.
             if (WinAPI.GetMillisecondsSinceUserInput() / 1000u >= 62)
             {
-                ILog iLog = ((IFactory)new Factory(_pluginSettings)).NewLogInstance();
+                ILog iLog = new Factory(_pluginSettings).NewLogInstance();
                 iLog.Debug("auto-canceling dialog due to inactivity");
                 // Ends the dialog through the base OK path.
                 base.OnOKButtonClick();
@@ -98,7 +98,7 @@ namespace ZALNERO.Auth.Configuration.CP
                 tickNumber++;
                 if (tickNumber <= 1)
                 {
-                    ILog iLog = ((IFactory)new Factory()).NewLogInstance();
+                    ILog iLog = new Factory().NewLogInstance();
                     // A zero handle means no parent sign-in window was reported, so nothing is
                     // reordered.
                     if (base.LogonUIWindowHandle != 0)

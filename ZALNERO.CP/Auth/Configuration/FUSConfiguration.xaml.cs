@@ -49,7 +49,7 @@ namespace ZALNERO.Auth.Configuration.CP
         /// </summary>
         public FUSConfiguration()
         {
-            ILog logger = ((IFactory)new Factory()).NewLogInstance();
+            ILog logger = new Factory().NewLogInstance();
 
             logger.Debug("FUSConfiguration: Initializing component");
             this.InitializeComponent();
@@ -79,7 +79,7 @@ namespace ZALNERO.Auth.Configuration.CP
         public int AuthenticateUser(IUser user)
         {
             Factory factory = new Factory();
-            ILog log = ((IFactory)factory).NewLogInstance();
+            ILog log = factory.NewLogInstance();
 
             log.Debug("FUSConfiguration: get new empty settings");
             ISettings settings = ((IFactory)factory).NewConfiguration();
@@ -307,11 +307,11 @@ namespace ZALNERO.Auth.Configuration.CP
             {
                 if (IsEnableSelected)
                 {
-                    registryKey.SetValue("HideFastUserSwitching", (object)1, RegistryValueKind.DWord);
+                    registryKey.SetValue("HideFastUserSwitching", 1, RegistryValueKind.DWord);
                 }
                 else if (IsDisableSelected)
                 {
-                    registryKey.SetValue("HideFastUserSwitching", (object)0, RegistryValueKind.DWord);
+                    registryKey.SetValue("HideFastUserSwitching", 0, RegistryValueKind.DWord);
                 }
             }
 
@@ -319,11 +319,11 @@ namespace ZALNERO.Auth.Configuration.CP
             {
                 if (IsILogonEnableSelected)
                 {
-                    registryKey.SetValue("dontdisplaylastusername", (object)1, RegistryValueKind.DWord);
+                    registryKey.SetValue("dontdisplaylastusername", 1, RegistryValueKind.DWord);
                 }
                 else if (IsILogonDisableSelected)
                 {
-                    registryKey.SetValue("dontdisplaylastusername", (object)0, RegistryValueKind.DWord);
+                    registryKey.SetValue("dontdisplaylastusername", 0, RegistryValueKind.DWord);
                 }
             }
 
@@ -333,11 +333,11 @@ namespace ZALNERO.Auth.Configuration.CP
                 {
                     // With ?., a provider key that does not exist is skipped, and no key is
                     // created.
-                    registryKey?.SetValue("Disabled", (object)0, RegistryValueKind.DWord);
+                    registryKey?.SetValue("Disabled", 0, RegistryValueKind.DWord);
                 }
                 else if (IsMSCPDisableSelected)
                 {
-                    registryKey?.SetValue("Disabled", (object)1, RegistryValueKind.DWord);
+                    registryKey?.SetValue("Disabled", 1, RegistryValueKind.DWord);
                 }
             }
 
@@ -345,11 +345,11 @@ namespace ZALNERO.Auth.Configuration.CP
             {
                 if (IsWACCPEnableSelected)
                 {
-                    registryKey?.SetValue("Disabled", (object)0, RegistryValueKind.DWord);
+                    registryKey?.SetValue("Disabled", 0, RegistryValueKind.DWord);
                 }
                 else if (IsWACCPDisableSelected)
                 {
-                    registryKey?.SetValue("Disabled", (object)1, RegistryValueKind.DWord);
+                    registryKey?.SetValue("Disabled", 1, RegistryValueKind.DWord);
                 }
             }
 

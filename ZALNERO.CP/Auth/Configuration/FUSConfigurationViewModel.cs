@@ -25,7 +25,7 @@ namespace ZALNERO.Auth.Configuration.CP
 
         protected override void OnButtonStateChange()
         {
-            ((OKCommand)(object)base.OKCommand).ChangeCanExecute();
+            ((OKCommand)base.OKCommand).ChangeCanExecute();
         }
 
         protected override void ShowErrorToUser(string error, bool AuthFailedError = false)

@@ -248,12 +248,12 @@ namespace ZALNERO.Auth.Duo.CP
 
             //Use the Dispatcher to set the Text
             //with lower priority.
-            Dispatcher.InvokeAsync((Action)(() =>
+            Dispatcher.InvokeAsync(() =>
             {
                 // The text is cleared and then set again at Background priority, after focus has
                 // moved, so it changes after the label has focus.
                 BusySpinnerLabel.Text = "Processing your request";
-            }), System.Windows.Threading.DispatcherPriority.Background);
+            }, System.Windows.Threading.DispatcherPriority.Background);
         }
 
     }

@@ -97,10 +97,10 @@ namespace ZALNERO.Auth.Duo.CP
 
             //Use the Dispatcher to set the Text
             //with lower priority.
-            Dispatcher.InvokeAsync((Action)(() =>
+            Dispatcher.InvokeAsync(() =>
             {
                 BusySpinnerLabel.Text = "Processing your request";
-            }), System.Windows.Threading.DispatcherPriority.Background);
+            }, System.Windows.Threading.DispatcherPriority.Background);
         }
 
     }

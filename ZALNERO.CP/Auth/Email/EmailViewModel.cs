@@ -22,7 +22,7 @@ namespace ZALNERO.Auth.Email.CP
             // sign-in leaves the session setting untouched.
             if (!string.IsNullOrWhiteSpace(this.PasswordRecoverId))
             {
-                _user.SessionAccount.SetSettingAsBool("useridentity", "isforgotcomplete", (bool)true);
+                _user.SessionAccount.SetSettingAsBool("useridentity", "isforgotcomplete", true);
             }
             // Assumes CreateCommandButtons already ran; before that the timer field is null.
             if (forceActivityTimer.IsEnabled)
@@ -57,7 +57,7 @@ namespace ZALNERO.Auth.Email.CP
             forceActivityTimer.Start();
             this.OKCommand = new OKCommand(this);
             this.CancelCommand = new CancelCommand(this);
-            this.SendAgainCommand = (ICommand)new SendAgainCommand(this);
+            this.SendAgainCommand = new SendAgainCommand(this);
         }
 
         protected override void OnButtonStateChange()

@@ -32,7 +32,7 @@ namespace ZALNERO.Auth.Email.CP
             // Prepare authentication at server
             Task serverTask = Task.Run(async () =>
             {
-                IRapidIdentityAPI api = ((IFactory)new Factory(_uvm.PluginSettings)).NewServerInstance();
+                IRapidIdentityAPI api = new Factory(_uvm.PluginSettings).NewServerInstance();
                 api.Initialize(_uvm.PluginSettings);
                 IEmailAPI Email = api.GetEmailAPI() as IEmailAPI;
                 _uvm.EmailAuthResponse = false;

@@ -92,7 +92,7 @@ namespace ZALNERO.Server.Duo
                     }
                     catch (Exception ex) when (!String.IsNullOrWhiteSpace(ex.Message))
                     {
-                        ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString());
+                        new Factory(settings).NewLogInstance().Trace(ex.ToString());
                     }
 
                     if (response != null && response.IsSuccessStatusCode)
@@ -157,7 +157,7 @@ namespace ZALNERO.Server.Duo
                 }
                 catch (Exception ex) when (!String.IsNullOrWhiteSpace(ex.Message))
                 {
-                    ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString());
+                    new Factory(settings).NewLogInstance().Trace(ex.ToString());
                 }
 
                 if (response != null && response.IsSuccessStatusCode)
@@ -197,7 +197,7 @@ namespace ZALNERO.Server.Duo
                 }
                 catch (Exception ex)
                 {
-                    ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString());
+                    new Factory(settings).NewLogInstance().Trace(ex.ToString());
                 }
 
                 if (response != null && response.IsSuccessStatusCode)
@@ -223,7 +223,7 @@ namespace ZALNERO.Server.Duo
                     }
                     catch (Exception ex)
                     {
-                        ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString());
+                        new Factory(settings).NewLogInstance().Trace(ex.ToString());
                     }
                     if (response != null && response.IsSuccessStatusCode)
                     {
@@ -314,7 +314,7 @@ namespace ZALNERO.Server.Duo
                 }
                 catch (Exception ex)
                 {
-                    ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString());
+                    new Factory(settings).NewLogInstance().Trace(ex.ToString());
                 }
 
                 if (response != null && response.IsSuccessStatusCode)
@@ -345,7 +345,7 @@ namespace ZALNERO.Server.Duo
                 }
                 catch (Exception ex) when (!String.IsNullOrWhiteSpace(ex.Message))
                 {
-                    ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString());
+                    new Factory(settings).NewLogInstance().Trace(ex.ToString());
                 }
 
                 if (response != null && response.IsSuccessStatusCode)
@@ -376,7 +376,7 @@ namespace ZALNERO.Server.Duo
                 }
                 catch (Exception ex)
                 {
-                    ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString());
+                    new Factory(settings).NewLogInstance().Trace(ex.ToString());
                 }
 
                 if (response != null && response.IsSuccessStatusCode)
@@ -404,12 +404,12 @@ namespace ZALNERO.Server.Duo
                         }
                         catch (Exception ex)
                         {
-                            ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString());
+                            new Factory(settings).NewLogInstance().Trace(ex.ToString());
                         }
                     }
                     catch (Exception ex)
                     {
-                        ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString());
+                        new Factory(settings).NewLogInstance().Trace(ex.ToString());
                     }
                     if (response != null && response.IsSuccessStatusCode)
                     {
@@ -466,7 +466,7 @@ namespace ZALNERO.Server.Duo
             }
             catch (Exception ex)
             {
-                ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString());
+                new Factory(settings).NewLogInstance().Trace(ex.ToString());
                 error = ex.Message;
             }
 
@@ -487,7 +487,7 @@ namespace ZALNERO.Server.Duo
                     {
                         enumType = (AuthenticationType)Enum.Parse(typeof(AuthenticationType), sType);
                     }
-                    catch (Exception ex) { forgotAuthnStepTwoResponse.Success = false; ((IFactory)new Factory(settings)).NewLogInstance().Trace(ex.ToString()); }
+                    catch (Exception ex) { forgotAuthnStepTwoResponse.Success = false; new Factory(settings).NewLogInstance().Trace(ex.ToString()); }
                     switch (enumType)
                     {
                         case AuthenticationType.duo:

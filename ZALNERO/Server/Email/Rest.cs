@@ -75,7 +75,7 @@ namespace ZALNERO.Server.Email
                 }
                 catch (Exception e) when (string.IsNullOrWhiteSpace(e.Message) == false)
                 {
-                    ((IFactory)new Factory(settings)).NewLogInstance().Trace(e.ToString());
+                    new Factory(settings).NewLogInstance().Trace(e.ToString());
                 }
 
                 if ((result != null) && (result.IsSuccessStatusCode == true))
@@ -119,7 +119,7 @@ namespace ZALNERO.Server.Email
                 }
                 catch (Exception e) when (string.IsNullOrWhiteSpace(e.Message) == false)
                 {
-                    ((IFactory)new Factory(settings)).NewLogInstance().Trace(e.ToString());
+                    new Factory(settings).NewLogInstance().Trace(e.ToString());
                 }
 
                 if (result != null && result.IsSuccessStatusCode == true)
@@ -151,7 +151,7 @@ namespace ZALNERO.Server.Email
             bool returnValue = false;
             HttpResponseMessage step2ResultTemp = null;
             ForgotAuthnStepTwoResponse bodyResponse = null;
-            ILog log = ((IFactory)new Factory(settings)).NewLogInstance();
+            ILog log = new Factory(settings).NewLogInstance();
             // Forgot_baseurl is concatenated directly, so it must not end with a slash.
             Uri step2MfaUrl = new Uri(Forgot_baseurl + "/api/rest/authn");
             StringContent step2MFAContent = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
@@ -340,7 +340,7 @@ namespace ZALNERO.Server.Email
             }
             catch (Exception e)
             {
-                ((IFactory)new Factory(settings)).NewLogInstance().Trace(e.ToString());
+                new Factory(settings).NewLogInstance().Trace(e.ToString());
             }
 
             if (result != null && result.IsSuccessStatusCode)

@@ -34,7 +34,7 @@ namespace ZALNERO.Server.Fido
 
             // Logging goes through a logger built from the caller's settings, so whatever the
             // settings configure decides where this method's trace and debug output ends up.
-            ILog logger = ((IFactory)new Factory(settings)).NewLogInstance();
+            ILog logger = new Factory(settings).NewLogInstance();
 
             string riLoginPolicy = user.SessionAccount.GetSettingAsString("useridentity", "ripolicy");
             if (string.IsNullOrWhiteSpace(riLoginPolicy))

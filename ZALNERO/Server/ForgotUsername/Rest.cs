@@ -80,7 +80,7 @@ namespace ZALNERO.Server.ForgotUsername
         private void HandleForgotUsernameServerError(ISettings settings, Exception e, string errorMessage = "")
         {
             Factory f = new Factory(settings);
-            ILog log = ((IFactory)f).NewLogInstance();
+            ILog log = f.NewLogInstance();
             string exceptionMessage = string.Empty;
             if (e != null)  // its an exception we need
             {
@@ -93,7 +93,7 @@ namespace ZALNERO.Server.ForgotUsername
             // no matter what, log it in raw format.
             log.Trace(exceptionMessage);
 
-            IRapidIdentityAPI srv = ((IFactory)f).NewServerInstance();
+            IRapidIdentityAPI srv = f.NewServerInstance();
             string serverError = srv.getErrorReasonForServerFailure(exceptionMessage);
 
             // An empty reason means the failure is not recognised, and the method returns without

@@ -221,7 +221,7 @@ namespace ZALNERO.Server.QRCode
             {
                 // Disposed on every path, including early returns and throws, so the client is
                 // never reused across calls.
-                if (httpClient != null) ((IDisposable)httpClient).Dispose();
+                if (httpClient != null) httpClient.Dispose();
             }
 
             return result;

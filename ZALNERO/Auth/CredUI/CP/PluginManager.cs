@@ -47,7 +47,7 @@ namespace ZALNERO.Auth.CredUI.CP
             // life of the process.
             if (_clientConfig == null)
             {
-                _clientConfig = ((IFactory)new RapidIdentityAPI.Factory(@"Server.configuration")).CurrentConfiguration();
+                _clientConfig = new RapidIdentityAPI.Factory(@"Server.configuration").CurrentConfiguration();
             }
 
             // A user with no policies always goes through plain password checking, whatever method

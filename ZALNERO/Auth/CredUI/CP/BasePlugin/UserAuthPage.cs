@@ -151,7 +151,7 @@ namespace ZALNERO.Auth.CredUI.CP.BasePlugin
         /// </summary>
         public void PerformPluginAuthentication()
         {
-            ILog log = ((IFactory)new Factory()).NewLogInstance();
+            ILog log = new Factory().NewLogInstance();
             try
             {
                 log.Debug("Starting CredUI Plugin Authentication: " + authMethodComboBox.Text);
