@@ -250,8 +250,7 @@ namespace ZALNERO.Offline.Enrollment.WinService
             var settings = factory.CurrentConfiguration();
             var _enrollment = factory.NewServiceInstance();
             _enrollment.Initialize(settings);
-            var _FidoService = _enrollment.GetFidoService() as IFidoService;
-            return _FidoService;
+            return _enrollment.GetFidoService() as IFidoService;
         }
 
         private async Task EnrollFidoDevice(StreamWriter writer, string payload)

@@ -152,7 +152,6 @@ namespace ZALNERO.Protocol.Handler
 
                 if (path.ToString() == "ia.protocol.handler://rilogin/")
                 {
-                    string str = string.Empty;
                     String username = string.Empty;
                     bool foundCachedPassword = false;
 
@@ -193,10 +192,9 @@ namespace ZALNERO.Protocol.Handler
                     var token = GetToken(log, username, password, out String portalURL);
                     // The relay URL is built even when token is empty.
                     var relayState = portalURL + "/tokenLogin?token=" + token;
-                    str = relayState;
-                    if (!string.IsNullOrEmpty(str))
+                    if (!string.IsNullOrEmpty(relayState))
                     {
-                        OpenBrowser(str);
+                        OpenBrowser(relayState);
                     }
                 }
                 else

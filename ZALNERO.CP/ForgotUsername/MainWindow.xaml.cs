@@ -117,8 +117,7 @@ namespace ZALNERO.ForgotUsername.CP
                 (_viewModel as ForgotUsernameViewModelBase).ApplyPluginSettings(_settings, _callback);
                 // Both a failed init and a failed message check return 1 without showing the
                 // dialog.
-                bool initForgotUsernameProcess = (_viewModel as ForgotUsernameViewModelBase).InitForgotUsernameProcess();
-                if (initForgotUsernameProcess)
+                if ((_viewModel as ForgotUsernameViewModelBase).InitForgotUsernameProcess())
                 {
                     if((_viewModel as ForgotUsernameViewModelBase).CheckUserMessage(_settings) && (_viewModel as ForgotUsernameViewModelBase).CheckPlaceHolderMessage(_settings))
                     {

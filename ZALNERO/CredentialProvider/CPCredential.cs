@@ -721,9 +721,8 @@ namespace ZALNERO.CredentialProvider
         {
             try
             {
-                var result = await RapidIdentityAPI.Database.Database.SaveUserData(user.UserID, user.KerberosName,
+                return await RapidIdentityAPI.Database.Database.SaveUserData(user.UserID, user.KerberosName,
                     user.UserPrincipalName, user.SamAccountName, user.Usernames);
-                return result;
             }
             catch (Exception ex)
             {
@@ -741,8 +740,7 @@ namespace ZALNERO.CredentialProvider
         {
             var folder = Environment.SpecialFolder.CommonApplicationData;
             var commonAppData = Environment.GetFolderPath(folder);
-            var baseFilepath = Path.Combine(commonAppData, "RapidIdentity Client for Windows");
-            return baseFilepath; 
+            return Path.Combine(commonAppData, "RapidIdentity Client for Windows");
         }
         private void WriteLastUserName(string un)
         {

@@ -483,8 +483,7 @@ namespace ZALNERO.CredentialProvider
 
 
 
-           byte[] passwordBytes = Encoding.Default.GetBytes(passwordFromFile);
-            return passwordBytes;
+            return Encoding.Default.GetBytes(passwordFromFile);
         }
 
         /// <summary>

@@ -38,7 +38,6 @@ namespace ZALNERO.Auth.Email.CP
 
         public int AuthenticateUser(IUser user)
         {
-            int status;
             _viewModel.User = user;
 
             try
@@ -66,8 +65,7 @@ namespace ZALNERO.Auth.Email.CP
             catch (Exception ex)
             {
                 log.Error("failed to initialize Email with error: " + ex.ToString());
-                status = (int)AuthenticationResult.Failed;
-                return status;
+                return (int)AuthenticationResult.Failed;
             }
 
             // Read after ShowDialog returns, so it holds whatever the dialog or the inactivity

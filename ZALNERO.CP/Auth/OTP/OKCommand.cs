@@ -83,9 +83,7 @@ namespace ZALNERO.Auth.OTP.CP
 						{
 							_uvm.waitingForServer = true;
 							ForgotAuthnStepTwoRequestTotp requesttotp = new ForgotAuthnStepTwoRequestTotp();
-							AuthenticationTypes authenticationType;
-							authenticationType = AuthenticationTypes.TOTP;
-							requesttotp.type = authenticationType.ToString();
+							requesttotp.type = AuthenticationTypes.TOTP.ToString();
 							requesttotp.id = _uvm.PasswordRecoverid;
 							requesttotp.otpCode = _uvm.OTP;
 							requesttotp.defer = false;

@@ -103,7 +103,7 @@ namespace ZALNERO.Auth.Password.CP
 
                     IPasswordAPI API = RapidIdentityAPI.GetPasswordAPI() as IPasswordAPI;
 
-                    var verificationTask = Task.Run(async () =>
+                    _ = Task.Run(async () =>
                     {
                         _uvm.waitingForServer = true;
                         try
@@ -193,8 +193,6 @@ namespace ZALNERO.Auth.Password.CP
                     {
                         Utilities.LOCAL_PWD = _uvm.Password;
                        
-                        var LOCAL_USERNAME = Utilities.LOCAL_USERNAME;
-
                         _uvm.waitingForServer = false;
 
                         VerificationResult = true;

@@ -72,7 +72,7 @@ namespace ZALNERO.Auth.Portal.CP
             // the server call.
             _uvm.UIStackPanel.Visibility = Visibility.Hidden;
             _uvm.NextButton.Visibility = Visibility.Hidden;
-            Task task1 = Task.Run(async () =>
+            _ = Task.Run(async () =>
             {
                 try
                 {

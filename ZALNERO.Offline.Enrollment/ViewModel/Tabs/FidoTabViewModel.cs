@@ -496,8 +496,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
                 // context.
                 var serializedAttestationResponse = await Task.Run(() =>
                 {
-                    var response = TcpService.Instance.SendRequest("EnrollFidoDevice", serializedFidoEnrollmentPayload);
-                    return response;
+                    return TcpService.Instance.SendRequest("EnrollFidoDevice", serializedFidoEnrollmentPayload);
                 });
 
                 // A null or blank reply from the service is treated as a failed enrollment, with
@@ -658,8 +657,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
             var serializedFidoUpdatePayload = JsonConvert.SerializeObject(keyObj);
             var serializedUpdateResult = await Task.Run(() =>
             {
-                var result = TcpService.Instance.SendRequest("UpdateFidoDevice", serializedFidoUpdatePayload);
-                return result;
+                return TcpService.Instance.SendRequest("UpdateFidoDevice", serializedFidoUpdatePayload);
             });
             // The service is expected to answer with a JSON boolean, where true means the rename
             // was applied. Failure leaves the edit view open with an error.
@@ -696,8 +694,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
         {
             var serializedDeleteResult = await Task.Run(() =>
             {
-                var result = TcpService.Instance.SendRequest("DeleteFidoDevice", SelectedFidoDeviceItem.WebAuthnKeyId);
-                return result;
+                return TcpService.Instance.SendRequest("DeleteFidoDevice", SelectedFidoDeviceItem.WebAuthnKeyId);
             });
             // The service is expected to answer with a JSON boolean. The dashboard is refreshed
             // whatever the result, so the list always matches the database.
@@ -763,8 +760,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
             {
                 return null;
             }
-            var result = restUrl.Replace("http://", "").Replace("https://", "");
-            return result;
+            return restUrl.Replace("http://", "").Replace("https://", "");
         }
 
         public event EventHandler EntryComplete;

@@ -267,7 +267,7 @@ namespace ZALNERO.Auth.PingMe
             // m_ExitFrameOperation -
             //   is to set DispatcherFrame.Continue to false when an operation posted to the Dispatcher queue is executed
             DispatcherFrame frame = new DispatcherFrame();
-            var exitOperation = Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new DispatcherOperationCallback(ExitFrame), frame);
+            Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new DispatcherOperationCallback(ExitFrame), frame);
             Dispatcher.PushFrame(frame); // this will block until DispatcherFrame.Continue set to false
         }
 

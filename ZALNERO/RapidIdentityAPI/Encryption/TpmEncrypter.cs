@@ -145,14 +145,12 @@ namespace ZALNERO.RapidIdentityAPI.Encryption
             // With a 2048-bit key and OAEP over SHA-256, the plaintext can be at most 256 - 2*32 -
             // 2 = 190 bytes, and the ciphertext is always 256 bytes. A null label means no OAEP
             // label is used, so encrypt and decrypt must both pass null.
-            var c = tpm.RsaEncrypt(userHandle, plainBytes, cryptoScheme, null);
-            return c;
+            return tpm.RsaEncrypt(userHandle, plainBytes, cryptoScheme, null);
         }
 
         private static byte[] Decrypt(Tpm2 tpm, TpmHandle userHandle, byte[] cipherBytes)
         {
-            var c = tpm.RsaDecrypt(userHandle, cipherBytes, cryptoScheme, null);
-            return c;
+            return tpm.RsaDecrypt(userHandle, cipherBytes, cryptoScheme, null);
         }
 
         /// <summary>

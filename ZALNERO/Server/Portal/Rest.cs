@@ -91,9 +91,6 @@ namespace ZALNERO.Server.Portal
                 // as failure rather than as an empty question list.
                 if (response != null && response.IsSuccessStatusCode)
                 {
-                    var jresponse = response.Content.ReadAsStringAsync().Result;
-
-                    // The body is read a second time here; the jresponse value above is not used.
                     var profile = JsonConvert.DeserializeObject<ResponseChallengeQuestions>(response.Content.ReadAsStringAsync().Result);
 
                     // Questions are passed through in the order the service returned them.
