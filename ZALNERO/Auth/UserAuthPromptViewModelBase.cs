@@ -402,7 +402,7 @@ namespace ZALNERO.Auth
             IAuthPolicy policyMethod = _userPolicies.GetPolicy(selectedPolicyID);
             IAuthPlugin selectedPlugin = policyMethod.CreateInstance(DisplayPlatform, authFactory);
             selectedPlugin.Initialize(_pluginSettings, _callback);
-            int pluginResult = -1;
+            int pluginResult = (int)Interfaces.AuthenticationResult.Unassigned;
             try
             {
                

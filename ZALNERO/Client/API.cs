@@ -176,7 +176,7 @@ namespace ZALNERO.Client
             log.Error($"PromptForExpiredPassword: password ui cancel response : res {passResponse} ");
             // Any non-zero response from the dialog is treated as a cancel and ends the flow with
             // null.
-            if (passResponse != 0)
+            if (passResponse != (int)AuthenticationResult.Succeeded)
             {
               user = null;
               return user;
@@ -226,7 +226,7 @@ namespace ZALNERO.Client
                 int Forgotres = forgotpassword.AuthenticateUser(user);
                 log.Error($"PromptForExpiredPassword: forgot ui cancel response : Forgotres {Forgotres} ");
                 // A non-zero result from the forgot dialog is treated as a cancel and yields null.
-                if (Forgotres != 0)
+                if (Forgotres != (int)AuthenticationResult.Succeeded)
                 {
                    
                   user = null;

@@ -1661,8 +1661,8 @@ namespace ZALNERO.CredentialProvider
 
                 }
                 log.Debug($"Reportresult: when password expire but no connection with DC/network");
-                credentialProviderCredentialEvents.SetFieldState(this, 3, _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN);
-                credentialProviderCredentialEvents.SetFieldState(this, 2, _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN);
+                credentialProviderCredentialEvents.SetFieldState(this, FIELD_ID_SUBMIT_BUTTON, _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN);
+                credentialProviderCredentialEvents.SetFieldState(this, FIELD_ID_DESCRIPTION, _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN);
                 ppszOptionalStatusText = "The password for this account has expired, click on cancel button to exit this process.";
                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
                 return 1;

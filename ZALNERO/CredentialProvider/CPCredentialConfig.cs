@@ -73,7 +73,7 @@ namespace ZALNERO.CredentialProvider
              new _CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR()
              {
                 cpft = _CREDENTIAL_PROVIDER_FIELD_TYPE.CPFT_SUBMIT_BUTTON,
-                dwFieldID = 3,
+                dwFieldID = FIELD_ID_SUBMIT_BUTTON,
                 pszLabel = "Submit"
             }
         };

@@ -81,7 +81,7 @@ namespace ZALNERO.Auth.Agreement.CP
                 if (WinAPI.OnForcerActivityTimerTick((base._pluginSettings)) == false)
                 {
                     OnOKButtonClick();
-                    AuthenticationResult = 2;
+                    AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
                     forceActivityTimer.Stop();
                 }
             };
@@ -113,7 +113,7 @@ namespace ZALNERO.Auth.Agreement.CP
                 Title = UserAgreement.title;
                 return true;
             }
-            AuthenticationResult = 1;
+            AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
             return false;
         }
 

@@ -87,12 +87,12 @@ namespace ZALNERO.Auth.Configuration.CP
             // failed, 9 means the server call threw.
             if (_uvm.OnAdminVerificationCompleteButtonclick())
             {
-               _uvm.AuthenticationResult = 0;
+               _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
                _uvm.OnOKButtonClick();
             }
             else
             {
-               _uvm.AuthenticationResult = 1;
+               _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
                _uvm.Password = string.Empty;
                _uvm.Adminname = string.Empty;
                string errorMsgString = "HideFastUserSwitching Configuration Failed, Please connect to your Administrator";
@@ -121,7 +121,7 @@ namespace ZALNERO.Auth.Configuration.CP
             {
                _uvm.UserMessage = errorMessageString;
             }
-            _uvm.AuthenticationResult = 1;
+            _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
          }
       }
 

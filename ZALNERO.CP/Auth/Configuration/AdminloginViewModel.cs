@@ -61,7 +61,7 @@ namespace ZALNERO.Auth.Configuration.CP
         {
             // Integer division truncates. For example, 61999 ms gives 61 and keeps the dialog
             // open, while 62000 ms gives 62 and ends it.
-            if (WinAPI.GetMillisecondsSinceUserInput() / 1000u >= 62)
+            if (WinAPI.GetMillisecondsSinceUserInput() / 1000u >= TIMEOUT_TIME)
             {
                 ILog iLog = new Factory(_pluginSettings).NewLogInstance();
                 iLog.Debug("auto-canceling dialog due to inactivity");
@@ -116,7 +116,7 @@ namespace ZALNERO.Auth.Configuration.CP
                         IntPtr wnd2 = (IntPtr)base.LogonUIWindowHandle;
                         // Insert-after value 1 is HWND_BOTTOM, which sends the sign-in window to
                         // the bottom of the z-order.
-                        IntPtr insertAfter2 = (IntPtr)1;
+                        IntPtr insertAfter2 = (IntPtr)WinAPI.HWND_BOTTOM;
                         WinAPI.SetWindowPos(wnd2, insertAfter2, 0, 0, 0, 0, WinAPI.SetWindowPosFlags.SWP_NOMOVE | WinAPI.SetWindowPosFlags.SWP_NOSIZE | WinAPI.SetWindowPosFlags.SWP_NOACTIVATE);
                     }
                 }

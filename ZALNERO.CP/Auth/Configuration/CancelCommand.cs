@@ -22,7 +22,7 @@ namespace ZALNERO.Auth.Configuration.CP
       /// </summary>
       public void Execute(object parameter)
       {
-         _uvm.AuthenticationResult = 2;
+         _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
          _uvm.DisableForcedActivityTimer();
          _uvm.OnOKButtonClick();
       }

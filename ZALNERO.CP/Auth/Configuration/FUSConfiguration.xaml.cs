@@ -353,7 +353,7 @@ namespace ZALNERO.Auth.Configuration.CP
                 }
             }
 
-            (this._viewModel as IVMAuthenticationResult).AuthenticationResult = 0;
+            (this._viewModel as IVMAuthenticationResult).AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
         }
 
         /// <summary>
@@ -380,7 +380,7 @@ namespace ZALNERO.Auth.Configuration.CP
                 // If neither radio in a group is selected, the result is set to 1 and the summary
                 // says so.
                 messageFUS = "No option is selected for FUS setting.";
-                (this._viewModel as IVMAuthenticationResult).AuthenticationResult = 1;
+                (this._viewModel as IVMAuthenticationResult).AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
             }
 
             if (IsMSCPEnableSelected)
@@ -394,7 +394,7 @@ namespace ZALNERO.Auth.Configuration.CP
             else
             {
                 messageMSCP = "No option is selected for Password Provider Filter.";
-                (this._viewModel as IVMAuthenticationResult).AuthenticationResult = 1;
+                (this._viewModel as IVMAuthenticationResult).AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
             }
 
             if (IsWACCPEnableSelected)
@@ -408,7 +408,7 @@ namespace ZALNERO.Auth.Configuration.CP
             else
             {
                 messageWACCP = "No option is selected for WAC Provider Filter.";
-                (this._viewModel as IVMAuthenticationResult).AuthenticationResult = 1;
+                (this._viewModel as IVMAuthenticationResult).AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
             }
 
             if (IsILogonEnableSelected)
@@ -422,7 +422,7 @@ namespace ZALNERO.Auth.Configuration.CP
             else
             {
                 messageILogon = "No option is selected for Interactive Logon.";
-                (this._viewModel as IVMAuthenticationResult).AuthenticationResult = 1;
+                (this._viewModel as IVMAuthenticationResult).AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
             }
 
             if (MessageBox.Show("\n" + messageFUS + "\n\n"  + messageILogon + "\n\n" + messageMSCP + "\n\n" + messageWACCP, "", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)

@@ -48,7 +48,7 @@ namespace ZALNERO.Auth.Configuration.CP
                 if (!WinAPI.OnForcerActivityTimerTick(_pluginSettings))
                 {
                     base.OnOKButtonClick();
-                    base.AuthenticationResult = 2;
+                    base.AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
                     // Stopping here keeps the end sequence from repeating on later ticks.
                     forceActivityTimer.Stop();
                 }

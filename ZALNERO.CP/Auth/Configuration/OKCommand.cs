@@ -22,7 +22,7 @@ namespace ZALNERO.Auth.Configuration.CP
       /// </summary>
       public void Execute(object parameter)
       {
-         _uvm.AuthenticationResult = 0;
+         _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
          _uvm.OnOKButtonClick();
       }
 

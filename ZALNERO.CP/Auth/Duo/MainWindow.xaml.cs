@@ -160,12 +160,12 @@ namespace ZALNERO.Auth.Duo.CP
                 MessageBox.Show(DuoViewModelBase.INVALID_DUOAUTHENTICATION);
                 // Clears the static recovery flag so a later attempt does not inherit it.
                 DuoViewModelBase.IsPasswordRecovery = false;
-                (_viewModel as IVMAuthenticationResult).AuthenticationResult = 1;
+                (_viewModel as IVMAuthenticationResult).AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
             }
             else
             {
                 MessageBox.Show(DuoViewModelBase.INVALID_DUO);
-                (_viewModel as IVMAuthenticationResult).AuthenticationResult = 1;
+                (_viewModel as IVMAuthenticationResult).AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
             }
 
 

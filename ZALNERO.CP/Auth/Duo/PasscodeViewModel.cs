@@ -47,7 +47,7 @@ namespace ZALNERO.Auth.Duo.CP
 						OnOKButtonClick();
 						// The result is set after OnOKButtonClick, so that call runs before the
 						// result becomes 2.
-						this.AuthenticationResult = 2;
+						this.AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
 						forceActivityTimer.Stop();
 					}
 				};
@@ -59,7 +59,7 @@ namespace ZALNERO.Auth.Duo.CP
 			CancelCommand = new Xamarin.Forms.Command(() =>
 			{
 				// Cancel always fails the attempt with result 2, even during password recovery.
-				this.AuthenticationResult = 2;
+				this.AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
 				OnOKButtonClick();
 			});
 		}

@@ -39,7 +39,7 @@ namespace ZALNERO.Auth.Duo.CP
 					// The result is set after OnOKButtonClick, so that call runs before the result
 					// becomes 2.
 					OnOKButtonClick();
-					this.AuthenticationResult = 2;
+					this.AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
 					forceActivityTimer.Stop();
 				}
 			};
@@ -57,13 +57,13 @@ namespace ZALNERO.Auth.Duo.CP
 				// forgot flow complete, so the password change can go ahead.
 				if (DuoViewModelBase.IsPasswordRecovery)
 				{
-					AuthenticationResult = 1;
+					AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
 
 					_user.SessionAccount.SetSettingAsBool("useridentity", "isforgotcomplete", true);
 
 				}
 				else
-					this.AuthenticationResult = 2;
+					this.AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
 				OnOKButtonClick();
 			});
 		}

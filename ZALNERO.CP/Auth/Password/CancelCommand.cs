@@ -20,7 +20,7 @@ namespace ZALNERO.Auth.Password.CP
 
         public void Execute(object parameter)
         {
-            _uvm.AuthenticationResult = 2;
+            _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
             _uvm.DisableForcedActivityTimer();
             _uvm.OnOKButtonClick();
         }

@@ -52,7 +52,7 @@ namespace ZALNERO.Auth.Password.CP
 
                         System.Windows.MessageBox.Show("The current password you have entered is incorrect");
 
-                        _uvm.AuthenticationResult = 1;
+                        _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
                         VerificationResult = false;
                         _uvm.Password = string.Empty;
                         _uvm.IsHelpTextVisiible = true;
@@ -75,7 +75,7 @@ namespace ZALNERO.Auth.Password.CP
                     log.Debug("Password Execute: in change password session execute");
                     Utilities.LOCAL_PWD_OLD = _uvm.Password;
                     
-                    _uvm.AuthenticationResult = 0;
+                    _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
                     _uvm.OnOKButtonClick();
 
                 }
@@ -87,7 +87,7 @@ namespace ZALNERO.Auth.Password.CP
                 if(_uvm.User == null)
                 {
                     log.Debug("Password Execute: No User data available");
-                    _uvm.AuthenticationResult = 1;
+                    _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
                     _uvm.OnOKButtonClick();
                     return;
                 }
@@ -135,12 +135,12 @@ namespace ZALNERO.Auth.Password.CP
                             if (_uvm.User.IsPasswordChange == true && _uvm.User.IsExpirationWarningEnabled && _uvm.User.ExpirationWarningDays == 0 || _uvm.User.IsPasswordChange == true && !_uvm.User.IsExpirationWarningEnabled)
                             {
                                 _ = MessageBox.Show("Password expired. Connect to domain or update on RI Portal.");
-                                _uvm.AuthenticationResult = 1;
+                                _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
                                 _uvm.OnOKButtonClick();
                             }
                             else
                             {
-                                _uvm.AuthenticationResult = 0;
+                                _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
                                 _uvm.OnOKButtonClick();
                             }
                         }
@@ -172,7 +172,7 @@ namespace ZALNERO.Auth.Password.CP
                         {
                             _uvm.UserMessage = PasswordViewModelBase.INVALID_PASSWORD;
                         }
-                        _uvm.AuthenticationResult = 1;
+                        _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
 
                     }
 
@@ -187,7 +187,7 @@ namespace ZALNERO.Auth.Password.CP
 
                         _uvm.waitingForServer = false;
                         _uvm.UserMessage = PasswordViewModelBase.INVALID_PASSWORD;
-                        _uvm.AuthenticationResult = 1;
+                        _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
                     }
                     else
                     {
@@ -196,7 +196,7 @@ namespace ZALNERO.Auth.Password.CP
                         _uvm.waitingForServer = false;
 
                         VerificationResult = true;
-                        _uvm.AuthenticationResult = 0;
+                        _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
                         _uvm.OnOKButtonClick();
                     }
                 }
@@ -220,7 +220,7 @@ namespace ZALNERO.Auth.Password.CP
             }
             else
             {
-                _uvm.AuthenticationResult = 0;
+                _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
                 _uvm.OnOKButtonClick();
             }
         }
@@ -235,7 +235,7 @@ namespace ZALNERO.Auth.Password.CP
         private void PromptUserChangePassword()
         {
             _uvm.User.SessionAccount.SetSettingAsBool("useridentity", "ispasswordpolicyrecover", true);
-            _uvm.AuthenticationResult = 0;
+            _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
             this._uvm.waitingForServer = false;
             _uvm.OnForgotButtonClick();
 
@@ -255,7 +255,7 @@ namespace ZALNERO.Auth.Password.CP
                 _uvm.User.SessionAccount.SetSettingAsBool("useridentity", "ispasswordpolicyrecover", false);
                 _uvm.UserMessage = string.Empty;
                 _uvm.Password = string.Empty;
-                _uvm.AuthenticationResult = 1;
+                _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
             }
         }
 

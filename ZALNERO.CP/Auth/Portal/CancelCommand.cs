@@ -27,11 +27,11 @@ namespace ZALNERO.Auth.Portal.CP
             // failure (2).
             if(!string.IsNullOrWhiteSpace(_uvm.PasswordRecoverid))
             {
-                _uvm.AuthenticationResult = 1; //VERIFY FAILED RETRY EXIT
+                _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed; //VERIFY FAILED RETRY EXIT
             }
             else
             {
-                _uvm.AuthenticationResult = 2; //VERIFY FAILED EXIT
+                _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled; //VERIFY FAILED EXIT
             }
             _uvm.DisableForcedActivityTimer();
             _uvm.OnOKButtonClick();

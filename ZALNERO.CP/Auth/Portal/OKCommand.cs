@@ -113,7 +113,7 @@ namespace ZALNERO.Auth.Portal.CP
             _uvm.NextButton.Visibility = Visibility.Visible;
             if (VerificationResult)
             {
-                _uvm.AuthenticationResult = 0; //VERIFY SUCCESS EXIT
+                _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded; //VERIFY SUCCESS EXIT
                 _uvm.OnOKButtonClick();
             }
             else
@@ -121,7 +121,7 @@ namespace ZALNERO.Auth.Portal.CP
                 _uvm.NextButton.IsEnabled = false;
                 _uvm.ShowAuthChallengeDialog();
                 _uvm.IsUserMessageSet = true;
-                _uvm.AuthenticationResult = 1; //VERIFY FAILED RETRY EXIT
+                _uvm.AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed; //VERIFY FAILED RETRY EXIT
                 _uvm.UserMessage = "Authentication Failed";
             }
         }

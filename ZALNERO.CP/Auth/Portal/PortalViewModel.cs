@@ -80,7 +80,7 @@ namespace ZALNERO.Auth.Portal.CP
                     // so this runs only once.
                     OnOKButtonClick();
 
-                    this.AuthenticationResult = 2;
+                    this.AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
                     forceActivityTimer.Stop();
                 }
             };
@@ -111,7 +111,7 @@ namespace ZALNERO.Auth.Portal.CP
             else
             {
                 ShowErrorToUser(error, true);
-                AuthenticationResult = 1;
+                AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
                 // Any failed or unsuccessful fetch leaves AuthenticationResult at 1, which
                 // AuthenticateUser returns as a failure without ever showing the dialog.
                 return false;

@@ -93,7 +93,7 @@ namespace ZALNERO.Auth.Portal
             if (!challenge_Question.success)
             {
                 ShowErrorToUser("No challenge questions for " + _user.UserDisplayName, true);
-                AuthenticationResult = 1;
+                AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
             }
             return challenge_Question.success;
         }

@@ -145,7 +145,7 @@ namespace ZALNERO.Auth.Pictograph
                           errorFromServer = ex.ToString();
                           if (ex.Message.IndexOf("timeout") > 0)
                           {
-                              AuthenticationResult = 9;
+                              AuthenticationResult = (int)Interfaces.AuthenticationResult.TimedOut;
                           }
                       }
                       // Reached after both success and an exception, so the wait loop below always
@@ -173,7 +173,7 @@ namespace ZALNERO.Auth.Pictograph
 
                 if (VerificationResult)
                 {
-                    AuthenticationResult = 0;
+                    AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
                     EntryComplete?.Invoke(this, new EventArgs());
                     return false;
                 }
@@ -182,7 +182,7 @@ namespace ZALNERO.Auth.Pictograph
                     // A failed attempt restarts the whole sequence. Choices are dropped, and
                     // ApplyPluginSettings reloads the pictures and cookie from a new server
                     // instance and returns to the first set.
-                    AuthenticationResult = 1;
+                    AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
                     ShowErrorToUser(INVALID_PICTOGRAPH, true);
                     waitingForServer = false;
                     _selectedImageIDs.Clear();
@@ -509,7 +509,7 @@ namespace ZALNERO.Auth.Pictograph
             if (_picturesForUser == null ||
                     (_picturesForUser != null && _picturesForUser.Length < 1))
             {
-                AuthenticationResult = 1;
+                AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
                 EntryComplete?.Invoke(this, new EventArgs());
                 ShowErrorToUser(NOT_ENROLLED_PICTOGRAPH, true);
                 return;

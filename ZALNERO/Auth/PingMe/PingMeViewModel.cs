@@ -22,7 +22,7 @@ namespace ZALNERO.Auth.PingMe
             {
                 // stop the checking, fail the authentication
                 CancelVerify();
-                AuthenticationResult = 2;
+                AuthenticationResult = (int)Interfaces.AuthenticationResult.Cancelled;
                 OnOKButtonClick();
             });
 

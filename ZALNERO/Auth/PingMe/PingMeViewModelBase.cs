@@ -199,7 +199,7 @@ namespace ZALNERO.Auth.PingMe
                         // This match is case-sensitive.
                         if (ex.Message.IndexOf("timeout") >= 0)
                         {
-                            AuthenticationResult = 9;
+                            AuthenticationResult = (int)Interfaces.AuthenticationResult.TimedOut;
                         }
                         waitingForServer = false;
                     }
@@ -224,14 +224,14 @@ namespace ZALNERO.Auth.PingMe
                 if (response)
                 {
                     // 0 means verified and 1 means rejected.
-                    AuthenticationResult = 0;
+                    AuthenticationResult = (int)Interfaces.AuthenticationResult.Succeeded;
 
                     // Raises EntryComplete so the host screen can move on.
                     OnOKButtonClick();
                 }
                 else
                 {
-                    AuthenticationResult = 1;
+                    AuthenticationResult = (int)Interfaces.AuthenticationResult.Failed;
                     PerformAnimation = false;
                     ShowErrorToUser( INVALID_PINGME, true );
                 }
