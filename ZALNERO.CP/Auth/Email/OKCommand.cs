@@ -100,7 +100,8 @@ namespace ZALNERO.Auth.Email.CP
                 _uvm.AuthenticationResult = (int)AuthenticationResult.Failed;
                 _uvm.EmailAuthResponse = true;
 
-                // 451049 - Relax Countdown Timer and Screen Behavior for Authentication Providers
+                // With Narrator running the message is shown in a box, so it is read out; otherwise
+                // it goes to the window's message line.
                 if (System.Diagnostics.Process.GetProcessesByName("Narrator").Length != 0)
                 {
                     System.Windows.MessageBox.Show(EmailViewModelBase.INVALID_EMAIL);
