@@ -396,7 +396,7 @@ namespace ZALNERO.Auth.CredUI.CP
 				// and 60 cycles the spinner gives up after about 60 seconds even if the DuoAuth
 				// call is still running; pushValidated stays false in that case and the form
 				// reports failure.
-				while(!pushCancelled && !callValidated && !callComplete && !operationComplete)
+				while(!pushCancelled && !callComplete && !operationComplete)
 				{
 					Thread.Sleep(CYCLE_DURATION);
 					++cycles;

@@ -18,8 +18,6 @@ namespace ZALNERO.Auth.CredUI.CP
         private  bool pingValidated = false;
         private bool pingCancelled = false;
         private bool operationComplete = false;
-        private int attemptId = 0;
-        private readonly object attemptLock = new object();
 
 
         private Label label;
@@ -93,36 +91,27 @@ namespace ZALNERO.Auth.CredUI.CP
             spinner = Spinner.GetSpinnerForPartialOverlay(this);
             spinner.Show();
             
-            int attempt;
-            lock (attemptLock)
-            {
-                attempt = ++attemptId;
-                pingValidated = false;
-                pingCancelled = false;
-                operationComplete = false;
-            }
+            pingValidated = false;
+            pingCancelled = false;
+            operationComplete = false;
+            // Each attempt has its own result, so a call still running from an earlier attempt
+            // cannot end this one.
+            bool callValidated = false;
+            bool callComplete = false;
             
             Task.Run(async () =>
             {
-                bool result = false;
                 try
                 {
-                    result = _API.VerifyUser(_user, _clientConfig);
+                    callValidated = _API.VerifyUser(_user, _clientConfig);
                 }
                 catch (Exception )
                 {
-                    result = false;
+                    callValidated = false;
                 }
                 finally
                 {
-                    lock (attemptLock)
-                    {
-                        if (attempt == attemptId)
-                        {
-                            pingValidated = result;
-                            operationComplete = true;
-                        }
-                    }
+                    callComplete = true;
                 }
             });
             
@@ -131,8 +120,8 @@ namespace ZALNERO.Auth.CredUI.CP
             bw.DoWork += (s, e) =>
             {
                 int count = 0;
-                // Timeout after MAX_TIMEOUT_CYCLES seconds or when pingValidated becomes true
-                while (!pingCancelled && !pingValidated && !operationComplete)
+                // Timeout after MAX_TIMEOUT_CYCLES seconds or when the call ends
+                while (!pingCancelled && !callComplete && !operationComplete)
                 {
                     Thread.Sleep(CYCLE_DURATION);
                     count++;
@@ -140,6 +129,7 @@ namespace ZALNERO.Auth.CredUI.CP
                     if (count >= MAX_TIMEOUT_CYCLES)
                         break;
                 }
+                pingValidated = callValidated;
                 operationComplete = true;
             };
             
