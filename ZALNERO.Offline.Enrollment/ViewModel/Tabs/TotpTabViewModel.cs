@@ -170,12 +170,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
             {
                 try
                 {
-                    IEnrollment server = factory.NewServiceInstance();
-                    server.Initialize(clientConfig);
-                    var _totpService = server.GetTotpService() as ITotpService;
-                    var enrollmentPath = _totpService.GetTotpEnrollmentUri(SharedUtility.GetCurrentUsername(), out string totpSeed, "RI");
-                    TotpSeed = totpSeed;
-                    QrCodeImageData = SharedUtility.QrHelper.GenerateQRCode(enrollmentPath);
+                    NewTotpSeed();
                 }
                 catch (Exception ex)
                 {
@@ -278,7 +273,6 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
             try
             {
 
-                string Path = null;
                     // The old keys are deleted before a new seed is issued; if deletion is not
                     // confirmed, no new seed or QR code is created and the view stays on confirm.
                     var deleteTOtpkeyOnTCP = TcpService.Instance.SendRequest("DeleteTotpKeys", User.UserID);
@@ -286,16 +280,7 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
 
                     if (status_deleted == true)
                     {
-                        IEnrollment server;
-                        server = factory.NewServiceInstance();
-                        server.Initialize(clientConfig);
-                        var _totpService = server.GetTotpService() as ITotpService;
-                        // This call returns the enrollment URI and, through the out parameter, the
-                        // new seed, which is kept in TotpSeed for the later code check and
-                        // encryption.
-                        Path = _totpService.GetTotpEnrollmentUri(SharedUtility.GetCurrentUsername(), out string totpSeed, "RI");
-                        TotpSeed = totpSeed;
-                        QrCodeImageData = SharedUtility.QrHelper.GenerateQRCode(Path);
+                        NewTotpSeed();
                         UserMessage = "";
                         // The message and code are cleared so the enrollment view starts blank
                         // after a reset.
@@ -315,6 +300,21 @@ namespace ZALNERO.Offline.Enrollment.ViewModel.Tabs
                 UserMessage = "We ran into some error";
                 Log.Error(ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Issues a new seed and its QR code. The enrollment URI comes back with the new seed,
+        /// through the out parameter, which is kept in TotpSeed for the later code check and
+        /// encryption.
+        /// </summary>
+        private void NewTotpSeed()
+        {
+            IEnrollment server = factory.NewServiceInstance();
+            server.Initialize(clientConfig);
+            var _totpService = server.GetTotpService() as ITotpService;
+            string enrollmentPath = _totpService.GetTotpEnrollmentUri(SharedUtility.GetCurrentUsername(), out string totpSeed, "RI");
+            TotpSeed = totpSeed;
+            QrCodeImageData = SharedUtility.QrHelper.GenerateQRCode(enrollmentPath);
         }
 
         private void CancelResetTotpDevice()
