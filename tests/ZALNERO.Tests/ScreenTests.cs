@@ -284,6 +284,22 @@ namespace ZALNERO.Tests
                 WaitFor(() => completed);
                 Assert.Equal((int)result, vm.AuthenticationResult);
             }
+
+            // Cancelled while alice's push waits: the push stops, and her phone's later approval changes nothing.
+            int Pushes() => File.ReadAllLines(_server.OutboxPath).Count(l => l.Split('\t')[1] == "duo-push" && l.Split('\t')[2] == "alice");
+            int sent = Pushes();
+            var chooser = (ZALNERO.Auth.Duo.DuoViewModel)new ZALNERO.Auth.Duo.MainWindow().BindingContext;
+            int completions = 0;
+            chooser.EntryComplete += (s, e) => completions++;
+            chooser.ApplyPluginSettings(Settings, new NoCallback());
+            chooser.User = NewUser("alice", "u-1001");
+            chooser.SelectedDevice = "DPALICE01";
+            chooser.DuoPushButtonCommand.Execute(null);
+            WaitFor(() => Pushes() > sent);
+            chooser.CancelCommand.Execute(null);
+            Thread.Sleep(2000); // the phone answers at the next poll, 0.5 s on
+            Assert.Equal((int)AuthenticationResult.Cancelled, chooser.AuthenticationResult);
+            Assert.Equal(1, completions);
         }
 
         [Fact]

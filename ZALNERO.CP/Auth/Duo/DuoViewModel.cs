@@ -48,6 +48,7 @@ namespace ZALNERO.Auth.Duo.CP
                 PerformAnimation = true;
                 DuoPushViewModelBase.Device = SelectedDevice;
                 DuoPushViewModel push = new DuoPushViewModel();
+                Push = push;
                 push.EntryComplete += (s, e) => Finish(push.AuthenticationResult);
                 push.ApplyPluginSettings(_pluginSettings, _callback);
                 push.User = _user;

@@ -36,6 +36,7 @@ namespace ZALNERO.Auth.Duo
 		#region IVMCancelLogin
 		public void CancelVerify()
 		{
+			_cancelled = true;
 			if (API != null)
 				API.CancelVerify();
 		}
@@ -46,6 +47,7 @@ namespace ZALNERO.Auth.Duo
 		/// another push from this instance.
 		/// </summary>
 		protected bool _authenticationStarted;
+		private bool _cancelled;
 		#endregion
 		#region Animation Logic
 		private bool _PerformAnimation;
@@ -182,6 +184,10 @@ namespace ZALNERO.Auth.Duo
 					DoEvents();
 					Thread.Sleep(100);
 				}
+
+				// A cancelled push keeps the cancel's result and raises nothing more.
+				if (_cancelled)
+					return false;
 
 				if (!string.IsNullOrEmpty(errorFromServer))
 					ShowErrorToUser(errorFromServer);

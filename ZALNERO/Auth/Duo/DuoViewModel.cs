@@ -22,6 +22,7 @@ namespace ZALNERO.Auth.Duo
                 PerformAnimation = true;
                 DuoPushViewModelBase.Device = SelectedDevice;
                 DuoPushViewModel push = new DuoPushViewModel();
+                Push = push;
                 push.EntryComplete += (s, e) =>
                 {
                     PerformAnimation = false;

@@ -34,13 +34,16 @@ namespace ZALNERO.Auth.Duo
 		#endregion
 
 		public event PropertyChangedEventHandler PropertyChanged;
-		private IDuoAPI API;
+		/// <summary>
+		/// The push that the Push button started; its verification is what CancelVerify cancels.
+		/// </summary>
+		protected DuoPushViewModelBase Push;
 
 		#region IVMCancelLogin
 		public void CancelVerify()
 		{
-			if (API != null)
-				API.CancelVerify();
+			if (Push != null)
+				Push.CancelVerify();
 		}
 		#endregion
 		#region To maintain Push authentication
