@@ -61,11 +61,11 @@ namespace ZALNERO.ForgotUsername.CP
             // and waitingForServer.
             _ = Task.Run(async () =>
             {
-                IRapidIdentityAPI rapidIdentityAPI = new Factory(_uvm.PluginSettings).NewServerInstance();
-                rapidIdentityAPI.Initialize(_uvm.PluginSettings);
-                IForgotUsernameAPI forgotUsernameAPI = rapidIdentityAPI.GetForgotUsernameAPI() as IForgotUsernameAPI;
                 try
                 {
+                    IRapidIdentityAPI rapidIdentityAPI = new Factory(_uvm.PluginSettings).NewServerInstance();
+                    rapidIdentityAPI.Initialize(_uvm.PluginSettings);
+                    IForgotUsernameAPI forgotUsernameAPI = rapidIdentityAPI.GetForgotUsernameAPI() as IForgotUsernameAPI;
                     _uvm.waitingForServer = true;
                     Result = forgotUsernameAPI.SendUsername(_uvm.ForgotUserName, InputType, _uvm.PluginSettings);
                     await Task.Delay(TimeSpan.FromMilliseconds(10));

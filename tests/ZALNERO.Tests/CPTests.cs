@@ -204,6 +204,22 @@ namespace ZALNERO.Tests
         // The CP view models' timers tick on this thread's dispatcher, which their DoEvents runs.
         static void PumpUntil(System.Action doEvents, System.Func<bool> done) => ScreenTests.WaitFor(() => { doEvents(); return done(); });
 
+        // Send again with a server client that cannot be made (the configuration names no SMS server class)
+        // ends its wait instead of leaving the window pumping. (OK's wait is the same; its MessageBox needs WPF.)
+        [Fact]
+        public void SmsSendAgainEndsItsWaitWhenTheServerClientCannotBeMade()
+        {
+            ISettings settings = new Factory(_factory.CurrentConfiguration()).CurrentConfiguration();
+            settings.SetSettingAsString("SMS", "ServerClassName", "");
+            var sms = new ZALNERO.Auth.SMS.CP.SMSViewModel();
+            sms.Dispose(); // its idle timer asks Windows for the last input
+            sms.OKCommand.CanExecuteChanged += delegate { }; // as the window's OK button listens
+            sms.User = ScreenTests.NewUser("alice", "u-1001");
+            sms.ApplyPluginSettings(settings, new NoCallback());
+            sms.SendAgainCommand.Execute(null);
+            PumpUntil(sms.DoEvents, () => sms.UserMessage == ZALNERO.Auth.SMS.SMSViewModelBase.INVALID_SMS);
+        }
+
         [Fact]
         public void PingMeWindowCompletesWhenAliceApprovesAndShowsBobsRefusal()
         {

@@ -39,13 +39,13 @@ namespace ZALNERO.Auth.Email.CP
             // Prepare authentication at server
             _ = Task.Run(async () =>
             {
-                IRapidIdentityAPI api = new Factory(_uvm.PluginSettings).NewServerInstance();
-                api.Initialize(_uvm.PluginSettings);
-                IEmailAPI Email = api.GetEmailAPI() as IEmailAPI;
-                _uvm.EmailAuthResponse = false;
-
                 try
                 {
+                    IRapidIdentityAPI api = new Factory(_uvm.PluginSettings).NewServerInstance();
+                    api.Initialize(_uvm.PluginSettings);
+                    IEmailAPI Email = api.GetEmailAPI() as IEmailAPI;
+                    _uvm.EmailAuthResponse = false;
+
                     // A null, empty or whitespace PasswordRecoverId means ordinary sign-in. Any
                     // other value takes the password-recovery path.
                     if (string.IsNullOrWhiteSpace(_uvm.PasswordRecoverId))

@@ -58,15 +58,15 @@ namespace ZALNERO.Auth.SMS.CP
 
             Task.Run(async () =>
             {
-                IRapidIdentityAPI srv = new Factory(_uvm.PluginSettings).NewServerInstance();
-                srv.Initialize(_uvm.PluginSettings);
-                var sas = srv.GetSMSAPI() as ISMSAPI;
-                // Cleared before the call and set back to true only on failure, so the response
-                // state reflects the latest attempt.
-                _uvm.SMSAuthResponse = false;
-                _uvm.ShowMobileNumber();
                 try
                 {
+                    IRapidIdentityAPI srv = new Factory(_uvm.PluginSettings).NewServerInstance();
+                    srv.Initialize(_uvm.PluginSettings);
+                    var sas = srv.GetSMSAPI() as ISMSAPI;
+                    // Cleared before the call and set back to true only on failure, so the response
+                    // state reflects the latest attempt.
+                    _uvm.SMSAuthResponse = false;
+                    _uvm.ShowMobileNumber();
                     // An empty or whitespace recovery id means normal logon. Otherwise the code is
                     // checked against the password-recovery request that this id identifies.
                     if (string.IsNullOrWhiteSpace(_uvm.PasswordRecoverid))
@@ -198,13 +198,13 @@ namespace ZALNERO.Auth.SMS.CP
 
             Task.Run(async () =>
             {
-                IRapidIdentityAPI srv = new Factory(_uvm.PluginSettings).NewServerInstance();
-                srv.Initialize(_uvm.PluginSettings);
-                var sas = srv.GetSMSAPI() as ISMSAPI;
-                _uvm.SMSAuthResponse = false;
-                _uvm.ShowMobileNumber();
                 try
                 {
+                    IRapidIdentityAPI srv = new Factory(_uvm.PluginSettings).NewServerInstance();
+                    srv.Initialize(_uvm.PluginSettings);
+                    var sas = srv.GetSMSAPI() as ISMSAPI;
+                    _uvm.SMSAuthResponse = false;
+                    _uvm.ShowMobileNumber();
                     if (string.IsNullOrWhiteSpace(_uvm.PasswordRecoverid))
                     {
                         _uvm.waitingForServer = true;
