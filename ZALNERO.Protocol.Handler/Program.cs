@@ -49,10 +49,8 @@ namespace ZALNERO.Protocol.Handler
                     log.Information("IA.Protocol.Handler:GetCacheCred Directory not exists :" + procometrixdir);
                     return cacheFound;
                 }
-                cacheFound = true;
-                // The result turns true as soon as the directory exists, so a true return means a
-                // cached secret was found, not that it decrypted. Any failure after this point,
-                // including a failed read, still leads to the credential store step below.
+                // The result turns true only once the cached secret has decrypted, so a missing,
+                // unreadable or undecryptable file leaves the stored credential as it is.
                 encrypted = File.ReadAllText(file_path);
                 log.Information("IA.Protocol.Handler:GetCacheCred Directory read :...");
                 try
@@ -70,6 +68,7 @@ namespace ZALNERO.Protocol.Handler
 
                     log.Information("IA.Protocol.Handler:GetCacheCred Cred dycrypt successfully clearCRED :...");
                     Password = decrypted;
+                    cacheFound = true;
                 }
                 catch (Exception e)
                 {

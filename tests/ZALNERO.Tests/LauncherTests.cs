@@ -105,6 +105,9 @@ namespace ZALNERO.Tests
         public void HandlerSignsInWithTheStoredCredentialAndOpensTheTokenLogin()
         {
             StoreCredential("alice", "Alice#2024pass");
+            // A cached password that does not decrypt leaves the stored one.
+            Directory.CreateDirectory(_credsDir);
+            File.WriteAllText(Path.Combine(_credsDir, "creds.txt"), "not protected");
             Handler.HandleProtocolUrl("ia.protocol.handler://rilogin/", _factory.NewLogInstance());
 
             string url = Opened();
