@@ -135,7 +135,7 @@ namespace ZALNERO.RapidIdentityAPI
         public Factory(Dictionary<string, string> classList = null)
         {
             // A non-null map is used as given and no settings are loaded, so CurrentConfiguration
-            // returns null and NewDefaultCrypto and NewLocalAccountHelper cannot read settings.
+            // returns null and NewDefaultCrypto and NewLocalAccountHelper read the default file.
             this._classList = classList;
 
             if (classList == null)
@@ -297,16 +297,16 @@ namespace ZALNERO.RapidIdentityAPI
 
         public ICrypto NewDefaultCrypto()
         {
-            // Reads from the stored settings, so a factory built from a class map alone has none
-            // to read here.
-            string libraryAndClassName = this._settings.GetSettingAsString("credCrypto", "default");
+            // Reads from the stored settings; a factory built from a class map alone has none, and
+            // reads the default configuration file.
+            string libraryAndClassName = (this._settings ?? new Factory().CurrentConfiguration()).GetSettingAsString("credCrypto", "default");
 
             return this.InstantiateAPI(libraryAndClassName) as ICrypto;
         }
 
         public ILocalAccountControl NewLocalAccountHelper(string valueName = "windows")
         {
-            string libraryAndClassName = this._settings.GetSettingAsString(account_helper, valueName);
+            string libraryAndClassName = (this._settings ?? new Factory().CurrentConfiguration()).GetSettingAsString(account_helper, valueName);
 
             return this.InstantiateAPI(libraryAndClassName, String.Empty) as ILocalAccountControl;
         }

@@ -45,6 +45,11 @@ namespace ZALNERO.Tests
             ISettings settings = new Settings();
             settings.SetSettingAsString("Communications", "RestURL", "http://127.0.0.1:5080");
             Assert.IsType<ZALNERO.Communications.Rest>(new Factory(settings).NewServerInstance());
+
+            // A factory built from a class map alone takes its crypto and account helper from the default configuration.
+            var mapped = new Factory(new System.Collections.Generic.Dictionary<string, string>());
+            Assert.IsType<ZALNERO.Crypto.WPF.DPAPI>(mapped.NewDefaultCrypto());
+            Assert.IsType<ZALNERO.Accounts.Windows.LocalAccount>(mapped.NewLocalAccountHelper());
         }
 
         [Fact]
