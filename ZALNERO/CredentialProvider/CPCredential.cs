@@ -891,7 +891,7 @@ namespace ZALNERO.CredentialProvider
                     IS_LOCALACCOUNT = false;
                     Ping pingSender = new Ping();
                     var reply = pingSender.Send(domainName,10000);
-                    if (reply != null)
+                    if (reply != null && reply.Status == IPStatus.Success)
                     {
                         Log.Debug($"Domain Active Status : {reply.Status} Time: {reply.RoundtripTime.ToString()} Address : {reply.Address}");
                         result = true;
@@ -1193,8 +1193,13 @@ namespace ZALNERO.CredentialProvider
                                 if (!String.IsNullOrWhiteSpace(OldPassword) && !String.IsNullOrWhiteSpace(NewPassword))
                                 {
                                     IS_LAST_PASSWORD_CHANGE_SUCCESSFUL = TryChangePassword(OldPassword, NewPassword);
+                                    // Only a password that was set is cached, under the local account's
+                                    // name that GetOldPasswordBytes reads; LOCAL_PWD_NEW is the last one entered.
+                                    if (IS_LAST_PASSWORD_CHANGE_SUCCESSFUL)
+                                    {
+                                        CacheLocalPassword(LOCAL_USERNAME, LOCAL_PWD_NEW, credCrypt);
+                                    }
                                 }
-                                CacheLocalPassword(sessionUserName, NewPassword, credCrypt);
                             }
                         }
                         else if (IS_DOMAIN_CONNECTED)
@@ -1632,7 +1637,7 @@ namespace ZALNERO.CredentialProvider
             log.Debug($"Reportresult: isexpiredone: {IsExpireDone}");
             log.Debug($"Reportresult: ISNetworkConnection : {ISConnection} , IS_LOCALACCOUNT : {IS_LOCALACCOUNT} , IS_DOMAIN_CONNECTED {IS_DOMAIN_CONNECTED} and Utilities.IS_LAST_PASSWORD_CHANGE_SUCCESSFUL {IS_LAST_PASSWORD_CHANGE_SUCCESSFUL}");
 
-            if (ntsStatus == STATUS_ACCOUNT_RESTRICTION && ntsSubstatus == STATUS_PASSWORD_EXPIRED)
+            if (ntsStatus == STATUS_PASSWORD_MUST_CHANGE || (ntsStatus == STATUS_ACCOUNT_RESTRICTION && ntsSubstatus == STATUS_PASSWORD_EXPIRED))
             {
                 if (ISConnection)
                 {

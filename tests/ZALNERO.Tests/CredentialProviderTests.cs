@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Text;
 using System.Runtime.InteropServices;
 using CredentialProvider.Interop;
 using Xunit;
@@ -70,6 +73,33 @@ namespace ZALNERO.Tests
             Assert.Equal("Alice#2024pass", passout);
         }
 
+        // Change password for a local account whose password 029 cached: the change window (WPF, not on Mono)
+        // gives no new password, so nothing is changed and no password is cached.
+        [Fact]
+        public void CancelledPasswordChangeCachesNothing()
+        {
+            string folder = ZALNERO.Portal.Launcher.Program.GetBaseFilePath();
+            string cache = Path.Combine(folder, "dave", "dave.dat"), localUser = Utilities.LOCAL_USERNAME;
+            Utilities.LOCAL_USERNAME = "dave";
+            Utilities.LOCAL_PWD_NEW = string.Empty;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(cache));
+                new Factory().NewDefaultCrypto().Protect(Encoding.Default.GetBytes("Dave#2024pass"), out byte[] encrypted);
+                File.WriteAllText(cache, Encoding.Default.GetString(encrypted));
+                string Files() => string.Join("\n", Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => f + " " + File.ReadAllText(f)));
+                string files = Files();
+                var tile = TileFor(new CredentialProvider.CredentialProvider(), CPUS_CHANGE_PASSWORD);
+                Assert.Equal(HRESULT.S_OK, tile.GetSerialization(out _, out _, out _, out _));
+                Assert.Equal(files, Files());
+            }
+            finally
+            {
+                Utilities.LOCAL_USERNAME = localUser;
+                Directory.Delete(Path.GetDirectoryName(cache), true);
+            }
+        }
+
         [Fact]
         public void ExpiredPasswordResultStartsThePasswordChange()
         {
@@ -83,6 +113,11 @@ namespace ZALNERO.Tests
                 Assert.True(Utilities.IS_PASSWORD_EXPIRED_PROCESS);
                 tile.SetSelected(out int autoLogon);
                 Assert.Equal(1, autoLogon);
+
+                // An account that must change its password at next logon takes the same path.
+                Utilities.IS_PASSWORD_EXPIRED_PROCESS = false;
+                Assert.Equal(HRESULT.S_OK, tile.ReportResult(unchecked((int)0xC0000224), 0, out _, out _));
+                Assert.True(Utilities.IS_PASSWORD_EXPIRED_PROCESS);
             }
             finally
             {
